@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Web.Script.Serialization;
+using System.Xml;
+
+namespace BriviRa.Xsplit.AddinFramework
+{
+    public static class Utils
+    {
+        public static void WriteToDebugView(string message)
+        {
+            Trace.WriteLine(message);
+        }
+
+        public static void LogException(Exception ex, string message = null, string extra1 = null, string extra2 = null)
+        {
+            WriteToDebugView(string.Join(" ", message, extra1, extra2, ex).Trim());
+        }
+
+        /// <summary>
+        /// The value of the named attribute of the node, or def when the node or the attribute is
+        /// missing.
+        /// </summary>
+        public static string GetXmlValueDef(this XmlNode node, string name, string def)
+        {
+            return node?.Attributes?[name]?.Value ?? def;
+        }
+
+        public static void SetAttribute(XmlDocument doc, XmlNode node, string name, string value)
+        {
+            var attr = node.Attributes[name] ?? node.Attributes.Append(doc.CreateAttribute(name));
+            attr.Value = value;
+        }
+
+        public static string SafeEscapeDataString(string value)
+        {
+            return string.IsNullOrEmpty(value) ? value : Uri.EscapeDataString(value);
+        }
+
+        public static string SafeUnescapeDataString(string value)
+        {
+            return string.IsNullOrEmpty(value) ? value : Uri.UnescapeDataString(value);
+        }
+
+        /// <summary>
+        /// The engine takes a key-frame interval (GOP) setting for every encoder.
+        /// </summary>
+        public static bool IsGopSupported => true;
+
+        /// <summary>
+        /// Splits an encoder string "codecName&amp;key:value&amp;key:value…" into the codec name
+        /// and its parameters, in their order. A key is everything before the last colon, so
+        /// "ex:preset:P4" gives key "ex:preset". When includeFilter is given, a parameter is kept
+        /// only if it returns true for (codecName, key).
+        /// </summary>
+        public static Dictionary<string, string> ParseEncoderParams(string codecString, out string codecName, Func<string, string, bool> includeFilter = null)
+        {
+            var result = new Dictionary<string, string>();
+            var parts = (codecString ?? "").Split('&');
+            codecName = parts[0];
+            for (int i = 1; i < parts.Length; i++)
+            {
+                if (parts[i].Length == 0)
+                    continue;
+                var colon = parts[i].LastIndexOf(':');
+                var key = colon < 0 ? parts[i] : parts[i].Substring(0, colon);
+                if (includeFilter == null || includeFilter(codecName, key))
+                    result[key] = colon < 0 ? "" : parts[i].Substring(colon + 1);
+            }
+            return result;
+        }
+
+        public static T FromJson<T>(string json)
+        {
+            return new JavaScriptSerializer().Deserialize<T>(json);
+        }
+
+        public static string ToJson<T>(T value)
+        {
+            return new JavaScriptSerializer().Serialize(value);
+        }
+    }
+}
