@@ -18,52 +18,6 @@ using System.Web.Script.Serialization;
 namespace DailyMotion
 {
     /// <summary>
-    /// Maps StreamInfoMode to the strings the dialog script uses. Any value the script sends that
-    /// is not recognised falls back to AskEveryTime.
-    /// </summary>
-    static class StreamInfoModeHelper
-    {
-        internal const string JsAskEveryTime = "askEveryTime";
-        internal const string JsSaveAsDefault = "saveAsDefault";
-        internal static readonly StreamInfoMode DefaultMode = StreamInfoMode.AskEveryTime;
-
-        internal static string ToJsString(StreamInfoMode mode)
-        {
-            return mode == StreamInfoMode.SaveAsDefault
-                ? JsSaveAsDefault
-                : JsAskEveryTime;
-        }
-
-        internal static StreamInfoMode ParseJsOrDefault(string value)
-        {
-            // The comparison is ordinal and case-sensitive, so "SaveAsDefault" becomes
-            // AskEveryTime. A null value also gives the default, because it is the argument and
-            // not the receiver.
-            return JsSaveAsDefault.Equals(value, StringComparison.Ordinal)
-                ? StreamInfoMode.SaveAsDefault
-                : DefaultMode;
-        }
-
-        internal static StreamInfoMode FromLegacyAlwaysUseThisInfo(bool alwaysUseThisInfo)
-        {
-            return alwaysUseThisInfo
-                ? StreamInfoMode.SaveAsDefault
-                : StreamInfoMode.AskEveryTime;
-        }
-
-        /// <summary>
-        /// A stored mode string takes priority. The older boolean is consulted only when that
-        /// string is null or empty.
-        /// </summary>
-        internal static StreamInfoMode Resolve(string streamInfoMode, bool legacyAlwaysUseThisInfo)
-        {
-            return !string.IsNullOrEmpty(streamInfoMode)
-                ? ParseJsOrDefault(streamInfoMode)
-                : FromLegacyAlwaysUseThisInfo(legacyAlwaysUseThisInfo);
-        }
-    }
-
-    /// <summary>
     /// Borderless embedded-browser dialog used before a stream starts. Callers set Title, Id,
     /// Category, AutoRecord, Mode and InfoMode before Init, then read them back once DialogResult
     /// is OK.

@@ -71,6 +71,36 @@ namespace BriviRa.Xsplit.AddinFramework
             return result;
         }
 
+        /// <summary>
+        /// The output's extra properties as a document with an "extra" root; bare fragments are
+        /// wrapped, and empty or broken text gives an empty "extra".
+        /// </summary>
+        public static XmlDocument LoadExtraPropsXml(string extraPropsXml)
+        {
+            var doc = new XmlDocument { XmlResolver = null };
+            try
+            {
+                doc.LoadXml(string.IsNullOrEmpty(extraPropsXml) ? "<extra/>" : extraPropsXml);
+                if (doc.DocumentElement.Name != "extra")
+                    doc.LoadXml("<extra>" + extraPropsXml + "</extra>");
+            }
+            catch (XmlException ex)
+            {
+                WriteToDebugView($"Failed reading extra properties: {ex}");
+                doc.LoadXml("<extra/>");
+            }
+            return doc;
+        }
+
+        /// <summary>
+        /// Lets the UI thread handle its messages while a caller waits; false means keep waiting.
+        /// </summary>
+        public static bool DoEvents()
+        {
+            System.Windows.Forms.Application.DoEvents();
+            return false;
+        }
+
         public static T FromJson<T>(string json)
         {
             return new JavaScriptSerializer().Deserialize<T>(json);
