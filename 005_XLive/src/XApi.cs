@@ -1,4 +1,4 @@
-using System; using System.Net; using System.Net.Http; using System.Net.Http.Headers; using System.Collections.Generic; using System.Linq; using System.Text; using System.Threading; using System.Threading.Tasks; using BriviRa.Xsplit.AddinFramework; using Newtonsoft.Json; using Newtonsoft.Json.Linq; using System.Text.RegularExpressions;
+using System; using System.Net; using System.Net.Http; using System.Net.Http.Headers; using System.Collections.Generic; using System.Linq; using System.Text; using System.Threading; using System.Threading.Tasks; using BriviRa.Xsplit.AddinFramework; using Newtonsoft.Json; using Newtonsoft.Json.Linq; using System.Text.RegularExpressions; using BriviRa.Xsplit.AddinFramework.Classes;
 namespace XLive {
  internal sealed class XApi : IDisposable {
   readonly HttpClient http;
@@ -18,7 +18,7 @@ namespace XLive {
   /// </summary>
   internal void Bind(IAddinHost host, string userId) { Central = null; Session = null; if (string.IsNullOrEmpty(userId)) return; var central = new CentralAccountSession(host, userId); var session = central.Read(); Central = central; Session = session; }
   internal async Task Exchange(XLiveAuthorizationCode grant, CancellationToken ct) {
-   var token = await Request(HttpMethod.Post, "https://api.x.com/2/oauth2/token", new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "client_id", "YOUR_CLIENT_ID" }, { "redirect_uri", grant.RedirectUri }, { "code", grant.Code }, { "code_verifier", grant.Verifier } }, null, ct);
+   var token = await Request(HttpMethod.Post, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "oauth2/token", new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "client_id", "YOUR_CLIENT_ID" }, { "redirect_uri", grant.RedirectUri }, { "code", grant.Code }, { "code_verifier", grant.Verifier } }, null, ct);
    int? expires = (int?)token["expires_in"]; var candidate = new Session { AccessToken = (string)token["access_token"], RefreshToken = (string)token["refresh_token"], Scopes = ((string)token["scope"] ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries) };
    // The token is rejected unless it has both tokens and a bearer type. expires_in must be in the
    // range 1..31536000 seconds, so at most one year.
@@ -34,7 +34,7 @@ namespace XLive {
    // With no Central account the new candidate token is used directly. Otherwise the request goes
    // through LiveRequest, which reads its session from Central. The id must be non-empty and
    // digits only.
-   var json = Central == null ? await Request(HttpMethod.Get, "https://api.x.com/2/users/me?user.fields=verified_type", null, session.AccessToken, ct) : await LiveRequest(HttpMethod.Get, "users/me?user.fields=verified_type", null, ct); var data = json["data"] as JObject; var id = (string)data?["id"]; if (data == null || string.IsNullOrEmpty(id) || !Regex.IsMatch(id, "^[0-9]+$") || string.IsNullOrWhiteSpace((string)data["username"])) throw new InvalidOperationException("X Live returned an invalid account response.");
+   var json = Central == null ? await Request(HttpMethod.Get, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "users/me?user.fields=verified_type", null, session.AccessToken, ct) : await LiveRequest(HttpMethod.Get, "users/me?user.fields=verified_type", null, ct); var data = json["data"] as JObject; var id = (string)data?["id"]; if (data == null || string.IsNullOrEmpty(id) || !Regex.IsMatch(id, "^[0-9]+$") || string.IsNullOrWhiteSpace((string)data["username"])) throw new InvalidOperationException("X Live returned an invalid account response.");
    // A bound account must keep the same user id. Any other id is refused instead of silently
    // switching accounts.
    if (Central != null && id != Central.UserId) throw new InvalidOperationException("The X Live account changed. Select the account again before streaming.");
@@ -86,7 +86,7 @@ namespace XLive {
    // object afterwards. VerifiedType is carried across from the old session, or is null when there
    // was none.
    if (Central == null) throw new InvalidOperationException("Select an X Live account first."); var verified = Session == null ? null : Session.VerifiedType; Session = await Central.GetAsync(ct, null).ConfigureAwait(false); Session.VerifiedType = verified; ct.ThrowIfCancellationRequested();
-   var url = "https://api.x.com/2/" + resource.Replace("{user}", E(Session.UserId));
+   var url = StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + resource.Replace("{user}", E(Session.UserId));
    using (var request = new HttpRequestMessage(method, url)) { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Session.AccessToken); if (body != null) request.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json"); using (var response = await http.SendAsync(request, ct).ConfigureAwait(false)) {
     // A 307 is only followed for the region lookup, because the handler does not follow redirects
     // itself. The target must be an absolute https URI with no user info. The follow-up request is
