@@ -4,8 +4,43 @@ using Xunit;
 
 namespace Tests
 {
+    [Collection("Forms")]
     public class LimelightTests
     {
+        class TestProps : Props
+        {
+            public TestProps(ChannelPropsArgs args) : base(args) { }
+            public string[] Fields
+            {
+                get => new[] { txtName.Text, txtRtmpUrl.Text, txtStreamName.Text, txtUsername.Text, txtPassword.Text };
+                set { txtName.Text = value[0]; txtRtmpUrl.Text = value[1]; txtStreamName.Text = value[2]; txtUsername.Text = value[3]; txtPassword.Text = value[4]; }
+            }
+        }
+
+        [Fact]
+        public void Form_SavesPushAddressWhereAuthReadsIt_AndStarts()
+        {
+            var host = new TestHost();
+            var fields = new[] { "Lime", "rtmp://127.0.0.1:1935/live", "stream1", "llnwuser", "llnwpass" };
+            Channel channel;
+            using (var form = new TestProps(new ChannelPropsArgs { AddinHost = host }))
+            {
+                form.Show();
+                form.Fields = fields;
+                Assert.True(form.ValidateAndSave(false));
+                channel = form.Channel;
+            }
+            Assert.Equal(Props.ServiceName, channel.ServiceName);
+            using (var form = new TestProps(new ChannelPropsArgs { AddinHost = host, Channel = channel }))
+            {
+                form.Show();
+                Assert.Equal(fields, form.Fields);
+                var args = new StartStreamArgs { Channel = channel, formToBeDisposed = form };
+                Assert.True(form.StreamAuth.GetRtmp(args));
+                Assert.Equal(("rtmp://127.0.0.1:1935/live", "stream1", "label1BroadcastShare"), (args.RtmpUrl, args.StreamName, args.ShareLinkNotificationMessage));
+            }
+        }
+
         static (Auth auth, TestHost host) Signed(string password)
         {
             var host = new TestHost();
