@@ -20,12 +20,15 @@ namespace BriviRa.Xsplit.AddinFramework.Classes
     {
         public const string JsAskEveryTime = "askEveryTime";
         public const string JsSaveAsDefault = "saveAsDefault";
+        public const string JsAskEveryTimeButDoNotSave = "askEveryTimeButDoNotSave";
         public static readonly StreamInfoMode DefaultMode = StreamInfoMode.AskEveryTime;
 
         public static string ToJsString(StreamInfoMode mode)
         {
             return mode == StreamInfoMode.SaveAsDefault
                 ? JsSaveAsDefault
+                : mode == StreamInfoMode.AskEveryTimeButDoNotSave
+                ? JsAskEveryTimeButDoNotSave
                 : JsAskEveryTime;
         }
 
@@ -36,6 +39,8 @@ namespace BriviRa.Xsplit.AddinFramework.Classes
             // not the receiver.
             return JsSaveAsDefault.Equals(value, StringComparison.Ordinal)
                 ? StreamInfoMode.SaveAsDefault
+                : JsAskEveryTimeButDoNotSave.Equals(value, StringComparison.Ordinal)
+                ? StreamInfoMode.AskEveryTimeButDoNotSave
                 : DefaultMode;
         }
 

@@ -1,0 +1,202 @@
+using BriviRa.StreamingSdk;
+using BriviRa.Xsplit.AddinFramework;
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace Kick
+{
+    /// <summary>
+    /// The Kick output's settings form: registers the service with the host, signs the account
+    /// in and out through the browser, shows the account's channel, and holds the limits that a
+    /// stream is lowered to at start.
+    /// </summary>
+    public class Props : ChannelPropsForm1
+    {
+        public static string ServiceName = "Kick";
+        public static string MenuName = "Kick";
+        public static Bitmap ServiceIcon = createIcon(16);
+
+        // The most that the service ingests: 1080p and 8000 kbps.
+        public static int MaxStreamableResolutionWidth = 1920;
+        public static int MaxStreamableResolutionHeight = 1080;
+        public static int MaxStreamableResolution = MaxStreamableResolutionWidth * MaxStreamableResolutionHeight;
+        public static int MaxBitrateUpperLimit = 8000;
+
+        readonly Label account = new Label { Name = "account", AutoSize = true };
+        readonly Label channel = new Label { Name = "channel", AutoSize = true };
+        readonly Button signIn = new Button { Name = "signIn", AutoSize = true };
+        readonly Button streamInfo = new Button { Name = "streamInfo", Text = "Stream information…", AutoSize = true };
+        StreamMonitor monitor;
+
+        public Props()
+        {
+            Text = "Kick Properties";
+            StreamAuth = new Auth(this);
+            ChannelDefaults2 = new Channel
+            {
+                ServiceName = ServiceName,
+                VCodec = Channel.X264EncoderKey,
+                ACodec = "aac",
+                ABitRate = "160000",
+                MaxBitrate = "6000k",
+                BufferSize = "6000k",
+                KeyInt = "2",
+                Preset = "veryfast",
+                RtmpUrl = "",
+                StreamName = ""
+            };
+            Channel = ChannelDefaults2.Clone();
+            buildUi();
+        }
+
+        public Props(ChannelPropsArgs args) : this()
+        {
+            if (args == null) return;
+            Host = args.AddinHost;
+            if (args.Channel != null) Channel = args.Channel;
+        }
+
+        internal Auth Auth
+        {
+            get { return (Auth)StreamAuth; }
+        }
+
+        static Bitmap createIcon(int size)
+        {
+            var icon = new Bitmap(size, size);
+            using (var g = Graphics.FromImage(icon))
+            {
+                g.Clear(Color.FromArgb(83, 252, 24));
+            }
+            return icon;
+        }
+
+        void buildUi()
+        {
+            var panel = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, Padding = new Padding(12) };
+            panel.Controls.AddRange(new Control[] { account, channel, signIn, streamInfo });
+            Controls.Add(panel);
+            signIn.Click += (s, e) =>
+            {
+                Auth.ToggleAuthorization(this);
+                RefreshAccount();
+            };
+            streamInfo.Click += (s, e) =>
+            {
+                string title, catId;
+                BriviRa.Xsplit.AddinFramework.Classes.StreamInfoMode mode;
+                IEnumerable<string> tags;
+                bool save;
+                Auth.showPrestreamDialog(out title, out catId, out mode, out tags, out save, "settings");
+            };
+            Load += (s, e) => RefreshAccount();
+        }
+
+        /// <summary>
+        /// Loads the stored account and shows it with its channel; the channel's name becomes the
+        /// output's channel, for its share link.
+        /// </summary>
+        internal void RefreshAccount()
+        {
+            Auth.LoadTokenInfoAsNeeded();
+            var signedIn = Auth.GetUserAsNeeded(false);
+            var channels = signedIn ? Auth.GetChannels() : null;
+            if (channels != null && channels.Count > 0)
+            {
+                Channel.StreamChannel = channels.Keys.First();
+                var stream = channels.Values.First().Split('|');
+                Channel.RtmpUrl = stream[0];
+                Channel.StreamName = stream[1];
+            }
+            account.Text = signedIn ? "Signed in as " + Auth.User.name : "Not signed in";
+            channel.Text = signedIn && channels != null && channels.Count > 0 ? string.Format("Channel: {0} ({1})", Channel.StreamChannel, Channel.RtmpUrl) : "";
+            signIn.Text = signedIn ? "Sign out" : "Sign in with Kick";
+            streamInfo.Enabled = signedIn;
+        }
+
+        public override IStreamStat CreateStreamMonitor(string channelName)
+        {
+            if (monitor == null)
+            {
+                monitor = new StreamMonitor();
+                monitor.SetFetchChannelMetricsHandler(onFetchChannelMetrics);
+            }
+            return monitor;
+        }
+
+        void onFetchChannelMetrics()
+        {
+            try
+            {
+                int viewers = Auth.GetViewerCount();
+                if (viewers >= 0) monitor.SetViewerCount(viewers);
+            }
+            catch (Exception ex)
+            {
+                // A failed poll only leaves the count as it was.
+                Utility.WriteException(ex);
+            }
+        }
+
+        #region profile data
+        /// <summary>
+        /// The profile that the account's token is kept in: one per service, so every Kick output
+        /// shares the signed-in account.
+        /// </summary>
+        internal string ProfileId2
+        {
+            get { return ServiceName.ToLowerInvariant(); }
+        }
+
+        static string profileFile(string profileId)
+        {
+            var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BroadcastOutputs", "profiles");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, profileId + ".json");
+        }
+
+        static Dictionary<string, object> loadProfile(string profileId)
+        {
+            var file = profileFile(profileId);
+            return File.Exists(file) ? BriviRa.Xsplit.AddinFramework.Utils.FromJson<Dictionary<string, object>>(File.ReadAllText(file)) : new Dictionary<string, object>();
+        }
+
+        internal T GetProfileData<T>(string profileId, string name)
+        {
+            object value;
+            return loadProfile(profileId).TryGetValue(name, out value) && value is T ? (T)value : default(T);
+        }
+
+        internal void SetProfileData(string profileId, string name, object value)
+        {
+            var profile = loadProfile(profileId);
+            profile[name] = value;
+            File.WriteAllText(profileFile(profileId), BriviRa.Xsplit.AddinFramework.Utils.ToJson(profile));
+        }
+        #endregion
+
+        #region errors
+        internal void ShowError(string message)
+        {
+            ShowError(this, message, Text);
+        }
+
+        internal void ShowError(IWin32Window owner, string message, string title)
+        {
+            ShowError(owner, message, title, MessageBoxButtons.OK);
+        }
+
+        /// <summary>
+        /// extraData is the host's hint for its message box; the plain message box here ignores it.
+        /// </summary>
+        internal DialogResult ShowError(IWin32Window owner, string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon = MessageBoxIcon.Exclamation, string extraData = null)
+        {
+            return MessageBox.Show(owner, message, string.IsNullOrEmpty(title) ? Text : title, buttons, icon);
+        }
+        #endregion
+    }
+}
