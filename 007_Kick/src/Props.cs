@@ -6,6 +6,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using XSplit.ControlLibrary;
 
 namespace Kick
 {
@@ -191,11 +192,11 @@ namespace Kick
         }
 
         /// <summary>
-        /// extraData is the host's hint for its message box; the plain message box here ignores it.
+        /// extraData is a hint for the host's message box, which this one does not need.
         /// </summary>
         internal DialogResult ShowError(IWin32Window owner, string message, string title, MessageBoxButtons buttons, MessageBoxIcon icon = MessageBoxIcon.Exclamation, string extraData = null)
         {
-            return MessageBox.Show(owner, message, string.IsNullOrEmpty(title) ? Text : title, buttons, icon);
+            return frmMessageBox.Show(owner, message, string.IsNullOrEmpty(title) ? Text : title, buttons, icon);
         }
         #endregion
     }

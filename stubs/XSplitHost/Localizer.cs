@@ -7,7 +7,20 @@ namespace XSplit.Localization.Localize
 {
     public static class Localizer
     {
-        static readonly Dictionary<string, string> English = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> English = new Dictionary<string, string>
+        {
+            // Kick
+            { "msgAuthExpiredOrInvalid", "The sign-in has expired or is no longer valid. Please sign in again." },
+            { "msgAuthorizeRequired", "Please sign in first." },
+            { "msgAPIError", "The service reported an error.{0}" },
+            { "msgGetUsers_APIError", "The account could not be read.{0}" },
+            { "msgGetChannels_APIError", "The channels could not be read.{0}" },
+            { "msgPatchChannels_APIError", "The channel could not be updated: {0}" },
+            { "msgOutputResolutionAdjustedToMaxSupported", "The output resolution {0} is above the maximum the service supports and was lowered." },
+            { "msgOutputResolutionAdjustedToMaxSupported1", "The output resolution was lowered to {0}, the maximum the service supports." },
+            { "msgStageResolutionAdjustedToMaxSupported", "The stage resolution {0} is above the maximum the service supports and was lowered." },
+            { "msgMaxBitrateAdjustedToMaxSupported", "The bitrate {0} is above the maximum the service supports and was lowered." },
+        };
 
         public static string GetLocalizedText(string key, string defaultText = null)
         {
