@@ -101,6 +101,17 @@ namespace BriviRa.Xsplit.AddinFramework
             return false;
         }
 
+        /// <summary>
+        /// Opens the link in the system browser: the shell on Windows, xdg-open elsewhere.
+        /// </summary>
+        public static void OpenLinkInBrowser(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            else
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+        }
+
         public static T FromJson<T>(string json)
         {
             return new JavaScriptSerializer().Deserialize<T>(json);
