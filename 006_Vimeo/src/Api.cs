@@ -53,7 +53,15 @@ namespace Vimeo
             return send<AccessTokenResponse>(HttpMethod.Post, "/oauth/access_token", form, false).GetAwaiter().GetResult();
         }
 
-        public static async Task<bool> VerifyAccessTokenAsync()
+        /// <summary>
+        /// Completes before it returns: the start blocks on it, also from the UI thread, where an
+        /// await that needs the UI thread again would never finish.
+        /// </summary>
+        public static Task<bool> VerifyAccessTokenAsync() => Task.FromResult(VerifyAccessToken());
+
+        public static bool VerifyAccessToken() => verifyAccessToken().GetAwaiter().GetResult();
+
+        private static async Task<bool> verifyAccessToken()
         {
             using (var resp = await sendRaw(HttpMethod.Get, "/oauth/verify", null, true).ConfigureAwait(false))
             {
@@ -63,8 +71,6 @@ namespace Vimeo
                 return true;
             }
         }
-
-        public static bool VerifyAccessToken() => VerifyAccessTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult();
 
         public static User GetUser() => get<User>("/me");
 

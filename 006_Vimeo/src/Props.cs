@@ -109,8 +109,8 @@ namespace Vimeo
         }
 
         /// <summary>
-        /// The account line, the sign-in button and the owner choice: the account itself, then
-        /// its teams (name and role).
+        /// The account line, the sign-in button and the owner choice: the teams of the account
+        /// (name and role), its own team first.
         /// </summary>
         private void showAccount()
         {
@@ -120,7 +120,6 @@ namespace Vimeo
             this.owners = new Dictionary<string, string>();
             if (signedIn)
             {
-                this.owners[this.Auth.Username] = null;
                 foreach (var ch in this.Auth.GetChannels())
                     this.owners[ch.Key] = ch.Value;
             }
@@ -128,15 +127,15 @@ namespace Vimeo
             this.cboOwner.Items.AddRange(this.owners.Keys.ToArray());
             this.cboOwner.Enabled = signedIn;
             if (signedIn)
-                this.cboOwner.SelectedItem = this.owners.ContainsKey(this.Channel.StreamChannel ?? "") ? this.Channel.StreamChannel : this.Auth.Username;
+                this.cboOwner.SelectedItem = this.owners.ContainsKey(this.Channel.StreamChannel ?? "") ? this.Channel.StreamChannel : this.owners.Keys.FirstOrDefault();
         }
 
         /// <summary>
-        /// The owner choices as shown, name to owner id (null for the account itself).
+        /// The owner choices as shown, name to owner id.
         /// </summary>
         internal IReadOnlyDictionary<string, string> Owners => this.owners;
 
-        internal string Owner
+        internal string OwnerChoice
         {
             get => this.cboOwner.SelectedItem as string;
             set => this.cboOwner.SelectedItem = value;
@@ -147,7 +146,6 @@ namespace Vimeo
             if (!(this.cboOwner.SelectedItem is string name))
                 return;
             this.Channel.StreamChannel = name;
-            // The account itself has no stored owner id: it is resolved from the channel name.
             this.Auth.SaveOwnerId(this.Channel, this.owners[name]);
         }
 
