@@ -14,16 +14,13 @@ namespace Tests
     /// The Vimeo plug-in as the example host drives it, against the service stand-in (VIMEO_API)
     /// and the browser stand-in (xdg-open on PATH).
     /// </summary>
+    [Collection("Forms")]
     public class VimeoTests
     {
-        class Host : IAddinHost
+        static TestHost Host()
         {
-            public readonly Form MainForm = new Form();
-            public string GetProperty(string name) => null;
-            public object CallFunction2(string function, params object[] args) => function == "getmainform" ? MainForm : null;
-            public bool HasLicense() => false;
-            public void ShowGrowlNotification(string message, string title, string type) { }
-            public bool IsStreaming(string channelName) => false;
+            var mainForm = new Form();
+            return new TestHost { Answer = (name, args) => name == "getmainform" ? mainForm : null };
         }
 
         /// <summary>
@@ -43,11 +40,12 @@ namespace Tests
         /// <summary>
         /// A signed-in output whose owner is the given team choice.
         /// </summary>
-        static Props SignedIn(Host host, string owner = "Vimeo Tester (owner)")
+        static Props SignedIn(TestHost host, string owner = "Vimeo Tester (owner)")
         {
             var props = new Props(new ChannelPropsArgs { AddinHost = host });
             if (!props.Auth.HasAccessToken || props.Owners.Count == 0)
                 Assert.True(props.SignIn());
+            props.Channel.Name = "Vimeo out";
             props.OwnerChoice = owner;
             return props;
         }
@@ -84,7 +82,7 @@ namespace Tests
         [Fact]
         public void SignIn_OwnerChoiceListsAccountAndTeams_SignOutClearsIt() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             Assert.Equal(new[] { "Vimeo Tester (owner)", "Studio B (admin)", "Corner Shop (contributor)" }, props.Owners.Keys);
             Assert.Equal("vimeotester", props.Auth.Username);
             props.SignOut();
@@ -96,7 +94,7 @@ namespace Tests
         [Fact]
         public void Start_AskEveryTime_NewEventOverRtmps_ShareLinkIsClipLink() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var title = "New " + Guid.NewGuid().ToString("N");
             WhenPopupShows(p => Fill(p, title, "rtmps"));
             var args = new StartStreamArgs { Channel = props.Channel };
@@ -111,7 +109,7 @@ namespace Tests
         [Fact]
         public void Start_Srt_UrlCarriesStreamIdAndPassphrase_NoDelay() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             props.Channel.Delay = 10;
             props.Channel.SetRtmpConfig("rtmp_delay", "10");
             var title = "Srt " + Guid.NewGuid().ToString("N");
@@ -128,7 +126,7 @@ namespace Tests
         [Fact]
         public void Start_ExistingEvent_ChangedIsUpdated_UnchangedIsOnlyRead() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
             var ev = Api.CreateEvent(ownerId, "s", "Old " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmps", false);
 
@@ -145,7 +143,7 @@ namespace Tests
         [Fact]
         public void Start_CancelInDialog_CancelsTheStart() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             WhenPopupShows(p => ((Button)p.CancelButton).PerformClick());
             var args = new StartStreamArgs { Channel = props.Channel };
             Assert.False(props.StreamAuth.GetRtmp(args));
@@ -155,7 +153,7 @@ namespace Tests
         [Fact]
         public void Start_SaveAsDefault_NoDialog_UsesSavedEventOverRtmp() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var ev = Api.CreateEvent(props.Auth.LoadOwnerId(), "s", "Saved " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmp", false);
             props.StreamAuth.SetPrestreamParams($"{{\"eventId\":\"{ev.Id}\",\"eventTitle\":\"{ev.title}\",\"streamTitle\":\"s\",\"ingestType\":\"rtmp\",\"streamInfoMode\":\"saveAsDefault\"}}");
             var args = new StartStreamArgs { Channel = props.Channel };
@@ -167,7 +165,7 @@ namespace Tests
         [Fact]
         public void Start_OwnerWithoutLiveSubscription_IsRefused() => OnUi(() =>
         {
-            var props = SignedIn(new Host(), "Corner Shop (contributor)");
+            var props = SignedIn(Host(), "Corner Shop (contributor)");
             var args = new StartStreamArgs { Channel = props.Channel };
             Assert.False(props.StreamAuth.GetRtmp(args));
             Assert.Equal(props.GetLocalizedText("UserHasNoLiveSubscriptionAndRoleCantCreateLive"), args.Exception.Message);
@@ -177,7 +175,7 @@ namespace Tests
         public void Stop_EndsTheEventOnlyWhenAutoEndIsSet() => OnUi(() =>
         {
             var autoEnd = typeof(Auth).GetField("_autoEndLiveEventOnStop", BindingFlags.NonPublic | BindingFlags.Static);
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
             foreach (var end in new[] { false, true })
             {
@@ -195,7 +193,7 @@ namespace Tests
         [Fact]
         public void BandwidthTest_CreatesThrowawayEvent_DeletedAfterwards() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
             var args = new StartStreamArgs { Channel = props.Channel, xsplitbwtest = true };
             Assert.True(props.StreamAuth.GetRtmp(args));
@@ -208,7 +206,7 @@ namespace Tests
         [Fact]
         public void PrestreamParams_SavedEventShowsTheServiceTitles() => OnUi(() =>
         {
-            var props = SignedIn(new Host());
+            var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
             var ev = Api.CreateEvent(ownerId, "s", "Before", "anybody", true, true, "rtmps", false);
             Assert.True(props.StreamAuth.SetPrestreamParams($"{{\"eventId\":\"{ev.Id}\",\"eventTitle\":\"Before\",\"streamTitle\":\"s\",\"ingestType\":\"rtmps\",\"streamInfoMode\":\"saveAsDefault\"}}"));

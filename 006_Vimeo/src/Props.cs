@@ -3,11 +3,9 @@ namespace Vimeo
     using System;
     using System.Collections.Generic;
     using System.Drawing;
-    using System.IO;
     using System.Linq;
     using System.Windows.Forms;
     using BriviRa.Xsplit.AddinFramework;
-    using XSplit.ControlLibrary;
     using Utils = BriviRa.Xsplit.AddinFramework.Utils;
 
     /// <summary>
@@ -20,23 +18,21 @@ namespace Vimeo
         public static string MenuName = "Vimeo";
         public static Bitmap ServiceIcon = new Bitmap(16, 16);
 
-        private readonly Label lblAccount = new Label();
         private readonly Button btnAuthorize = new Button();
-        private readonly ComboBox cboOwner = new ComboBox();
-        private readonly Button btnOK = new Button();
-        private readonly Button btnCancel = new Button();
         private Dictionary<string, string> owners = new Dictionary<string, string>();
+
+        public override Guid _serviceId => new Guid("6C1D5E0A-3F7B-4C52-9E1A-56A0D8B4F2C7");
 
         internal Auth Auth => (Auth)this.StreamAuth;
 
-        public Props()
+        public Props(ChannelPropsArgs args)
         {
-            this.StreamAuth = new Auth(this);
+            this._serviceName = ServiceName;
+            this.Host = args?.AddinHost;
+            this.isAdding = args?.ShowWizardOnLoad ?? false;
             this.ChannelDefaults2 = new Channel()
             {
                 ServiceName = ServiceName,
-                Name = ServiceName,
-                DisplayName = ServiceName,
                 ServiceType = "rtmp",
                 VCodec = "libx264ext",
                 ACodec = "libw7aac",
@@ -51,48 +47,37 @@ namespace Vimeo
                 StreamName = "",
                 VideoWidth = 1280,
                 VideoHeight = 720,
+                DontUseDefaultMixerResolution = true,
                 Framerate = "30",
                 Frametime = "333333",
+                DontUseDefaultMixerFPS = true,
             };
-            this.Channel = this.ChannelDefaults2.Clone();
+            this.StreamAuth = new Auth(this);
+            this.Channel = args?.Channel ?? this.ChannelDefaults2.Clone();
+            this.RequiresLogin = true;
+            this.FetchChannelsOnUsernameInput = false;
             this.buildUi();
+            this.loadAccount(this.isAdding);
         }
 
-        public Props(ChannelPropsArgs args)
-            : this()
-        {
-            if (args == null)
-                return;
-            this.Host = args.AddinHost;
-            if (args.Channel != null)
-                this.Channel = args.Channel;
-            this.loadAccount(args.ShowWizardOnLoad);
-        }
-
+        /// <summary>
+        /// The account group: the signed-in account (read only) with the sign-in button, and the
+        /// owner choice in the channel row. There is no password and no server choice.
+        /// </summary>
         private void buildUi()
         {
-            this.Text = ServiceName;
-            this.FormBorderStyle = FormBorderStyle.FixedDialog;
-            this.StartPosition = FormStartPosition.CenterParent;
-            this.MinimizeBox = this.MaximizeBox = false;
-            this.ClientSize = new Size(420, 132);
-            this.lblAccount.Bounds = new Rectangle(12, 16, 300, 20);
-            this.btnAuthorize.Bounds = new Rectangle(318, 12, 90, 26);
+            this.Text = MenuName;
+            this.lblLiveUsername.Text = this.GetLocalizedText("lblAccount", "Account:");
+            this.txtUsername.ReadOnly = true;
+            this.txtUsername.Width -= 96;
+            this.btnAuthorize.SetBounds(this.txtUsername.Right + 6, this.txtUsername.Top - 1, 90, this.txtUsername.Height + 2);
             this.btnAuthorize.Click += (s, e) => this.toggleAuthorization();
-            this.Controls.Add(new Label() { Text = this.GetLocalizedText("lblOwner", "Stream as"), Bounds = new Rectangle(12, 55, 100, 20) });
-            this.cboOwner.DropDownStyle = ComboBoxStyle.DropDownList;
-            this.cboOwner.Bounds = new Rectangle(118, 52, 290, 22);
-            this.cboOwner.SelectedIndexChanged += (s, e) => this.ownerChosen();
-            this.btnOK.Text = this.GetLocalizedText("btnOK", "OK");
-            this.btnOK.Bounds = new Rectangle(252, 94, 75, 26);
-            this.btnOK.DialogResult = DialogResult.OK;
-            this.btnCancel.Text = this.GetLocalizedText("btnCancel", "Cancel");
-            this.btnCancel.Bounds = new Rectangle(333, 94, 75, 26);
-            this.btnCancel.DialogResult = DialogResult.Cancel;
-            this.Controls.AddRange(new Control[] { this.lblAccount, this.btnAuthorize, this.cboOwner, this.btnOK, this.btnCancel });
-            this.AcceptButton = this.btnOK;
-            this.CancelButton = this.btnCancel;
-            this.showAccount();
+            this.grpChannel.Controls.Add(this.btnAuthorize);
+            this.lblLivePassword.Visible = this.txtPassword.Visible = false;
+            this.lblIngest.Visible = this.cboIngest.Visible = false;
+            this.lblStreamChannel.Text = this.GetLocalizedText("lblOwner", "Stream as:");
+            this.cboStreamChannel.DropDownStyle = ComboBoxStyle.DropDownList;
+            this.cboStreamChannel.SelectedIndexChanged += (s, e) => this.ownerChosen();
         }
 
         private void loadAccount(bool isAdding)
@@ -108,6 +93,16 @@ namespace Vimeo
             this.showAccount();
         }
 
+        protected override void SetChannelToUi()
+        {
+            base.SetChannelToUi();
+            this.showAccount();
+        }
+
+        protected override void FetchChannels2()
+        {
+        }
+
         /// <summary>
         /// The account line, the sign-in button and the owner choice: the teams of the account
         /// (name and role), its own team first.
@@ -115,19 +110,15 @@ namespace Vimeo
         private void showAccount()
         {
             bool signedIn = this.Auth.HasAccessToken && !string.IsNullOrEmpty(this.Auth.Username);
-            this.lblAccount.Text = signedIn ? string.Format(this.GetLocalizedText("lblSignedInAs", "Signed in as {0}"), this.Auth.Username) : this.GetLocalizedText("lblNotSignedIn", "Not signed in");
+            this.txtUsername.Text = signedIn ? this.Auth.Username : this.GetLocalizedText("lblNotSignedIn", "Not signed in");
             this.btnAuthorize.Text = signedIn ? this.GetLocalizedText("lblDeauthorize", "Sign out") : this.GetLocalizedText("lblAuthorize", "Sign in");
-            this.owners = new Dictionary<string, string>();
+            var channelOwner = this.Channel?.StreamChannel;
+            this.owners = signedIn ? this.Auth.GetChannels() : new Dictionary<string, string>();
+            this.cboStreamChannel.Items.Clear();
+            this.cboStreamChannel.Items.AddRange(this.owners.Keys.ToArray());
+            this.cboStreamChannel.Enabled = signedIn;
             if (signedIn)
-            {
-                foreach (var ch in this.Auth.GetChannels())
-                    this.owners[ch.Key] = ch.Value;
-            }
-            this.cboOwner.Items.Clear();
-            this.cboOwner.Items.AddRange(this.owners.Keys.ToArray());
-            this.cboOwner.Enabled = signedIn;
-            if (signedIn)
-                this.cboOwner.SelectedItem = this.owners.ContainsKey(this.Channel.StreamChannel ?? "") ? this.Channel.StreamChannel : this.owners.Keys.FirstOrDefault();
+                this.cboStreamChannel.SelectedItem = this.owners.ContainsKey(channelOwner ?? "") ? channelOwner : this.owners.Keys.FirstOrDefault();
         }
 
         /// <summary>
@@ -137,13 +128,13 @@ namespace Vimeo
 
         internal string OwnerChoice
         {
-            get => this.cboOwner.SelectedItem as string;
-            set => this.cboOwner.SelectedItem = value;
+            get => this.cboStreamChannel.SelectedItem as string;
+            set => this.cboStreamChannel.SelectedItem = value;
         }
 
         private void ownerChosen()
         {
-            if (!(this.cboOwner.SelectedItem is string name))
+            if (!(this.cboStreamChannel.SelectedItem is string name))
                 return;
             this.Channel.StreamChannel = name;
             this.Auth.SaveOwnerId(this.Channel, this.owners[name]);
@@ -172,40 +163,15 @@ namespace Vimeo
             this.showAccount();
         }
 
-        internal void ShowError(string message)
-        {
-            frmMessageBox.Show(this.Visible ? this : null, message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
-        }
-
         /// <summary>
-        /// Account data kept across outputs and restarts: one small file per profile in the
-        /// user's application data.
+        /// The output streams through the signed-in account; there is no password to ask for.
         /// </summary>
-        internal string ProfileId2 => "default";
-
-        private static string profileFile(string profileId) =>
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BroadcastOutputs", $"vimeo-{profileId}.json");
-
-        private static Dictionary<string, object> loadProfile(string profileId)
+        protected override bool OnBeforeValidate()
         {
-            var file = profileFile(profileId);
-            return File.Exists(file) ? Utils.FromJson<Dictionary<string, object>>(File.ReadAllText(file)) ?? new Dictionary<string, object>() : new Dictionary<string, object>();
-        }
-
-        internal T GetProfileData<T>(string profileId, string name)
-        {
-            if (!loadProfile(profileId).TryGetValue(name, out object value) || value == null)
-                return default;
-            return value is T t ? t : (T)Convert.ChangeType(value, typeof(T));
-        }
-
-        internal void SetProfileData(string profileId, string name, object value)
-        {
-            var data = loadProfile(profileId);
-            data[name] = value;
-            var file = profileFile(profileId);
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, Utils.ToJson(data));
+            if (this.Auth.HasAccessToken && !string.IsNullOrEmpty(this.OwnerChoice))
+                return true;
+            this.ShowError(this.GetLocalizedText("msgAuthorizeRequired", "Please sign in to Vimeo first."));
+            return false;
         }
 
         /// <summary>

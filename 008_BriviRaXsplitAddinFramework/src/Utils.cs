@@ -102,14 +102,14 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Opens the link in the system browser: the shell on Windows, xdg-open elsewhere.
+        /// Opens the address in the system browser: the shell on Windows, xdg-open elsewhere.
         /// </summary>
         public static void OpenLinkInBrowser(string url)
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Process.Start(url);
             else
-                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+                Process.Start("xdg-open", url);
         }
 
         public static T FromJson<T>(string json)
