@@ -20,6 +20,12 @@ namespace XSplit.Localization.Localize
             { "msgOutputResolutionAdjustedToMaxSupported1", "The output resolution was lowered to {0}, the maximum the service supports." },
             { "msgStageResolutionAdjustedToMaxSupported", "The stage resolution {0} is above the maximum the service supports and was lowered." },
             { "msgMaxBitrateAdjustedToMaxSupported", "The bitrate {0} is above the maximum the service supports and was lowered." },
+            // Vimeo
+            { "msgCreateEvent_APIError", "The live event could not be created or updated.{0}" },
+            { "msgLoadToken_APIError", "Your sign-in could not be checked.{0}" },
+            { "UserHasNoLiveSubscription", "This account has no live streaming subscription." },
+            { "UserHasNoLiveSubscriptionAndRoleCantCreateLive", "This account has no live streaming subscription, and your role can't create live events." },
+            { "UserRoleCantCreateLive", "Your role on this team can't create live events." },
         };
 
         public static string GetLocalizedText(string key, string defaultText = null)
