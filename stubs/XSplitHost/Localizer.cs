@@ -7,7 +7,18 @@ namespace XSplit.Localization.Localize
 {
     public static class Localizer
     {
-        static readonly Dictionary<string, string> English = new Dictionary<string, string>();
+        static readonly Dictionary<string, string> English = new Dictionary<string, string>
+        {
+            { "ofdThumbnailFilterText", "Image files" },
+            { "ofdThumbnailTitle", "Select a thumbnail" },
+            { "msgFileIsBiggerThan2MB", "The file is bigger than 2 MB." },
+            { "msgFileDoesNotExist", "The file does not exist." },
+        };
+
+        /// <summary>
+        /// The language code that the host's pages are given.
+        /// </summary>
+        public static string CultureJS => "en";
 
         public static string GetLocalizedText(string key, string defaultText = null)
         {
