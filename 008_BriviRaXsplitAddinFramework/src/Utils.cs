@@ -101,6 +101,26 @@ namespace BriviRa.Xsplit.AddinFramework
             return false;
         }
 
+        /// <summary>
+        /// Opens the address in the system browser (xdg-open when not on Windows).
+        /// </summary>
+        public static void OpenLinkInBrowser(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                Process.Start(url);
+            else
+                Process.Start("xdg-open", url);
+        }
+
+        /// <summary>
+        /// Centres f on its owner, or on the screen when it has none.
+        /// </summary>
+        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form f)
+        {
+            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(f).WorkingArea;
+            f.Location = new System.Drawing.Point(area.X + (area.Width - f.Width) / 2, area.Y + (area.Height - f.Height) / 2);
+        }
+
         public static T FromJson<T>(string json)
         {
             return new JavaScriptSerializer().Deserialize<T>(json);

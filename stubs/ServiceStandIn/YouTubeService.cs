@@ -30,7 +30,7 @@ public static class YouTubeService
     static readonly ConcurrentDictionary<string, bool> refreshTokens = new();
     static readonly ConcurrentDictionary<string, Broadcast> broadcasts = new();
     static readonly ConcurrentDictionary<string, LiveStream> streams = new();
-    static readonly string channelId = "UC" + Random(22), channelTitle = "Stand-in Channel";
+    static readonly string channelId = "UC" + Random(22);
     static readonly (string id, string title)[] categories =
     {
         ("1", "Film & Animation"), ("10", "Music"), ("17", "Sports"), ("20", "Gaming"),
@@ -87,8 +87,6 @@ public static class YouTubeService
                 return Results.Json(new { error = new { code = 401, message = "Invalid Credentials" } }, statusCode: 401);
             return await next(ctx);
         });
-
-        api.MapGet("/channels", () => Items(new[] { new { id = channelId, snippet = new { title = channelTitle } } }));
 
         api.MapGet("/liveBroadcasts", (string id, string broadcastStatus, string broadcastType) =>
         {

@@ -5,6 +5,7 @@
 // the page would.
 using System;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace XSplit.ControlLibrary
@@ -15,12 +16,12 @@ namespace XSplit.ControlLibrary
 
         protected string _url;
 
-        readonly TextBox log;
+        readonly ListBox log;
         readonly TextBox input;
 
         public CefForm()
         {
-            log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill };
+            log = new ListBox { IntegralHeight = false, Dock = DockStyle.Fill };
             input = new TextBox { Dock = DockStyle.Bottom };
             input.KeyDown += (s, e) =>
             {
@@ -37,7 +38,7 @@ namespace XSplit.ControlLibrary
         /// <summary>
         /// What the page has received so far, one "name: value" per line.
         /// </summary>
-        public string JSLog => log.Text;
+        public string JSLog => string.Join(Environment.NewLine, log.Items.Cast<string>());
 
         /// <summary>
         /// A line as typed in the box: "name query" goes to ProcessJSCall(name, null, query).
@@ -77,7 +78,7 @@ namespace XSplit.ControlLibrary
 
         public void ProcessJSCallback(string name, string value, bool devDebug = false)
         {
-            Action append = () => log.AppendText(name + ": " + value + Environment.NewLine);
+            Action append = () => log.Items.Add(name + ": " + value);
             if (log.IsHandleCreated && log.InvokeRequired) log.BeginInvoke(append); else append();
         }
 
@@ -88,7 +89,8 @@ namespace XSplit.ControlLibrary
 
         public void MakeSimpleInstance(string page, string title)
         {
-            log.Text = page + Environment.NewLine + title + Environment.NewLine;
+            log.Items.Add(page);
+            log.Items.Add(title);
         }
     }
 }

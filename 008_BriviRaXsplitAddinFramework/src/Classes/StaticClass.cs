@@ -21,6 +21,11 @@ namespace BriviRa.Xsplit.AddinFramework.Classes
         public static int AudioMode { get; set; }
 
         /// <summary>
+        /// Developer debugging (the DEVDEBUG setting): the embedded pages log what they get.
+        /// </summary>
+        public static bool DevDebug { get; set; } = CheckConfig("DEVDEBUG", "devdebug", false);
+
+        /// <summary>
         /// A setting: the environment variable envKey, else a command-line argument
         /// "argKey:value" (a bare "argKey" means true), else def.
         /// </summary>
