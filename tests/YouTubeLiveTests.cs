@@ -78,31 +78,26 @@ namespace Tests
             return id;
         }
 
-        class Host : IAddinHost
+        /// <summary>
+        /// The host's side of the dialog: the mixer area, an empty language file, the file picker's
+        /// answer and a main form.
+        /// </summary>
+        static TestHost Host(string pickedFile = null)
         {
-            public readonly Form MainForm = new Form { Text = "Host" };
-            public string NextFile;
-            public string GetProperty(string name) => null;
-            public bool HasLicense() => false;
-            public void ShowGrowlNotification(string message, string title, string type) { }
-            public bool IsStreaming(string channelName) => false;
-
-            public object CallFunction2(string function, params object[] args)
+            var main = new Form { Text = "Host" };
+            return new TestHost
             {
-                switch (function)
-                {
-                    case "GetMixerRect": return new Rectangle(0, 0, 1280, 720);
-                    case "getlanguage": return "{}";
-                    case "getfile": return NextFile;
-                    case "getmainform": return MainForm;
-                }
-                return null;
-            }
+                Answer = (function, args) =>
+                    function == "GetMixerRect" ? new Rectangle(0, 0, 1280, 720)
+                    : function == "getlanguage" ? "{}"
+                    : function == "getfile" ? pickedFile
+                    : function == "getmainform" ? (object)main : null,
+            };
         }
 
-        static frmYouTubeLive Output(Host host = null, bool signedIn = true) => new frmYouTubeLive(new ChannelPropsArgs
+        static frmYouTubeLive Output(TestHost host = null, bool signedIn = true) => new frmYouTubeLive(new ChannelPropsArgs
         {
-            AddinHost = host ?? new Host(),
+            AddinHost = host ?? Host(),
             Channel = new Channel { ServiceName = "YouTubeLive", RtmpUrl = "rtmp://127.0.0.1/live2", StreamName = "key-1", Password = signedIn ? SignInDirect() : null },
         });
 
@@ -201,24 +196,24 @@ namespace Tests
         [Fact]
         public void Thumbnail_UpTo2MB_IsTakenAndSentToThePage()
         {
-            var host = new Host { NextFile = Path.GetTempFileName() };
-            File.WriteAllBytes(host.NextFile, new byte[2097152]);
-            Popup(Output(host), (popup, args) =>
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2097152]);
+            Popup(Output(Host(file)), (popup, args) =>
             {
                 popup.SendJSCall("browse-button-clicked");
-                Assert.Equal(host.NextFile, popup.ThumbnailFile);
-                Assert.Contains("set-thumbnail-filepath: " + Uri.EscapeDataString(host.NextFile), popup.JSLog);
+                Assert.Equal(file, popup.ThumbnailFile);
+                Assert.Contains("set-thumbnail-filepath: " + Uri.EscapeDataString(file), popup.JSLog);
             });
         }
 
         [Fact]
         public void Thumbnail_Over2MB_IsRefusedWithMessage()
         {
-            var host = new Host { NextFile = Path.GetTempFileName() };
-            File.WriteAllBytes(host.NextFile, new byte[2097153]);
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2097153]);
             string message = null;
             WhenOpen<frmMessageBox>(box => { message = box.Controls.OfType<Label>().Single().Text; box.Close(); });
-            Popup(Output(host), (popup, args) =>
+            Popup(Output(Host(file)), (popup, args) =>
             {
                 popup.SendJSCall("browse-button-clicked");
                 Assert.Null(popup.ThumbnailFile);

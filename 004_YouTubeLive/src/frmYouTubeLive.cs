@@ -34,6 +34,8 @@ namespace YouTubeLive
 
             if (DesignMode) return;
 
+            _serviceName = ServiceName;
+
             StreamAuth = oauth = new oAuthYouTubeLive(this);
         }
 
@@ -43,7 +45,8 @@ namespace YouTubeLive
             if (args != null)
             {
                 Host = args.AddinHost;
-                Channel = args.Channel ?? new Channel { ServiceName = ServiceName, Name = MenuName };
+                Channel = args.Channel;
+                isAdding = args.ShowWizardOnLoad;
             }
             RefreshAuthorizedState();
         }
@@ -63,6 +66,16 @@ namespace YouTubeLive
             btnSignIn.Text = oauth.IsSignedIn ? GetLocalizedText("btnSignOut", "Sign out") : GetLocalizedText("btnSignIn", "Sign in");
         }
 
+        /// <summary>
+        /// The account line sits beside the Delete button.
+        /// </summary>
+        protected override void OnAfterPositionVesTable()
+        {
+            if (btnSignIn == null) return;
+            lblAccount.Top = btnDeleteChannel.Top + 5;
+            btnSignIn.Top = btnDeleteChannel.Top;
+        }
+
         private void InitializeComponent()
         {
             this.btnSignIn = new System.Windows.Forms.Button();
@@ -72,25 +85,25 @@ namespace YouTubeLive
             // lblAccount
             // 
             this.lblAccount.AutoSize = true;
-            this.lblAccount.Location = new System.Drawing.Point(12, 17);
+            this.lblAccount.Location = new System.Drawing.Point(155, 0);
             this.lblAccount.Name = "lblAccount";
             // 
             // btnSignIn
             // 
             this.btnSignIn.AutoSize = true;
-            this.btnSignIn.Location = new System.Drawing.Point(200, 12);
+            this.btnSignIn.Location = new System.Drawing.Point(320, 0);
             this.btnSignIn.Name = "btnSignIn";
             this.btnSignIn.Click += new System.EventHandler(this.btnSignIn_Click);
             // 
             // frmYouTubeLive
             // 
-            this.ClientSize = new System.Drawing.Size(320, 50);
             this.Controls.Add(this.lblAccount);
             this.Controls.Add(this.btnSignIn);
             this.Name = "frmYouTubeLive";
             this.Text = "YouTube Live";
             this.ResumeLayout(false);
             this.PerformLayout();
+            OnAfterPositionVesTable();
         }
     }
 }

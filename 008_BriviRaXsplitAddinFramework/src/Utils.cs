@@ -102,7 +102,7 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Opens the address in the system browser (xdg-open when not on Windows).
+        /// Opens the address in the system browser: the shell on Windows, xdg-open elsewhere.
         /// </summary>
         public static void OpenLinkInBrowser(string url)
         {
