@@ -112,6 +112,15 @@ namespace BriviRa.Xsplit.AddinFramework
                 Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
         }
 
+        /// <summary>
+        /// Centres f on its owner, or on the screen when it has none.
+        /// </summary>
+        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form f)
+        {
+            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(f).WorkingArea;
+            f.Location = new System.Drawing.Point(area.X + (area.Width - f.Width) / 2, area.Y + (area.Height - f.Height) / 2);
+        }
+
         public static T FromJson<T>(string json)
         {
             return new JavaScriptSerializer().Deserialize<T>(json);

@@ -13,4 +13,5 @@ app.MapGet("/", () => "service stand-in");
 // Each service maps its own routes below.
 KickService.Map(app);
 VimeoService.Map(app);
+YouTubeService.Map(app);
 app.Run();

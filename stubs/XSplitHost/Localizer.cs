@@ -26,7 +26,17 @@ namespace XSplit.Localization.Localize
             { "UserHasNoLiveSubscription", "This account has no live streaming subscription." },
             { "UserHasNoLiveSubscriptionAndRoleCantCreateLive", "This account has no live streaming subscription, and your role can't create live events." },
             { "UserRoleCantCreateLive", "Your role on this team can't create live events." },
+            // YouTube Live
+            { "ofdThumbnailFilterText", "Image files" },
+            { "ofdThumbnailTitle", "Select a thumbnail" },
+            { "msgFileIsBiggerThan2MB", "The file is bigger than 2 MB." },
+            { "msgFileDoesNotExist", "The file does not exist." },
         };
+
+        /// <summary>
+        /// The language code that the host's pages are given.
+        /// </summary>
+        public static string CultureJS => "en";
 
         public static string GetLocalizedText(string key, string defaultText = null)
         {
