@@ -360,10 +360,8 @@ namespace ExampleHost
                 case "startbwtest":
                     var url = ((StartStreamArgs)args[0]).Channel.PreferredRtmpUrl;
                     Log("Bandwidth test connection to " + url);
-                    // The llnw ingest stand-in answers; LLNW_INGEST is set once stubs/LlnwIngest is in the build (see ExampleHost.csproj).
-#if LLNW_INGEST
+                    // The engine's tester is not rebuilt: the llnw ingest stand-in answers the connect.
                     ((Action<string>)args[1])(LlnwIngest.Connect(url));
-#endif
                     return true;
                 case "stopbwtest":
                     return null;
