@@ -9,6 +9,9 @@ namespace XSplit.Localization.Localize
     {
         static readonly Dictionary<string, string> English = new Dictionary<string, string>
         {
+            // Limelight
+            { "label1BroadcastShare", "Your stream address and key are ready to share: the link has been copied." },
+            { "label1BroadcastShare1", "Your stream is starting. Share its address and key with your viewers." },
             // Kick
             { "msgAuthExpiredOrInvalid", "The sign-in has expired or is no longer valid. Please sign in again." },
             { "msgAuthorizeRequired", "Please sign in first." },
