@@ -194,6 +194,17 @@ namespace Tests
         }
 
         [Fact]
+        public void Start_NotSignedIn_RefusedWithMessage()
+        {
+            var output = Output(signedIn: false);
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.False(output.oauth.GetRtmp(args));
+            Assert.IsType<BriviRa.StreamingSdk.ShowMessageException>(args.Exception);
+            Assert.Null(args.RtmpUrl);
+        }
+
+        [Fact]
         public void Thumbnail_UpTo2MB_IsTakenAndSentToThePage()
         {
             var file = Path.GetTempFileName();

@@ -173,13 +173,19 @@ namespace YouTubeLive
         }
 
         /// <summary>
-        /// At start the broadcast dialog comes first; its answer is saved in the output's stream
-        /// info. Cancel stops the start; otherwise the output's own address and key are used.
+        /// At start the broadcast dialog comes first (signed in only); its answer is saved in the
+        /// output's stream info. Cancel stops the start; otherwise the output's own address and
+        /// key are used.
         /// </summary>
         public override bool GetRtmp(StartStreamArgs streamArgs)
         {
             if (!streamArgs.xsplitbwtest && !streamArgs.SuppressPrestreamDialog)
             {
+                if (!IsSignedIn)
+                {
+                    streamArgs.Exception = new ShowMessageException(parent.GetLocalizedText("msgAuthExpiredOrInvalid"));
+                    return false;
+                }
                 if (showPrestreamDialog(streamArgs) != DialogResult.OK)
                 {
                     streamArgs.Cancel = true;
