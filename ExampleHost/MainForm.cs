@@ -70,6 +70,7 @@ namespace ExampleHost
             AddButton("Start", (o, e) => OnSelected(output => StartOutput(output, false)));
             AddButton("Stop", (o, e) => OnSelected(StopOutput));
             AddButton("Test bandwidth", (o, e) => OnSelected(output => StartOutput(output, true)));
+            AddButton("Stream info", (o, e) => OnSelected(EditStreamInfo));
             adButton = AddButton("Ad break", (o, e) => OnSelected(AdBreak));
             list.SelectedIndexChanged += (o, e) => UpdateAdButton();
             list.DoubleClick += (o, e) => OnSelected(EditOutput);
@@ -220,6 +221,31 @@ namespace ExampleHost
             r.Monitor?.Start();
             running[output] = r;
             ShowOutputs();
+        }
+
+        /// <summary>
+        /// The host's own stream info step: the plug-in's prestream parameters (JSON) to edit,
+        /// handed back through SetPrestreamParams and kept with the output.
+        /// </summary>
+        void EditStreamInfo(Output output)
+        {
+            using (var form = CreateForm(ServiceOf(output), output.Channel.Clone(), false))
+            {
+                var json = form?.StreamAuth.GetPrestreamParams();
+                if (form != null && json == null)
+                    Log(output.Channel.Name + ": the plug-in has no stream info.");
+                var edited = json == null ? null : InputBox("Stream info", output.Channel.Name, json);
+                if (edited == null)
+                    return;
+                if (!form.StreamAuth.SetPrestreamParams(edited))
+                {
+                    Log(output.Channel.Name + ": the plug-in refused the stream info.");
+                    return;
+                }
+                output.Channel = form.Channel;
+                Save();
+                Log(output.Channel.Name + ": stream info " + edited);
+            }
         }
 
         /// <summary>
