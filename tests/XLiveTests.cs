@@ -47,6 +47,7 @@ namespace Tests
             Accounts.TryGetValue(service + "/" + userId, out var a) ? a : null;
     }
 
+    [Collection("Forms")]
     public class XLiveTests
     {
         static readonly string Api = Environment.GetEnvironmentVariable("XLIVE_API");

@@ -37,18 +37,6 @@ namespace BriviRa.Xsplit.AddinFramework
     }
 
     /// <summary>
-    /// A service's token grants for its centrally stored accounts.
-    /// </summary>
-    public interface IAuthTokenProvider
-    {
-        /// <summary>
-        /// Trades a refresh token for new tokens; the result carries the tokens, their expiry and
-        /// scopes. Throws InvalidOperationException when the service refuses the refresh token.
-        /// </summary>
-        Task<AuthAccountDetails> RefreshAsync(string refreshToken, CancellationToken ct);
-    }
-
-    /// <summary>
     /// One stored account of a service.
     /// </summary>
     public class AuthAccountDetails

@@ -102,14 +102,23 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Opens the link in the system browser: the shell on Windows, xdg-open elsewhere.
+        /// Opens the address in the system browser: the shell on Windows, xdg-open elsewhere.
         /// </summary>
         public static void OpenLinkInBrowser(string url)
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+                Process.Start(url);
             else
-                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// Centres f on its owner, or on the screen when it has none.
+        /// </summary>
+        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form f)
+        {
+            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(f).WorkingArea;
+            f.Location = new System.Drawing.Point(area.X + (area.Width - f.Width) / 2, area.Y + (area.Height - f.Height) / 2);
         }
 
         public static T FromJson<T>(string json)

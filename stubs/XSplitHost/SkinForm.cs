@@ -1,5 +1,5 @@
-// Stand-in for the host's XSplit.ControlLibrary.SkinForm (the host's skinned dialog base): a plain
-// WinForms Form.
+// Stand-in for the host's XSplit.ControlLibrary.SkinForm: the host's skinned dialog base, here a
+// plain WinForms form.
 using System.Windows.Forms;
 
 namespace XSplit.ControlLibrary
