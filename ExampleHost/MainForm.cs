@@ -19,7 +19,7 @@ namespace ExampleHost
     /// start (the plug-in's address, the engine's channel XML, the push and the monitor), stop,
     /// ad breaks and bandwidth tests.
     /// </summary>
-    class MainForm : Form, IAddinHost
+    partial class MainForm : Form, IAddinHost
     {
         const string Settings = "<xmlsettings><Broadcaster><General><configuration><other enableCopyLink=\"1\"/></configuration></General></Broadcaster></xmlsettings>";
 

@@ -153,6 +153,19 @@ namespace Tests
         }
 
         [Fact]
+        public void Props_NewOutputDefaults_AndSignInThroughTheDialog()
+        {
+            var host = new XHost();
+            using (var props = new Props(new ChannelPropsArgs { AddinHost = host, ShowWizardOnLoad = true }))
+            {
+                var c = props.Channel;
+                Assert.Equal((1280, 720, "30", "4000k", Channel.X264EncoderKey, "libw7aac", "128000"), (c.VideoWidth, c.VideoHeight, c.Framerate, c.MaxBitrate, c.VCodec, c.ACodec, c.ABitRate));
+                Assert.True(props.TryAuthorizeForAccounts(null));
+                Assert.Equal("xlive_streamer", host.GetAuthAccountDetails("xlive", props.LastAuthorizedCentralAccountId).Username);
+            }
+        }
+
+        [Fact]
         public void SignIn_NotBlueAccount_CannotStream()
         {
             Call(HttpMethod.Put, "standin/browser-user", null, "{\"username\":\"plain_user\",\"verified_type\":\"none\"}");
@@ -356,7 +369,7 @@ namespace Tests
             var channel = new Channel { VCodec = Channel.X264EncoderKey, ACodec = "libw7aac", ABitRate = "96000", MaxBitrate = "6000k" };
             Assert.Null(EncoderPolicy.ApplyOutputCap(channel, 2560, 1440, 120, true, true));
             EncoderPolicy.SetFollowIntent(channel, true, true);
-            Assert.Equal((1920, 1080, "60", "166667"), (channel.VideoWidth, channel.VideoHeight, channel.Framerate, channel.Frametime));
+            Assert.Equal((1920, 1080, "166667", "166667"), (channel.VideoWidth, channel.VideoHeight, channel.Framerate, channel.Frametime));
             Assert.True(EncoderPolicy.FollowsResolution(channel) && EncoderPolicy.FollowsFrameRate(channel));
             Assert.Null(EncoderPolicy.Validate(channel, 2560, 1440, 120));
             channel.MaxBitrate = "15000k";

@@ -46,8 +46,8 @@ internal static class EncoderPolicy {
             if(fps<=0)return "X Live could not read the mixer frame rate. Set an output frame rate of up to 60 fps.";
             if(fps>MaxFps){
                 double capped=fps/Math.Ceiling(fps/MaxFps);
-                channel.Framerate=capped.ToString("0.###",CultureInfo.InvariantCulture);
-                channel.Frametime=((long)Math.Round(10000000d/capped)).ToString(CultureInfo.InvariantCulture);
+                // Both hold the frame duration in 100 ns units, as the settings form saves them.
+                channel.Framerate=channel.Frametime=((long)Math.Round(10000000d/capped)).ToString(CultureInfo.InvariantCulture);
                 channel.DontUseDefaultMixerFPS=true;
             }
             else{channel.Framerate=channel.Frametime=null;channel.DontUseDefaultMixerFPS=false;}
@@ -63,7 +63,7 @@ internal static class EncoderPolicy {
         if(channel.ACodec!="libw7aac"||Array.IndexOf(AudioBitrates,channel.ABitRate)<0)return "X Live accepts AAC audio at 64, 96 or 128 Kbps.";
         if(channel.DontUseDefaultMixerResolution){width=channel.VideoWidth;height=channel.VideoHeight;}
         if(width>0&&height>0&&(Math.Max(width,height)>MaxLongSide||Math.Min(width,height)>MaxShortSide))return "X Live accepts output resolutions up to 1920x1080. Choose a smaller output resolution.";
-        if(channel.DontUseDefaultMixerFPS)double.TryParse(channel.Framerate,NumberStyles.Float,CultureInfo.InvariantCulture,out fps);
+        if(channel.DontUseDefaultMixerFPS)fps=10000000d/int.Parse(channel.Frametime,CultureInfo.InvariantCulture);
         if(fps>MaxFps)return "X Live accepts frame rates up to 60 fps. Choose a lower frame rate.";
         int kbps;
         if(!int.TryParse((channel.MaxBitrate??"").TrimEnd('k','K'),NumberStyles.Integer,CultureInfo.InvariantCulture,out kbps)||kbps<=0||kbps>MaxKbps)return "X Live accepts video bitrates up to 12000 Kbps. Choose a lower bitrate.";
