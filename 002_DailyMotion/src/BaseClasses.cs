@@ -11,7 +11,7 @@ using XSplit.ControlLibrary;
 using BriviRa.Xsplit.AddinFramework;
 using BriviRa.Xsplit.AddinFramework.Classes;
 using System.Collections.Generic;
-using BriviRa.Xsplit.AddinFramework.Extensions;
+using static BriviRa.Xsplit.AddinFramework.Extensions;
 
 namespace DailyMotion
 {
@@ -531,7 +531,7 @@ namespace DailyMotion.ApiBase
         }
     }
 
-    public static class ResponseHelper
+    public static partial class ResponseHelper
     {
         public static bool IsNullOrUnsuccessful(this IResponse response)
         {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Windows.Forms;
 using BriviRa.Xsplit.AddinFramework;
+using BriviRa.Xsplit.AddinFramework.Classes;
 using XSplit.CommonUtils;
 using XSplit.ControlLibrary;
 using XSplit.ControlLibrary.Classes;

@@ -14,6 +14,7 @@ using XSplit.ControlLibrary;
 using XSplit.Localization;
 using System.Linq;
 using System.Web.Script.Serialization;
+using Utils = BriviRa.Xsplit.AddinFramework.Utils;
 
 namespace DailyMotion
 {

@@ -687,7 +687,7 @@ namespace DailyMotion
             bool triggeredByButtonClick;
 
             // The dialog applies the stream info itself; the out values are not used here.
-            if (!oauth.showPrestreamDialog(this.Channel, out title, out descr, out categoryKey, out notifySubs, out mode, out triggeredByButtonClick, "editchannel"))
+            if (oauth.showPrestreamDialog(this.Channel, out title, out descr, out categoryKey, out notifySubs, out mode, out triggeredByButtonClick, "editchannel") != DialogResult.OK)
                 return;
         }
 

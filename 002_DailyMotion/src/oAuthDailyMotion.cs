@@ -34,7 +34,7 @@ namespace DailyMotion
                 {
                     // The host is parsed from a fixed URI once and cached, so ApiDomain always
                     // returns the bare host name.
-                    var host = new Uri("https://api.dailymotion.com");
+                    var host = new Uri(StaticClass.CheckConfig("DAILYMOTION_API", "dailymotionapi", "https://api.dailymotion.com"));
                     _apiDomain = host.Host;
                 }
                 return _apiDomain;
@@ -739,7 +739,7 @@ namespace DailyMotion
                     Id = vid,
                     Category = cat,
                     AutoRecord = record,
-                    streamInfoMode = infoMode.ToJsString()
+                    streamInfoMode = StreamInfoModeHelper.ToJsString(infoMode)
                 });
         }
 
@@ -795,7 +795,7 @@ namespace DailyMotion
                 autoRecord = pp.AutoRecord;
                 // The string mode is resolved with the old AlwaysUseThisInfo flag as a fallback
                 // for JSON that has no mode.
-                streamInfoMode = pp.streamInfoMode.Resolve(pp.AlwaysUseThisInfo);
+                streamInfoMode = StreamInfoModeHelper.Resolve(pp.streamInfoMode, pp.AlwaysUseThisInfo);
             }
         }
 
@@ -838,7 +838,7 @@ namespace DailyMotion
                     Title = title,
                     Id = id,
                     Category = category,
-                    streamInfoMode = streamInfoMode.ToJsString(),
+                    streamInfoMode = StreamInfoModeHelper.ToJsString(streamInfoMode),
                     AutoRecord = autoRecord
                 });
         }

@@ -101,6 +101,50 @@ namespace BriviRa.Xsplit.AddinFramework
             return false;
         }
 
+        /// <summary>
+        /// Opens the address in the system browser (xdg-open when not on Windows).
+        /// </summary>
+        public static void OpenLinkInBrowser(string url)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                Process.Start(url);
+            else
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+        }
+
+        /// <summary>
+        /// An absolute rtmp, rtmps or rtmpt address with a host.
+        /// </summary>
+        public static bool IsValidRtmpUrl(string url)
+        {
+            return Uri.TryCreate(url, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host)
+                && (uri.Scheme == "rtmp" || uri.Scheme == "rtmps" || uri.Scheme == "rtmpt");
+        }
+
+        /// <summary>
+        /// The help page for an error: the TLS page for a secure-channel or trust failure,
+        /// else the general connection page.
+        /// </summary>
+        public static string GetBlogUrlForException(Exception e)
+        {
+            var web = e as System.Net.WebException ?? e?.InnerException as System.Net.WebException;
+            var tls = web != null && (web.Status == System.Net.WebExceptionStatus.TrustFailure || web.Status == System.Net.WebExceptionStatus.SecureChannelFailure);
+            return tls ? "https://link.example/help/tls-errors" : "https://link.example/help/connection-errors";
+        }
+
+        /// <summary>
+        /// Centers the form over its owner, or over the screen when it has none.
+        /// </summary>
+        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form form)
+        {
+            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(form).WorkingArea;
+            Action center = () => form.Location = new System.Drawing.Point(area.Left + (area.Width - form.Width) / 2, area.Top + (area.Height - form.Height) / 2);
+            if (form.InvokeRequired)
+                form.BeginInvoke(center);
+            else
+                center();
+        }
+
         public static T FromJson<T>(string json)
         {
             return new JavaScriptSerializer().Deserialize<T>(json);

@@ -11,4 +11,5 @@ var app = builder.Build();
 Push.Start(int.TryParse(Environment.GetEnvironmentVariable("STANDIN_PUSH_PORT"), out var port) ? port : 1935);
 app.MapGet("/", () => "service stand-in");
 // Each service maps its own routes below.
+DailymotionService.Map(app);
 app.Run();

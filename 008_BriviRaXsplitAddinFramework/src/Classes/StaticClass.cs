@@ -21,6 +21,16 @@ namespace BriviRa.Xsplit.AddinFramework.Classes
         public static int AudioMode { get; set; }
 
         /// <summary>
+        /// Developer diagnostics (more debug output); the command-line switch "devdebug".
+        /// </summary>
+        public static bool DevDebug { get; set; } = CheckConfig("DEVDEBUG", "devdebug", false);
+
+        /// <summary>
+        /// Sign-in pages open in the system browser, which calls back on a local port.
+        /// </summary>
+        public static bool UseExternalBrowserForAuth2 { get; set; } = true;
+
+        /// <summary>
         /// A setting: the environment variable envKey, else a command-line argument
         /// "argKey:value" (a bare "argKey" means true), else def.
         /// </summary>
