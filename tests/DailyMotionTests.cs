@@ -3,6 +3,11 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web.Script.Serialization;
+using BriviRa.StreamingSdk;
+using BriviRa.Xsplit.AddinFramework.Classes;
 using System.Windows.Forms;
 using BriviRa.Xsplit.AddinFramework;
 using DailyMotion;
@@ -51,7 +56,9 @@ namespace Tests
         {
             var main = new Form();
             var host = new TestHost();
-            host.Answer = (name, args) => name == "getmainform" ? main : null;
+            host.Answer = (name, args) => name == "getmainform" ? main
+                : name == "GetMixerRect" ? (object)new System.Drawing.Rectangle(0, 0, 1280, 720)
+                : name == "getlanguage" ? "{}" : null;
             return host;
         }
 
@@ -204,6 +211,299 @@ namespace Tests
             Assert.False(new Response().IsNullOrUnsuccessful(out e));
             Assert.Equal("expired", ResponseHelper.GetErrorMessageOrDefault(failed, "default"));
             Assert.Equal("default", ResponseHelper.GetErrorMessageOrDefault(new Response(), "default"));
+        }
+
+        static frmDailyMotion SignedIn(TestHost host, Channel channel)
+        {
+            SiteUser();
+            var form = Open(host, channel);
+            ToggleSignIn(form);
+            return form;
+        }
+
+        /// <summary>
+        /// The host's start: GetRtmp, answering the stream-info popup (if it shows) as a person
+        /// would through the page; the page's log is kept in pageLog.
+        /// </summary>
+        static StartStreamArgs Start(frmDailyMotion form, Channel channel, string pageAnswer, out string pageLog, bool bandwidthTest = false)
+        {
+            string log = null;
+            using (var watch = new System.Windows.Forms.Timer { Interval = 50 })
+            {
+                watch.Tick += (s, e) =>
+                {
+                    var popup = Application.OpenForms.OfType<StreamPopup>().FirstOrDefault(p => p.Visible);
+                    if (popup == null) return;
+                    log = popup.PageLog;
+                    popup.SendFromPage(pageAnswer);
+                };
+                watch.Start();
+                var args = new StartStreamArgs { Channel = channel, xsplitbwtest = bandwidthTest };
+                args.SaveChannelChanges = form.StreamAuth.GetRtmp(args) && args.SaveChannelChanges;
+                pageLog = log;
+                return args;
+            }
+        }
+
+        static Dictionary<string, object> PageDialog(string pageLog)
+        {
+            var line = pageLog.Split('\n').Single(l => l.StartsWith("show-prestream-dialog: "));
+            return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(line.Substring(23));
+        }
+
+        static List<Dictionary<string, object>> MyVideos(frmDailyMotion form)
+        {
+            var json = Get("/dailymotion/api/me/videos?fields=id,title,channel,private,published,url&access_token=" + form.oauth.AccessTokenJson.access_token);
+            return ((System.Collections.ArrayList)new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json)["list"]).Cast<Dictionary<string, object>>().ToList();
+        }
+
+        [Fact]
+        public void StartAskingEveryTime_CreatesTheLiveVideoFromThePopup_AndKeepsItForNextStart()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel
+                {
+                    Name = "Dailymotion 1", ServiceName = "DailyMotion", VCodec = Channel.X264EncoderKey, MaxBitrate = "2500k", BufferSize = "2500k", Framerate = "333333",
+                    KeyInt = "2", Preset = "veryfast", ACodec = "aac", ABitRate = "128000", AudioFormat = "44100/2"
+                };
+                var form = SignedIn(Host(), channel);
+                var args = Start(form, channel, "start-broadcast id=new&title=First+show&category=news&liveAutoRecord=false&streamInfoMode=askEveryTime", out var log);
+                Assert.False(args.Cancel);
+
+                var dialog = PageDialog(log);
+                var rows = ((System.Collections.ArrayList)dialog["liveEvents"]).Cast<Dictionary<string, object>>().ToList();
+                Assert.Equal("new", rows[0]["id"]);
+                Assert.Equal("New live video", rows[0]["liveEvent"]);
+                Assert.Contains(((System.Collections.ArrayList)dialog["categories"]).Cast<Dictionary<string, object>>(), c => (string)c["id"] == "news");
+
+                var video = MyVideos(form).Single();
+                Assert.Equal("First show", video["title"]);
+                Assert.Equal("news", video["channel"]);
+                Assert.StartsWith("rtmp://127.0.0.1:", channel.RtmpUrl);
+                Assert.StartsWith(video["id"] + "?auth=", channel.StreamName);
+                Assert.Contains("rtmpUrl=\"" + channel.RtmpUrl + "\"", channel.ToXml());
+                Assert.Equal(video["url"], form.oauth.ShareLink);
+                Assert.True(args.SaveChannelChanges);
+
+                Start(form, channel, "close-dialog", out log);
+                Assert.Contains("\"id\":\"" + video["id"] + "\"", log);
+                Assert.Single(MyVideos(form));
+            });
+        }
+
+        [Fact]
+        public void ClosingThePopup_CancelsTheStart_AndCreatesNothing()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = SignedIn(Host(), channel);
+                var args = Start(form, channel, "close-dialog", out _);
+                Assert.True(args.Cancel);
+                Assert.Empty(MyVideos(form));
+            });
+        }
+
+        [Fact]
+        public void StartWithSavedStreamInfo_UpdatesTheSavedVideoWithoutPopup()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = SignedIn(Host(), channel);
+                Start(form, channel, "start-broadcast id=new&title=Saved&category=music&streamInfoMode=saveAsDefault", out _);
+                var id = MyVideos(form).Single()["id"];
+
+                channel.StreamInfo = channel.StreamInfo.Replace("\"Saved\"", "\"Saved 2\"");
+                Start(form, channel, null, out var log);
+                Assert.Null(log);
+                var video = MyVideos(form).Single();
+                Assert.Equal(id, video["id"]);
+                Assert.Equal("Saved 2", video["title"]);
+            });
+        }
+
+        [Fact]
+        public void SetStreamInfoButton_OpensThePopupInEditMode_AndSavesItsAnswer()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = SignedIn(Host(), channel);
+                string log = null;
+                Ui.WhenShown<StreamPopup>(p => { log = p.PageLog; p.SendFromPage("start-broadcast id=new&title=Edited&category=sport&streamInfoMode=saveAsDefault"); });
+                Ui.Find<Button>(form, "btnSetStreamInfo").PerformClick();
+                Assert.Equal("editchannel", PageDialog(log)["mode"]);
+
+                var saved = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(form.StreamAuth.GetPrestreamParams());
+                Assert.Equal("Edited", saved["Title"]);
+                Assert.Equal("sport", saved["Category"]);
+                Assert.Equal("new", saved["Id"]);
+                Assert.Equal("saveAsDefault", saved["streamInfoMode"]);
+            });
+        }
+
+        [Fact]
+        public void PrestreamParams_SetStoresThem_GetGivesThemBack()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = Open(Host(), channel);
+                Assert.True(form.StreamAuth.SetPrestreamParams("{\"Title\":\"T\",\"Id\":\"new\",\"Category\":\"tech\",\"AutoRecord\":true,\"streamInfoMode\":\"saveAsDefault\"}"));
+                var p = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(form.StreamAuth.GetPrestreamParams());
+                Assert.Equal(new object[] { "T", "new", "tech", true, "saveAsDefault", "title" },
+                    new[] { p["Title"], p["Id"], p["Category"], p["AutoRecord"], p["streamInfoMode"], p["RequiredFields"] });
+            });
+        }
+
+        [Fact]
+        public void Viewers_FollowTheAudienceWhilePushing()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = SignedIn(Host(), channel);
+                Start(form, channel, "start-broadcast id=new&title=Live&category=news&streamInfoMode=askEveryTime", out _);
+                var monitor = form.CreateStreamMonitor(channel.Name);
+                using (var push = new TcpClient("127.0.0.1", new Uri(channel.RtmpUrl).Port))
+                {
+                    var key = System.Text.Encoding.ASCII.GetBytes(channel.StreamName + "\n");
+                    push.GetStream().Write(key, 0, key.Length);
+                    Thread.Sleep(300);
+                    Get(new Uri(form.oauth.ShareLink).PathAndQuery);
+                    Get(new Uri(form.oauth.ShareLink).PathAndQuery);
+                    monitor.Start();
+                    for (int i = 0; i < 100 && monitor.Viewers != 2; i++) Thread.Sleep(50);
+                    monitor.Stop();
+                }
+                Assert.Equal(2, monitor.Viewers);
+                Assert.Equal(2, monitor.TotalViewers);
+            });
+        }
+
+        [Fact]
+        public void AdBreak_WithoutLicence_ReadsNoLicenseAndAsksForNoAd()
+        {
+            Ui.Run(() =>
+            {
+                var host = Host();
+                var channel = new Channel();
+                var form = Open(host, channel);
+                Assert.True(form.SupportsAds);
+                var monitor = (BriviRa.StreamingSdk.StreamMonitor)form.CreateStreamMonitor(channel.Name);
+                ushort length = 0;
+                Assert.False(form.StreamAuth.ShowAds(channel, ref length, monitor));
+                Assert.Equal("Ad failed: No XSplit license", monitor.GetProperty("PropAdsStatus"));
+                Assert.DoesNotContain("inputbox", host.Calls);
+            });
+        }
+
+        [Fact]
+        public void DeleteVideos_DeletesTheSelected_WithProgress_StopAfterTheCurrentOne()
+        {
+            Ui.Run(() =>
+            {
+                var form = SignedIn(Host(), new Channel());
+                for (int i = 0; i < 3; i++)
+                    form.oauth.CreateLiveVideo("v" + i, "news", null, false, true, false);
+                var progress = new List<string>();
+                Ui.WhenShown<DeleteVideos>(d =>
+                {
+                    var list = Ui.Find<ListBox>(d, "videos");
+                    var label = Ui.Find<Label>(d, "lblProgress");
+                    var delete = Ui.Find<Button>(d, "btnDeleteSelected");
+                    Assert.Equal(3, list.Items.Count);
+                    label.TextChanged += (s, e) =>
+                    {
+                        if (label.Text.Length > 0) progress.Add(label.Text);
+                        if (label.Text == "1/3") Ui.Find<Button>(d, "btnStopDeleting").PerformClick();
+                    };
+                    foreach (var shown in new[] { 1, 3 })
+                    {
+                        for (int i = 0; i < list.Items.Count; i++) list.SetSelected(i, true);
+                        delete.PerformClick();
+                        for (int i = 0; i < 200 && (progress.Count < shown || !delete.Visible); i++) { Application.DoEvents(); Thread.Sleep(20); }
+                        Assert.Equal(3 - shown, list.Items.Count);
+                    }
+                    d.Close();
+                });
+                var button = Ui.Find<Button>(form, "btnDeleteVideos");
+                button.Visible = true;
+                button.PerformClick();
+                Assert.Equal(new[] { "1/3", "1/2", "2/2" }, progress);
+                Assert.Empty(MyVideos(form));
+            });
+        }
+
+        [Fact]
+        public void BandwidthTest_CreatesPrivateUnpublishedVideo_WithoutShareLink()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel();
+                var form = SignedIn(Host(), channel);
+                var args = Start(form, channel, null, out var log, bandwidthTest: true);
+                Assert.Null(log);
+                var video = MyVideos(form).Single();
+                Assert.StartsWith("XSplit bandwidth test - ", (string)video["title"]);
+                Assert.Equal(true, video["private"]);
+                Assert.Equal(false, video["published"]);
+                Assert.Equal(channel.RtmpUrl, args.RtmpUrl);
+                Assert.Null(form.oauth.ShareLink);
+            });
+        }
+
+        [Fact]
+        public void Popup_ListsNewFirst_SkipsVideosWithoutPublishAddress_ChosenVideoKeepsOwnValues()
+        {
+            Ui.Run(() =>
+            {
+                var form = Open(Host(), new Channel());
+                var videos = new[]
+                {
+                    new Video { id = "a", title = "A", channel = "news", live_publish_url = "rtmp://h/app/a" },
+                    new Video { id = "b", title = "B", channel = "news" },
+                    new Video { id = "c", title = "C", channel = "news", live_publish_url = "rtmp://h/app/c" },
+                };
+                var popup = new StreamPopup(form, videos) { Id = "c", Title = "Mine", Category = "", AutoRecord = true };
+                popup.Init();
+                var rows = ((System.Collections.ArrayList)PageDialog(popup.PageLog)["liveEvents"]).Cast<Dictionary<string, object>>().ToList();
+                Assert.Equal(new[] { "new", "a", "c" }, rows.Select(r => r["id"]));
+                Assert.Equal("videogames", rows[0]["category"]);
+                Assert.Equal(new object[] { "Mine", "news", true }, new[] { rows[2]["title"], rows[2]["category"], rows[2]["liveAutoRecord"] });
+                Assert.Equal(new object[] { "A", false }, new[] { rows[1]["title"], rows[1]["liveAutoRecord"] });
+            });
+        }
+
+        [Fact]
+        public void StreamInfoModeHelper_StoredModeFirst_ElseLegacyFlag()
+        {
+            Assert.Equal(StreamInfoMode.SaveAsDefault, StreamInfoModeHelper.Resolve("saveAsDefault", false));
+            Assert.Equal(StreamInfoMode.AskEveryTime, StreamInfoModeHelper.Resolve("SaveAsDefault", true));
+            Assert.Equal(StreamInfoMode.SaveAsDefault, StreamInfoModeHelper.Resolve(null, true));
+            Assert.Equal("askEveryTime", StreamInfoModeHelper.ToJsString(StreamInfoMode.AskEveryTimeButDoNotSave));
+        }
+
+        [Fact]
+        public void SetViewerCount_TotalCountsOnlyRises()
+        {
+            var form = new frmDailyMotion();
+            var monitor = (DailyMotion.StreamMonitor)form.CreateStreamMonitor("x");
+            foreach (var n in new[] { 10, 15, 12, 20 })
+                monitor.SetViewerCount(n);
+            Assert.Equal(new[] { 20, 20, 23 }, new[] { monitor.Viewers, monitor.MaxViewers, monitor.TotalViewers });
+        }
+
+        [Fact]
+        public void SplitPublishUrl_KeyIsAfterTheLastSlash()
+        {
+            new Video { live_publish_url = "rtmp://127.0.0.1:1935/publish-dm/x1?auth=k" }.SplitPublishUrl(out var url, out var key);
+            Assert.Equal("rtmp://127.0.0.1:1935/publish-dm", url);
+            Assert.Equal("x1?auth=k", key);
+            new Video().SplitPublishUrl(out url, out key);
+            Assert.Null(url);
         }
     }
 }
