@@ -88,7 +88,7 @@ namespace Tests
             var user = SiteUser();
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = Open(Host(), channel);
                 ToggleSignIn(form);
                 Assert.Equal(user, Ui.Find<TextBox>(form, "txtUsername").Text);
@@ -128,7 +128,7 @@ namespace Tests
             SiteUser();
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = Open(Host(), channel);
                 ToggleSignIn(form);
                 var combo = Ui.Find<ComboBoxPing>(form, "cboIngestWithPing");
@@ -152,7 +152,7 @@ namespace Tests
             var user = SiteUser();
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = Open(Host(), channel);
                 ToggleSignIn(form);
                 Assert.Null(OkMessage(form));
@@ -165,12 +165,33 @@ namespace Tests
         }
 
         [Fact]
+        public void EncodingDialog_KeyIntervalTwo_ResetPutsBufferAtMaxBitrateTimesMultiplier()
+        {
+            Ui.Run(() =>
+            {
+                var form = Open(Host(), new Channel { Name = "Dailymotion 1", MaxBitrate = "3000k", BufferSize = "1000k", KeyInt = "5" });
+                decimal keyint = 0, buffer = 0;
+                Ui.WhenShown<VideoEncodingConfig>(vec =>
+                {
+                    Assert.IsType<VecOverridableDefaults>(vec);
+                    vec.btnReset.PerformClick();
+                    keyint = vec.numKeyint.Value;
+                    buffer = vec.numBuffer.Value;
+                    vec.btnCancel.PerformClick();
+                });
+                Ui.Find<Button>(form, "btnConfigure").PerformClick();
+                Assert.Equal(2, keyint);
+                Assert.Equal(3000, buffer);
+            });
+        }
+
+        [Fact]
         public void ExpiredAccessToken_IsRefreshedOnTheNextCall()
         {
             SiteUser();
             Ui.Run(() =>
             {
-                var form = Open(Host(), new Channel());
+                var form = Open(Host(), new Channel { Name = "Dailymotion 1" });
                 ToggleSignIn(form);
                 var token = form.oauth.AccessTokenJson.access_token;
                 Get("/dailymotion/admin/expire?access_token=" + token);
@@ -187,7 +208,7 @@ namespace Tests
             SiteUser();
             Ui.Run(() =>
             {
-                var form = Open(Host(), new Channel());
+                var form = Open(Host(), new Channel { Name = "Dailymotion 1" });
                 ToggleSignIn(form);
                 form.oauth.AccessTokenJson.refresh_token = "not-a-refresh-token";
                 Get("/dailymotion/admin/expire?access_token=" + form.oauth.AccessTokenJson.access_token);
@@ -297,7 +318,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 var args = Start(form, channel, "close-dialog", out _);
                 Assert.True(args.Cancel);
@@ -310,7 +331,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 Start(form, channel, "start-broadcast id=new&title=Saved&category=music&streamInfoMode=saveAsDefault", out _);
                 var id = MyVideos(form).Single()["id"];
@@ -329,7 +350,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 string log = null;
                 Ui.WhenShown<StreamPopup>(p => { log = p.PageLog; p.SendFromPage("start-broadcast id=new&title=Edited&category=sport&streamInfoMode=saveAsDefault"); });
@@ -349,7 +370,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = Open(Host(), channel);
                 Assert.True(form.StreamAuth.SetPrestreamParams("{\"Title\":\"T\",\"Id\":\"new\",\"Category\":\"tech\",\"AutoRecord\":true,\"streamInfoMode\":\"saveAsDefault\"}"));
                 var p = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(form.StreamAuth.GetPrestreamParams());
@@ -363,7 +384,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 Start(form, channel, "start-broadcast id=new&title=Live&category=news&streamInfoMode=askEveryTime", out _);
                 var monitor = form.CreateStreamMonitor(channel.Name);
@@ -389,7 +410,7 @@ namespace Tests
             Ui.Run(() =>
             {
                 var host = Host();
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = Open(host, channel);
                 Assert.True(form.SupportsAds);
                 var monitor = (BriviRa.StreamingSdk.StreamMonitor)form.CreateStreamMonitor(channel.Name);
@@ -405,7 +426,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var form = SignedIn(Host(), new Channel());
+                var form = SignedIn(Host(), new Channel { Name = "Dailymotion 1" });
                 for (int i = 0; i < 3; i++)
                     form.oauth.CreateLiveVideo("v" + i, "news", null, false, true, false);
                 var progress = new List<string>();
@@ -442,7 +463,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var channel = new Channel();
+                var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 var args = Start(form, channel, null, out var log, bandwidthTest: true);
                 Assert.Null(log);
@@ -460,7 +481,7 @@ namespace Tests
         {
             Ui.Run(() =>
             {
-                var form = Open(Host(), new Channel());
+                var form = Open(Host(), new Channel { Name = "Dailymotion 1" });
                 var videos = new[]
                 {
                     new Video { id = "a", title = "A", channel = "news", live_publish_url = "rtmp://h/app/a" },

@@ -61,6 +61,11 @@ namespace Tests
                         Messages.Add(box.Message);
                         box.AcceptButton.PerformClick();
                     }
+                    foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.GetType().Name == "MessageBoxForm").ToList())
+                    {
+                        Messages.Add("MessageBox: " + string.Join(" ", box.Controls.Cast<Control>().Select(c => c.Text)));
+                        box.Close();
+                    }
                 };
                 boxes.Start();
                 try { body(); }
@@ -105,8 +110,17 @@ namespace Tests
                 .Invoke(control, new object[] { EventArgs.Empty });
         }
 
+        /// <summary>
+        /// The form's control kept in the field of that name (its designer's name).
+        /// </summary>
         public static T Find<T>(Control parent, string name) where T : Control
         {
+            for (var type = parent.GetType(); type != null; type = type.BaseType)
+            {
+                var field = type.GetField(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly);
+                if (field != null)
+                    return (T)field.GetValue(parent);
+            }
             return (T)parent.Controls.Find(name, true).First();
         }
     }

@@ -102,14 +102,14 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Opens the address in the system browser (xdg-open when not on Windows).
+        /// Opens the address in the system browser: the shell on Windows, xdg-open elsewhere.
         /// </summary>
         public static void OpenLinkInBrowser(string url)
         {
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 Process.Start(url);
             else
-                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url.Replace("\"", "%22") + "\"") { UseShellExecute = false });
+                Process.Start("xdg-open", url);
         }
 
         /// <summary>
