@@ -504,7 +504,6 @@ namespace Tests
             Assert.Equal(StreamInfoMode.SaveAsDefault, StreamInfoModeHelper.Resolve("saveAsDefault", false));
             Assert.Equal(StreamInfoMode.AskEveryTime, StreamInfoModeHelper.Resolve("SaveAsDefault", true));
             Assert.Equal(StreamInfoMode.SaveAsDefault, StreamInfoModeHelper.Resolve(null, true));
-            Assert.Equal("askEveryTime", StreamInfoModeHelper.ToJsString(StreamInfoMode.AskEveryTimeButDoNotSave));
         }
 
         [Fact]

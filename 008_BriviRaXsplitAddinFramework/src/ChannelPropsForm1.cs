@@ -10,6 +10,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
+using XSplit.ControlLibrary;
 using BriviRa.StreamingSdk;
 using BriviRa.Xsplit.AddinFramework.Classes;
 
@@ -728,12 +729,12 @@ namespace BriviRa.Xsplit.AddinFramework
 
         /// <summary>
         /// Shows a message box over owner (the title defaults to the form's); extraData is for
-        /// the host's own message box and unused by the plain one.
+        /// the host's message box and unused by this one.
         /// </summary>
         public virtual DialogResult ShowError(IWin32Window owner, string message, string title,
             MessageBoxButtons buttons = MessageBoxButtons.OK, MessageBoxIcon icon = MessageBoxIcon.Exclamation, string extraData = null)
         {
-            return MessageBox.Show(owner, message, string.IsNullOrEmpty(title) ? Text : title, buttons, icon);
+            return frmMessageBox.Show(owner, message, string.IsNullOrEmpty(title) ? Text : title, buttons, icon);
         }
 
         public void WriteLogLine(string message) => Utils.WriteToDebugView(message);

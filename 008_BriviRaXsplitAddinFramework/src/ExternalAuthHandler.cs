@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -12,10 +11,11 @@ using System.Web.Script.Serialization;
 namespace BriviRa.Xsplit.AddinFramework
 {
     /// <summary>
-    /// Listens on a free local port for the sign-in page's callback in the system browser, and
-    /// hands what it brings (a posted body, or the query of a GET as a JSON object) to
-    /// OnAuthPostHandler, on the thread that started the listener when that thread has a message
-    /// loop.
+    /// Takes a sign-in page's callback from the browser: a listener on a free local port hands
+    /// each request to OnAuthPostHandler as (path and query, content). The content is the posted
+    /// body, or for a plain GET the query's values as a JSON object, e.g. {"code":"…"}. The
+    /// handler runs on the thread that started the listener when that thread has a message loop
+    /// (its synchronization context), else on the listener's thread.
     /// </summary>
     public class ExternalAuthHandler
     {
@@ -23,125 +23,100 @@ namespace BriviRa.Xsplit.AddinFramework
 
         public OnAuthPost OnAuthPostHandler { get; set; }
 
-        TcpListener listener;
-        SynchronizationContext context;
-        string responseHtml;
+        HttpListener listener;
+        SynchronizationContext callbackContext;
+
+        public ExternalAuthHandler()
+        {
+        }
 
         /// <summary>
         /// Starts listening and returns the port, or null when no listener could be started.
-        /// serviceName is the path the callback is expected on; responseHtml is what the browser
-        /// is shown (a short note when null).
         /// </summary>
-        public string StartPortListener(string serviceName, string responseHtml, bool useExternalBrowser)
+        public string StartPortListener(string serviceName, object unused, bool useExternalBrowser)
         {
-            if (!useExternalBrowser)
-                return null;
-            StopPortListener(false);
-            this.responseHtml = responseHtml ?? "<html><body>Signed in to " + HttpUtility.HtmlEncode(serviceName) + ". You can close this page.</body></html>";
-            context = SynchronizationContext.Current;
+            StopPortListener();
+            callbackContext = SynchronizationContext.Current;
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
             try
             {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                listener = l;
-                var thread = new Thread(() => Listen(l)) { IsBackground = true, Name = "auth callback " + serviceName };
-                thread.Start();
-                return ((IPEndPoint)l.LocalEndpoint).Port.ToString();
+                listener = new HttpListener();
+                listener.Prefixes.Add(string.Format("http://127.0.0.1:{0}/", port));
+                listener.Start();
             }
-            catch (SocketException e)
+            catch (Exception ex)
             {
-                Utils.LogException(e, "Cannot start the sign-in callback listener");
+                Utils.LogException(ex, "Auth listener for " + serviceName + " failed");
+                listener = null;
                 return null;
+            }
+            listener.BeginGetContext(onRequest, listener);
+            return port.ToString();
+        }
+
+        void onRequest(IAsyncResult ar)
+        {
+            var l = (HttpListener)ar.AsyncState;
+            HttpListenerContext context;
+            try
+            {
+                context = l.EndGetContext(ar);
+            }
+            catch (Exception)
+            {
+                return; // stopped
+            }
+            string content;
+            using (var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8))
+            {
+                content = reader.ReadToEnd();
+            }
+            if (string.IsNullOrEmpty(content))
+            {
+                var query = HttpUtility.ParseQueryString(context.Request.Url.Query);
+                content = new JavaScriptSerializer().Serialize(query.AllKeys.Where(k => k != null).ToDictionary(k => k, k => query[k]));
+            }
+            var page = Encoding.UTF8.GetBytes("<html><body>Signed in. You can close this window.</body></html>");
+            context.Response.ContentType = "text/html";
+            context.Response.OutputStream.Write(page, 0, page.Length);
+            context.Response.Close();
+            if (l.IsListening)
+            {
+                l.BeginGetContext(onRequest, l);
+            }
+            var handler = OnAuthPostHandler;
+            if (handler != null)
+            {
+                var param = context.Request.Url.PathAndQuery;
+                if (callbackContext != null)
+                    callbackContext.Post(_ => handler(param, content), null);
+                else
+                    handler(param, content);
             }
         }
 
-        void Listen(TcpListener l)
+        public void StopPortListener(bool wait = false)
         {
-            while (true)
+            var l = listener;
+            listener = null;
+            if (l != null)
             {
-                TcpClient client;
-                try { client = l.AcceptTcpClient(); }
-                catch (Exception) { return; }
-                using (client)
+                try
                 {
-                    string param, content;
-                    if (!ReadRequest(client.GetStream(), out param, out content))
-                        continue;
-                    var handler = OnAuthPostHandler;
-                    if (handler == null)
-                        continue;
-                    if (context != null)
-                        context.Post(_ => handler(param, content), null);
-                    else
-                        handler(param, content);
+                    l.Close();
+                }
+                catch (ObjectDisposedException)
+                {
                 }
             }
         }
 
-        bool ReadRequest(NetworkStream stream, out string param, out string content)
-        {
-            param = content = null;
-            var reader = new StreamReader(stream, Encoding.UTF8);
-            var requestLine = reader.ReadLine();
-            if (string.IsNullOrEmpty(requestLine))
-                return false;
-            var parts = requestLine.Split(' ');
-            int length = 0;
-            string line;
-            while (!string.IsNullOrEmpty(line = reader.ReadLine()))
-                if (line.StartsWith("Content-Length:", StringComparison.OrdinalIgnoreCase))
-                    int.TryParse(line.Substring(15).Trim(), out length);
-            var target = parts.Length > 1 ? parts[1] : "/";
-            var query = target.IndexOf('?');
-            param = query < 0 ? target : target.Substring(0, query);
-            if (param.EndsWith("/favicon.ico"))
-            {
-                Answer(stream, "404 Not Found", "");
-                return false;
-            }
-            if (length > 0)
-            {
-                var body = new char[length];
-                int read = 0, n;
-                while (read < length && (n = reader.Read(body, read, length - read)) > 0)
-                    read += n;
-                content = new string(body, 0, read);
-            }
-            else
-            {
-                var pairs = HttpUtility.ParseQueryString(query < 0 ? "" : target.Substring(query + 1));
-                content = new JavaScriptSerializer().Serialize(pairs.AllKeys.Where(k => k != null).ToDictionary(k => k, k => pairs[k]));
-            }
-            Answer(stream, "200 OK", responseHtml);
-            return true;
-        }
-
-        static void Answer(NetworkStream stream, string status, string html)
-        {
-            var body = Encoding.UTF8.GetBytes(html);
-            var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: text/html; charset=utf-8\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
-            stream.Write(head, 0, head.Length);
-            stream.Write(body, 0, body.Length);
-            stream.Flush();
-        }
-
-        /// <summary>
-        /// Stops listening; log writes a note of it to the debug output.
-        /// </summary>
-        public void StopPortListener(bool log = true)
-        {
-            var l = listener;
-            listener = null;
-            if (l == null)
-                return;
-            if (log)
-                Utils.WriteToDebugView("Sign-in callback listener stopped on " + l.LocalEndpoint);
-            l.Stop();
-        }
-
         public void Close()
         {
-            StopPortListener(false);
+            StopPortListener();
             OnAuthPostHandler = null;
         }
     }

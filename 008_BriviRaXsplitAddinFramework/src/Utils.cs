@@ -109,7 +109,7 @@ namespace BriviRa.Xsplit.AddinFramework
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                 Process.Start(url);
             else
-                Process.Start("xdg-open", url);
+                Process.Start(new ProcessStartInfo("xdg-open", "\"" + url + "\"") { UseShellExecute = false });
         }
 
         /// <summary>

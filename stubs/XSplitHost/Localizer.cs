@@ -9,6 +9,17 @@ namespace XSplit.Localization.Localize
     {
         static readonly Dictionary<string, string> English = new Dictionary<string, string>
         {
+            // Kick
+            { "msgAuthExpiredOrInvalid", "The sign-in has expired or is no longer valid. Please sign in again." },
+            { "msgAuthorizeRequired", "Please sign in first." },
+            { "msgAPIError", "The service reported an error.{0}" },
+            { "msgGetUsers_APIError", "The account could not be read.{0}" },
+            { "msgGetChannels_APIError", "The channels could not be read.{0}" },
+            { "msgPatchChannels_APIError", "The channel could not be updated: {0}" },
+            { "msgOutputResolutionAdjustedToMaxSupported", "The output resolution {0} is above the maximum the service supports and was lowered." },
+            { "msgOutputResolutionAdjustedToMaxSupported1", "The output resolution was lowered to {0}, the maximum the service supports." },
+            { "msgStageResolutionAdjustedToMaxSupported", "The stage resolution {0} is above the maximum the service supports and was lowered." },
+            { "msgMaxBitrateAdjustedToMaxSupported", "The bitrate {0} is above the maximum the service supports and was lowered." },
             // Dailymotion
             { "AutoRTMPServer", "Auto" },
             { "DefaultRTMPServer", "Default" },
@@ -16,13 +27,9 @@ namespace XSplit.Localization.Localize
             { "btnAuthorize", "Authorize" },
             { "lblDeauthorize", "Sign out" },
             { "lblClickAuthorize", "Click Authorize to sign in" },
-            { "msgAuthorizeRequired", "Please authorize first." },
-            { "msgAuthExpiredOrInvalid", "Your authorization has expired or is invalid. Please authorize again." },
-            { "msgAPIError", "The service did not answer as expected. Please try again later." },
             { "lblNumAds", "Number of ads (1-10):" },
             { "BwTester_Autosel", "Selecting the best server automatically" },
         };
-
         /// <summary>
         /// The user's language as the dialog pages name it.
         /// </summary>
