@@ -255,8 +255,8 @@ namespace Tests
                 {
                     var popup = Application.OpenForms.OfType<StreamPopup>().FirstOrDefault(p => p.Visible);
                     if (popup == null) return;
-                    log = popup.PageLog;
-                    popup.SendFromPage(pageAnswer);
+                    log = popup.JSLog;
+                    popup.SendJSCall(pageAnswer);
                 };
                 watch.Start();
                 var args = new StartStreamArgs { Channel = channel, xsplitbwtest = bandwidthTest };
@@ -353,7 +353,7 @@ namespace Tests
                 var channel = new Channel { Name = "Dailymotion 1" };
                 var form = SignedIn(Host(), channel);
                 string log = null;
-                Ui.WhenShown<StreamPopup>(p => { log = p.PageLog; p.SendFromPage("start-broadcast id=new&title=Edited&category=sport&streamInfoMode=saveAsDefault"); });
+                Ui.WhenShown<StreamPopup>(p => { log = p.JSLog; p.SendJSCall("start-broadcast id=new&title=Edited&category=sport&streamInfoMode=saveAsDefault"); });
                 Ui.Find<Button>(form, "btnSetStreamInfo").PerformClick();
                 Assert.Equal("editchannel", PageDialog(log)["mode"]);
 
@@ -490,7 +490,7 @@ namespace Tests
                 };
                 var popup = new StreamPopup(form, videos) { Id = "c", Title = "Mine", Category = "", AutoRecord = true };
                 popup.Init();
-                var rows = ((System.Collections.ArrayList)PageDialog(popup.PageLog)["liveEvents"]).Cast<Dictionary<string, object>>().ToList();
+                var rows = ((System.Collections.ArrayList)PageDialog(popup.JSLog)["liveEvents"]).Cast<Dictionary<string, object>>().ToList();
                 Assert.Equal(new[] { "new", "a", "c" }, rows.Select(r => r["id"]));
                 Assert.Equal("videogames", rows[0]["category"]);
                 Assert.Equal(new object[] { "Mine", "news", true }, new[] { rows[2]["title"], rows[2]["category"], rows[2]["liveAutoRecord"] });

@@ -94,10 +94,13 @@ namespace Tests
             Assert.Equal("kickstreamer", props.Channel.StreamChannel);
             Assert.StartsWith("rtmp://127.0.0.1:", props.Channel.RtmpUrl);
 
-            var second = new Props(new ChannelPropsArgs { AddinHost = host });
+            var second = new Props(new ChannelPropsArgs { AddinHost = host, ShowWizardOnLoad = true });
             Api.ClearAccessToken();
-            second.RefreshAccount();
+            second.Channel.Name = "Kick 2";
+            second.Show();
             Assert.Equal("Signed in as kickstreamer", Find<Label>(second, "account").Text);
+            Assert.True(second.ValidateAndSave(false));
+            Assert.Equal((props.Channel.RtmpUrl, props.Channel.StreamName, "Kick 2"), (second.Channel.RtmpUrl, second.Channel.StreamName, second.Channel.Name));
 
             var token = Api.AccessTokenInstance;
             second.Auth.ToggleAuthorization(second);

@@ -37,7 +37,7 @@ namespace Tests
                 Assert.Equal(fields, form.Fields);
                 var args = new StartStreamArgs { Channel = channel, formToBeDisposed = form };
                 Assert.True(form.StreamAuth.GetRtmp(args));
-                Assert.Equal(("rtmp://127.0.0.1:1935/live", "stream1", "label1BroadcastShare"), (args.RtmpUrl, args.StreamName, args.ShareLinkNotificationMessage));
+                Assert.Equal(("rtmp://127.0.0.1:1935/live", "stream1", form.GetLocalizedText("label1BroadcastShare")), (args.RtmpUrl, args.StreamName, args.ShareLinkNotificationMessage));
             }
         }
 

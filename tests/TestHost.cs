@@ -2,6 +2,9 @@ using System;
 using System.Collections.Generic;
 using BriviRa.Xsplit.AddinFramework;
 
+// Forms measure text through libgdiplus, which is not safe to use from parallel test threads.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>

@@ -16,6 +16,7 @@ using XSplit.ControlLibrary;
 using XSplit.ControlLibrary.Extensions;
 using XSplit.CommonUtils;
 using BriviRa.Xsplit.AddinFramework.Classes;
+using Utils = BriviRa.Xsplit.AddinFramework.Utils;
 
 namespace YouTubeLive
 {

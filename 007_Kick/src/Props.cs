@@ -32,6 +32,8 @@ namespace Kick
         readonly Button streamInfo = new Button { Name = "streamInfo", Text = "Stream information…", AutoSize = true };
         StreamMonitor monitor;
 
+        public override Guid _serviceId => new Guid("3E8B7C21-5A4D-4F0B-9C6E-1D2F7A9B4E63");
+
         public Props()
         {
             Text = "Kick Properties";
@@ -41,7 +43,8 @@ namespace Kick
             {
                 ServiceName = ServiceName,
                 VCodec = Channel.X264EncoderKey,
-                ACodec = "aac",
+                ACodec = "libw7aac",
+                AudioFormat = "17",
                 ABitRate = "160000",
                 MaxBitrate = "6000k",
                 BufferSize = "6000k",
@@ -58,6 +61,7 @@ namespace Kick
         {
             if (args == null) return;
             Host = args.AddinHost;
+            isAdding = args.ShowWizardOnLoad;
             if (args.Channel != null) Channel = args.Channel;
         }
 
@@ -78,7 +82,9 @@ namespace Kick
 
         void buildUi()
         {
-            // The account rows go below the output's own rows.
+            // The account rows go below the output's own rows; the account gives the address,
+            // key and link.
+            txtRtmpUrl.ReadOnly = txtStreamName.ReadOnly = txtLink.ReadOnly = true;
             var panel = new FlowLayoutPanel { Location = new Point(6, 150), AutoSize = true, FlowDirection = FlowDirection.TopDown };
             panel.Controls.AddRange(new Control[] { account, channel, signIn, streamInfo });
             grpChannelCustom.Controls.Add(panel);
@@ -111,9 +117,14 @@ namespace Kick
             if (channels != null && channels.Count > 0)
             {
                 Channel.StreamChannel = channels.Keys.First();
+                Channel.DisplayName = MenuName + " - " + Channel.StreamChannel;
                 var stream = channels.Values.First().Split('|');
                 Channel.RtmpUrl = stream[0];
                 Channel.StreamName = stream[1];
+                Auth.CheckRtmp();
+                txtRtmpUrl.Text = Channel.RtmpUrl;
+                txtStreamName.Text = Channel.StreamName;
+                txtLink.Text = Channel.Link;
             }
             account.Text = signedIn ? "Signed in as " + Auth.User.name : "Not signed in";
             channel.Text = signedIn && channels != null && channels.Count > 0 ? string.Format("Channel: {0} ({1})", Channel.StreamChannel, Channel.RtmpUrl) : "";

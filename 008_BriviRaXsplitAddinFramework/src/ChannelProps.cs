@@ -41,9 +41,9 @@ namespace BriviRa.Xsplit.AddinFramework
         public virtual string GetLocalizedText(string key, string defaultText) => Localizer.GetLocalizedText(key, defaultText);
 
         /// <summary>
-        /// The monitor that the host polls while this output streams; null when there is none.
+        /// The monitor that the host polls while this output streams.
         /// </summary>
-        public virtual IStreamStat CreateStreamMonitor(string channelName) => null;
+        public virtual IStreamStat CreateStreamMonitor(string channelName) => new StreamMonitor();
 
         public virtual bool SupportsAds => false;
     }

@@ -36,7 +36,7 @@ namespace BriviRa.Xsplit.AddinFramework
         public string StartPortListener(string serviceName, object unused, bool useExternalBrowser)
         {
             StopPortListener();
-            callbackContext = SynchronizationContext.Current;
+            callbackContext = SynchronizationContext.Current as System.Windows.Forms.WindowsFormsSynchronizationContext;
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;

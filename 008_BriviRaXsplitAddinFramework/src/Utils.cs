@@ -133,16 +133,12 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
-        /// Centers the form over its owner, or over the screen when it has none.
+        /// Centres f on its owner, or on the screen when it has none.
         /// </summary>
-        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form form)
+        public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form f)
         {
-            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(form).WorkingArea;
-            Action center = () => form.Location = new System.Drawing.Point(area.Left + (area.Width - form.Width) / 2, area.Top + (area.Height - form.Height) / 2);
-            if (form.InvokeRequired)
-                form.BeginInvoke(center);
-            else
-                center();
+            var area = owner != null ? owner.Bounds : System.Windows.Forms.Screen.FromControl(f).WorkingArea;
+            f.Location = new System.Drawing.Point(area.X + (area.Width - f.Width) / 2, area.Y + (area.Height - f.Height) / 2);
         }
 
         public static T FromJson<T>(string json)

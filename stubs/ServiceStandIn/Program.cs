@@ -12,5 +12,7 @@ Push.Start(int.TryParse(Environment.GetEnvironmentVariable("STANDIN_PUSH_PORT"),
 app.MapGet("/", () => "service stand-in");
 // Each service maps its own routes below.
 KickService.Map(app);
+VimeoService.Map(app);
+YouTubeService.Map(app);
 DailymotionService.Map(app);
 app.Run();

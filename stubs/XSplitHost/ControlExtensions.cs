@@ -14,6 +14,22 @@ namespace XSplit.ControlLibrary.Extensions
                 action();
         }
 
+        /// <summary>
+        /// As above; beginInvoke posts the action instead of waiting for it, and skipIfDisposed
+        /// drops it when the control is already gone.
+        /// </summary>
+        public static void InvokeIfRequired(this Control control, Action action, bool beginInvoke, bool skipIfDisposed)
+        {
+            if (skipIfDisposed && (control.IsDisposed || control.Disposing))
+                return;
+            if (!control.InvokeRequired)
+                action();
+            else if (beginInvoke)
+                control.BeginInvoke(action);
+            else
+                control.Invoke(action);
+        }
+
         public static void BeginInvokeIfRequired(this Control control, Action action)
         {
             if (control.InvokeRequired)

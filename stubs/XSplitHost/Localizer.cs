@@ -9,6 +9,9 @@ namespace XSplit.Localization.Localize
     {
         static readonly Dictionary<string, string> English = new Dictionary<string, string>
         {
+            // Limelight
+            { "label1BroadcastShare", "Your stream address and key are ready to share: the link has been copied." },
+            { "label1BroadcastShare1", "Your stream is starting. Share its address and key with your viewers." },
             // Kick
             { "msgAuthExpiredOrInvalid", "The sign-in has expired or is no longer valid. Please sign in again." },
             { "msgAuthorizeRequired", "Please sign in first." },
@@ -20,6 +23,17 @@ namespace XSplit.Localization.Localize
             { "msgOutputResolutionAdjustedToMaxSupported1", "The output resolution was lowered to {0}, the maximum the service supports." },
             { "msgStageResolutionAdjustedToMaxSupported", "The stage resolution {0} is above the maximum the service supports and was lowered." },
             { "msgMaxBitrateAdjustedToMaxSupported", "The bitrate {0} is above the maximum the service supports and was lowered." },
+            // Vimeo
+            { "msgCreateEvent_APIError", "The live event could not be created or updated.{0}" },
+            { "msgLoadToken_APIError", "Your sign-in could not be checked.{0}" },
+            { "UserHasNoLiveSubscription", "This account has no live streaming subscription." },
+            { "UserHasNoLiveSubscriptionAndRoleCantCreateLive", "This account has no live streaming subscription, and your role can't create live events." },
+            { "UserRoleCantCreateLive", "Your role on this team can't create live events." },
+            // YouTube Live
+            { "ofdThumbnailFilterText", "Image files" },
+            { "ofdThumbnailTitle", "Select a thumbnail" },
+            { "msgFileIsBiggerThan2MB", "The file is bigger than 2 MB." },
+            { "msgFileDoesNotExist", "The file does not exist." },
             // Dailymotion
             { "AutoRTMPServer", "Auto" },
             { "DefaultRTMPServer", "Default" },
@@ -31,9 +45,9 @@ namespace XSplit.Localization.Localize
             { "BwTester_Autosel", "Selecting the best server automatically" },
         };
         /// <summary>
-        /// The user's language as the dialog pages name it.
+        /// The language code that the host's pages are given.
         /// </summary>
-        public static string CultureJS => "en-US";
+        public static string CultureJS => "en";
 
         public static string GetLocalizedText(string key, string defaultText = null)
         {

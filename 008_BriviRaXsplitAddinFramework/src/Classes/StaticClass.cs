@@ -21,7 +21,7 @@ namespace BriviRa.Xsplit.AddinFramework.Classes
         public static int AudioMode { get; set; }
 
         /// <summary>
-        /// Developer diagnostics (more debug output); the command-line switch "devdebug".
+        /// Developer debugging (the DEVDEBUG setting): the embedded pages log what they get.
         /// </summary>
         public static bool DevDebug { get; set; } = CheckConfig("DEVDEBUG", "devdebug", false);
 

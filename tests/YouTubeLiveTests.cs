@@ -1,0 +1,289 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using BriviRa.Xsplit.AddinFramework;
+using XSplit.ControlLibrary;
+using Xunit;
+using YouTubeLive;
+
+namespace Tests
+{
+    public class YouTubeLiveTests
+    {
+        static YouTubeLiveTests()
+        {
+            // Broadcasts older than 30 days are left out of the dialog's list.
+            Environment.SetEnvironmentVariable("LISTLIVEAGEDAYS", "30");
+        }
+
+        static readonly string Accounts = Environment.GetEnvironmentVariable("YOUTUBE_ACCOUNTS");
+        static readonly string Api = Environment.GetEnvironmentVariable("YOUTUBE_API");
+        static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+        static string refreshToken, accessToken;
+
+        /// <summary>
+        /// Signs in to the stand-in as a browser would and keeps the tokens.
+        /// </summary>
+        static string SignInDirect()
+        {
+            if (refreshToken != null) return refreshToken;
+            var request = (HttpWebRequest)WebRequest.Create(Accounts + "/auth?redirect_uri=http://127.0.0.1:9/");
+            request.AllowAutoRedirect = false;
+            string code;
+            using (var response = request.GetResponse())
+                code = Regex.Match(response.Headers["Location"], "code=(\\w+)").Groups[1].Value;
+            using (var web = new WebClient())
+            {
+                web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+                var token = Json.Deserialize<Dictionary<string, object>>(web.UploadString(Accounts + "/token", "grant_type=authorization_code&code=" + code));
+                accessToken = (string)token["access_token"];
+                return refreshToken = (string)token["refresh_token"];
+            }
+        }
+
+        static Dictionary<string, object> Call(string method, string path, object body)
+        {
+            SignInDirect();
+            using (var web = new WebClient())
+            {
+                web.Headers["Authorization"] = "Bearer " + accessToken;
+                return Json.Deserialize<Dictionary<string, object>>(body == null ? web.DownloadString(Api + path) : web.UploadString(Api + path, method, Json.Serialize(body)));
+            }
+        }
+
+        static string Iso(double daysFromNow) => DateTime.UtcNow.AddDays(daysFromNow).ToString("yyyy-MM-ddTHH:mm:ssZ");
+
+        /// <summary>
+        /// A broadcast on the stand-in; bound to a new stream published streamDays from now when given.
+        /// </summary>
+        static string Broadcast(string title, double publishedDays, double? scheduledDays = null, double? streamDays = null, Action<string> withKey = null)
+        {
+            var id = (string)Call("POST", "/liveBroadcasts?part=snippet", new
+            {
+                snippet = new { title, publishedAt = Iso(publishedDays), scheduledStartTime = scheduledDays.HasValue ? Iso(scheduledDays.Value) : null },
+            })["id"];
+            if (streamDays.HasValue)
+            {
+                var stream = Call("POST", "/liveStreams?part=snippet,cdn", new { snippet = new { title, publishedAt = Iso(streamDays.Value) } });
+                Call("POST", "/liveBroadcasts/bind?id=" + id + "&streamId=" + stream["id"], new { });
+                withKey?.Invoke((string)((Dictionary<string, object>)((Dictionary<string, object>)stream["cdn"])["ingestionInfo"])["streamName"]);
+            }
+            return id;
+        }
+
+        /// <summary>
+        /// The host's side of the dialog: the mixer area, an empty language file, the file picker's
+        /// answer and a main form.
+        /// </summary>
+        static TestHost Host(string pickedFile = null)
+        {
+            var main = new Form { Text = "Host" };
+            return new TestHost
+            {
+                Answer = (function, args) =>
+                    function == "GetMixerRect" ? new Rectangle(0, 0, 1280, 720)
+                    : function == "getlanguage" ? "{}"
+                    : function == "getfile" ? pickedFile
+                    : function == "getmainform" ? (object)main : null,
+            };
+        }
+
+        static frmYouTubeLive Output(TestHost host = null, bool signedIn = true) => new frmYouTubeLive(new ChannelPropsArgs
+        {
+            AddinHost = host ?? Host(),
+            Channel = new Channel { ServiceName = "YouTubeLive", RtmpUrl = "rtmp://127.0.0.1/live2", StreamName = "key-1", Password = signedIn ? SignInDirect() : null },
+        });
+
+        /// <summary>
+        /// The dialog as the page sees it after its first load; disposed when the action ends.
+        /// </summary>
+        static void Popup(frmYouTubeLive output, Action<StreamPopup2, StartStreamArgs> action)
+        {
+            using (var popup = new StreamPopup2(Path.GetTempFileName(), output))
+            {
+                var args = new StartStreamArgs { Channel = output.Channel };
+                popup.Init(args);
+                while (popup.firstLoadEnd) Application.DoEvents();
+                action(popup, args);
+            }
+        }
+
+        static Dictionary<string, object>[] Events(StreamPopup2 popup)
+        {
+            var line = popup.JSLog.Split('\n').First(l => l.StartsWith("show-prestream-dialog: "));
+            var p = Json.Deserialize<Dictionary<string, object>>(line.Substring(23));
+            return ((System.Collections.ArrayList)p["liveEvents"]).Cast<Dictionary<string, object>>().ToArray();
+        }
+
+        /// <summary>
+        /// Runs the action on the first open form of type T once the UI thread is idle.
+        /// </summary>
+        static void WhenOpen<T>(Action<T> action) where T : Form
+        {
+            var timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                if (form == null) return;
+                timer.Dispose();
+                action(form);
+            };
+            timer.Start();
+        }
+
+        [Fact]
+        public void SignIn_ThroughBrowserStandIn_ThenSignOut()
+        {
+            var output = Output(signedIn: false);
+            Assert.True(output.oauth.SignIn());
+            Assert.True(output.oauth.IsSignedIn);
+            Assert.Contains("Gaming", output.oauth.YTCategories.Keys);
+            output.oauth.SignOut();
+            Assert.False(output.oauth.IsSignedIn);
+        }
+
+        [Fact]
+        public void Start_DialogListsBroadcasts_AnswerSavedInStreamInfo_OutputAddressUsed()
+        {
+            var output = Output();
+            var upcoming = Broadcast("Upcoming show", -1, scheduledDays: 2);
+            string log = null;
+            WhenOpen<StreamPopup2>(p =>
+            {
+                log = p.JSLog;
+                p.SendJSCall("start-broadcast id=" + upcoming + "&title=My%20show&tags=a%2Cb&category=20&privacy=unlisted&latencyPreference=low&enableDvr=true&streamInfoMode=saveAsDefault");
+            });
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.True(output.oauth.GetRtmp(args));
+
+            Assert.Contains("\"id\":\"new\"", log);
+            Assert.Contains("\"id\":\"" + upcoming + "\"", log);
+            Assert.Contains("{\"id\":20,\"title\":\"Gaming\"}", log);
+            Assert.False(args.Cancel);
+            Assert.Equal("rtmp://127.0.0.1/live2", args.RtmpUrl);
+            Assert.Equal("key-1", args.StreamName);
+            var info = Json.Deserialize<Dictionary<string, object>>(output.Channel.StreamInfo);
+            Assert.Equal(upcoming, info["Id"]);
+            Assert.Equal("My show", info["Title"]);
+            Assert.Equal("a,b", info["Tags"]);
+            Assert.Equal("unlisted", info["Privacy"]);
+            Assert.Equal("low", info["LatencyPreference"]);
+            Assert.Equal(true, info["EnableDvr"]);
+            Assert.Equal("saveAsDefault", info["streamInfoMode"]);
+        }
+
+        [Fact]
+        public void Start_CloseDialog_CancelsTheStart()
+        {
+            var output = Output();
+            WhenOpen<StreamPopup2>(p => p.SendJSCall("close-dialog"));
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.False(output.oauth.GetRtmp(args));
+            Assert.True(args.Cancel);
+            Assert.Null(args.RtmpUrl);
+            Assert.Null(output.Channel.StreamInfo);
+        }
+
+        [Fact]
+        public void Start_NotSignedIn_RefusedWithMessage()
+        {
+            var output = Output(signedIn: false);
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.False(output.oauth.GetRtmp(args));
+            Assert.IsType<BriviRa.StreamingSdk.ShowMessageException>(args.Exception);
+            Assert.Null(args.RtmpUrl);
+        }
+
+        [Fact]
+        public void Thumbnail_UpTo2MB_IsTakenAndSentToThePage()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2097152]);
+            Popup(Output(Host(file)), (popup, args) =>
+            {
+                popup.SendJSCall("browse-button-clicked");
+                Assert.Equal(file, popup.ThumbnailFile);
+                Assert.Contains("set-thumbnail-filepath: " + Uri.EscapeDataString(file), popup.JSLog);
+            });
+        }
+
+        [Fact]
+        public void Thumbnail_Over2MB_IsRefusedWithMessage()
+        {
+            var file = Path.GetTempFileName();
+            File.WriteAllBytes(file, new byte[2097153]);
+            string message = null;
+            WhenOpen<frmMessageBox>(box => { message = box.Controls.Find("message", true)[0].Text; box.Close(); });
+            Popup(Output(Host(file)), (popup, args) =>
+            {
+                popup.SendJSCall("browse-button-clicked");
+                Assert.Null(popup.ThumbnailFile);
+                Assert.DoesNotContain("set-thumbnail-filepath", popup.JSLog);
+            });
+            Assert.Equal("The file is bigger than 2 MB.", message);
+        }
+
+        [Fact]
+        public void BroadcastList_LeavesOutWhatIsOlderThanListLiveAgeDays()
+        {
+            var oldScheduled = Broadcast("old scheduled", -50, scheduledDays: -40);
+            var recentScheduled = Broadcast("recent scheduled", -50, scheduledDays: -20);
+            var oldWithNewStream = Broadcast("old, new stream", -40, streamDays: -5);
+            var oldWithOldStream = Broadcast("old, old stream", -40, streamDays: -40);
+            var recentUnscheduled = Broadcast("recent unscheduled", -3);
+
+            Popup(Output(), (popup, args) =>
+            {
+                var ids = Events(popup).Select(e => (string)e["id"]).ToList();
+                Assert.Equal("new", ids[0]);
+                Assert.DoesNotContain(oldScheduled, ids);
+                Assert.DoesNotContain(oldWithOldStream, ids);
+                Assert.Contains(recentScheduled, ids);
+                Assert.Contains(oldWithNewStream, ids);
+                Assert.Contains(recentUnscheduled, ids);
+                var scheduled = Events(popup).Single(e => (string)e["id"] == recentScheduled);
+                Assert.True((bool)scheduled["scheduled"]);
+                Assert.Equal(DateTime.UtcNow.AddDays(-20).ToLocalTime().ToString("yyyy/MM/dd"), ((string)scheduled["dateStart"]).Substring(0, 10));
+            });
+        }
+
+        [Fact]
+        public void BroadcastList_AddsDefaultWhenSetAndActiveUnscheduled()
+        {
+            string key = null;
+            var active = Broadcast("on air", -400, streamDays: -400, withKey: k => key = k);
+            var ingest = new Uri((string)((Dictionary<string, object>)((Dictionary<string, object>)
+                ((System.Collections.ArrayList)Call("GET", "/liveStreams?part=cdn", null)["items"]).Cast<Dictionary<string, object>>().First()["cdn"])["ingestionInfo"])["ingestionAddress"]);
+            frmYouTubeLive.YoutubeListDefaultStream = true;
+            try
+            {
+                using (var push = new TcpClient(ingest.Host, ingest.Port))
+                {
+                    var w = new StreamWriter(push.GetStream());
+                    w.WriteLine(key);
+                    w.Flush();
+                    System.Threading.Thread.Sleep(300);
+                    Popup(Output(), (popup, args) =>
+                    {
+                        var events = Events(popup);
+                        Assert.Equal("Default broadcast", Uri.UnescapeDataString((string)events[1]["title"]));
+                        var live = events.Single(e => (string)e["id"] == active);
+                        Assert.False((bool)live["scheduled"]);
+                        Assert.Null(live["dateStart"]);
+                    });
+                }
+            }
+            finally { frmYouTubeLive.YoutubeListDefaultStream = false; }
+        }
+    }
+}
