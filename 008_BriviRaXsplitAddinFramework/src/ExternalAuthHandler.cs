@@ -24,7 +24,7 @@ namespace BriviRa.Xsplit.AddinFramework
         public OnAuthPost OnAuthPostHandler { get; set; }
 
         HttpListener listener;
-        SynchronizationContext callbackContext;
+        System.Windows.Forms.Control callbackControl;
 
         public ExternalAuthHandler()
         {
@@ -36,7 +36,12 @@ namespace BriviRa.Xsplit.AddinFramework
         public string StartPortListener(string serviceName, object unused, bool useExternalBrowser)
         {
             StopPortListener();
-            callbackContext = SynchronizationContext.Current as System.Windows.Forms.WindowsFormsSynchronizationContext;
+            callbackControl = null;
+            if (SynchronizationContext.Current is System.Windows.Forms.WindowsFormsSynchronizationContext)
+            {
+                callbackControl = new System.Windows.Forms.Control();
+                _ = callbackControl.Handle;
+            }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -91,8 +96,8 @@ namespace BriviRa.Xsplit.AddinFramework
             if (handler != null)
             {
                 var param = context.Request.Url.PathAndQuery;
-                if (callbackContext != null)
-                    callbackContext.Post(_ => handler(param, content), null);
+                if (callbackControl != null)
+                    callbackControl.BeginInvoke(new Action(() => handler(param, content)));
                 else
                     handler(param, content);
             }
