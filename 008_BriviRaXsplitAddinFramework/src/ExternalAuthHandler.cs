@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Script.Serialization;
 
@@ -12,7 +13,9 @@ namespace BriviRa.Xsplit.AddinFramework
     /// <summary>
     /// Takes a sign-in page's callback from the browser: a listener on a free local port hands
     /// each request to OnAuthPostHandler as (path and query, content). The content is the posted
-    /// body, or for a plain GET the query's values as a JSON object, e.g. {"code":"…"}.
+    /// body, or for a plain GET the query's values as a JSON object, e.g. {"code":"…"}. The
+    /// handler runs on the thread that started the listener when that thread has a message loop
+    /// (its synchronization context), else on the listener's thread.
     /// </summary>
     public class ExternalAuthHandler
     {
@@ -21,6 +24,7 @@ namespace BriviRa.Xsplit.AddinFramework
         public OnAuthPost OnAuthPostHandler { get; set; }
 
         HttpListener listener;
+        System.Windows.Forms.Control callbackControl;
 
         public ExternalAuthHandler()
         {
@@ -32,6 +36,12 @@ namespace BriviRa.Xsplit.AddinFramework
         public string StartPortListener(string serviceName, object unused, bool useExternalBrowser)
         {
             StopPortListener();
+            callbackControl = null;
+            if (SynchronizationContext.Current is System.Windows.Forms.WindowsFormsSynchronizationContext)
+            {
+                callbackControl = new System.Windows.Forms.Control();
+                _ = callbackControl.Handle;
+            }
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -85,7 +95,11 @@ namespace BriviRa.Xsplit.AddinFramework
             var handler = OnAuthPostHandler;
             if (handler != null)
             {
-                handler(context.Request.Url.PathAndQuery, content);
+                var param = context.Request.Url.PathAndQuery;
+                if (callbackControl != null)
+                    callbackControl.BeginInvoke(new Action(() => handler(param, content)));
+                else
+                    handler(param, content);
             }
         }
 

@@ -113,6 +113,26 @@ namespace BriviRa.Xsplit.AddinFramework
         }
 
         /// <summary>
+        /// An absolute rtmp, rtmps or rtmpt address with a host.
+        /// </summary>
+        public static bool IsValidRtmpUrl(string url)
+        {
+            return Uri.TryCreate(url, UriKind.Absolute, out var uri) && !string.IsNullOrEmpty(uri.Host)
+                && (uri.Scheme == "rtmp" || uri.Scheme == "rtmps" || uri.Scheme == "rtmpt");
+        }
+
+        /// <summary>
+        /// The help page for an error: the TLS page for a secure-channel or trust failure,
+        /// else the general connection page.
+        /// </summary>
+        public static string GetBlogUrlForException(Exception e)
+        {
+            var web = e as System.Net.WebException ?? e?.InnerException as System.Net.WebException;
+            var tls = web != null && (web.Status == System.Net.WebExceptionStatus.TrustFailure || web.Status == System.Net.WebExceptionStatus.SecureChannelFailure);
+            return tls ? "https://link.example/help/tls-errors" : "https://link.example/help/connection-errors";
+        }
+
+        /// <summary>
         /// Centres f on its owner, or on the screen when it has none.
         /// </summary>
         public static void CenterToOwner(System.Windows.Forms.Form owner, System.Windows.Forms.Form f)

@@ -15,4 +15,5 @@ KickService.Map(app);
 VimeoService.Map(app);
 YouTubeService.Map(app);
 XService.Map(app);
+DailymotionService.Map(app);
 app.Run();

@@ -1,4 +1,5 @@
 // Stand-in for the host's XSplit.ControlLibrary.Utils: only the members that the plug-ins call.
+using System;
 using System.Windows.Forms;
 
 namespace XSplit.ControlLibrary
@@ -17,6 +18,11 @@ namespace XSplit.ControlLibrary
         public static int MakeDWord(int low, int high)
         {
             return (high << 16) | (low & 0xFFFF);
+        }
+
+        public static void LogException(Exception e, string message)
+        {
+            System.Diagnostics.Trace.WriteLine(message + " " + e);
         }
     }
 }

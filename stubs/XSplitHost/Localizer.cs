@@ -34,6 +34,15 @@ namespace XSplit.Localization.Localize
             { "ofdThumbnailTitle", "Select a thumbnail" },
             { "msgFileIsBiggerThan2MB", "The file is bigger than 2 MB." },
             { "msgFileDoesNotExist", "The file does not exist." },
+            // Dailymotion
+            { "AutoRTMPServer", "Auto" },
+            { "DefaultRTMPServer", "Default" },
+            { "NewLiveVideo", "New live video" },
+            { "btnAuthorize", "Authorize" },
+            { "lblDeauthorize", "Sign out" },
+            { "lblClickAuthorize", "Click Authorize to sign in" },
+            { "lblNumAds", "Number of ads (1-10):" },
+            { "BwTester_Autosel", "Selecting the best server automatically" },
         };
 
         /// <summary>
