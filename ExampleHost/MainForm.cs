@@ -132,6 +132,9 @@ namespace ExampleHost
         ChannelPropsForm1 CreateForm(Service service, Channel channel, bool showWizardOnLoad)
         {
             var form = service?.CreateForm(this, channel, showWizardOnLoad);
+            // As the host does, the plug-in's sign-in logic gets the output's account before any call.
+            if (form?.StreamAuth != null && channel != null && string.IsNullOrEmpty(form.StreamAuth.Username))
+                form.StreamAuth.Username = channel.Username;
             if (form == null)
                 Log(service == null ? "The output's plug-in is missing." : service.Name + ": cancelled by the plug-in.");
             return form;

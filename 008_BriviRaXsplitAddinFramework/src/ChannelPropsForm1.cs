@@ -559,11 +559,11 @@ namespace BriviRa.Xsplit.AddinFramework
 
         /// <summary>
         /// Lists the pairs (key to text) in the box and selects the key; no selection when it is
-        /// not there.
+        /// not there. A plug-in may answer null (nothing to list).
         /// </summary>
         static void Bind(ComboBox box, IEnumerable<KeyValuePair<string, string>> items, string selectedKey)
         {
-            var list = items.ToList();
+            var list = items?.ToList() ?? new List<KeyValuePair<string, string>>();
             box.DisplayMember = "Value";
             box.ValueMember = "Key";
             box.DataSource = list;
