@@ -22,6 +22,7 @@ namespace ExampleHost
     partial class MainForm : Form, IAddinHost
     {
         const string Settings = "<xmlsettings><Broadcaster><General><configuration><other enableCopyLink=\"1\"/></configuration></General></Broadcaster></xmlsettings>";
+        static readonly bool CopyLink = (string)XElement.Parse(Settings).Descendants("other").Single().Attribute("enableCopyLink") == "1";
 
         readonly List<Service> services = Service.FindAll(AppDomain.CurrentDomain.BaseDirectory);
         readonly List<Output> outputs = Output.Load();
@@ -187,8 +188,17 @@ namespace ExampleHost
             var channel = auth.Channel;
             var args = new StartStreamArgs { Channel = channel, formToBeDisposed = form, xsplitbwtest = bandwidthTest };
             Log((bandwidthTest ? "Testing bandwidth: " : "Starting: ") + channel.Name);
-            auth.CheckRtmp();
-            if (!auth.GetRtmp(args) || args.Cancel)
+            var started = false;
+            try
+            {
+                auth.CheckRtmp();
+                started = auth.GetRtmp(args);
+            }
+            catch (Exception e)
+            {
+                args.Exception = e;
+            }
+            if (!started || args.Cancel)
             {
                 var why = args.Exception?.Message ?? (args.Cancel ? "cancelled" : "the plug-in refused to start the output");
                 Log("Start refused: " + why);
@@ -218,7 +228,11 @@ namespace ExampleHost
             if (!string.IsNullOrEmpty(args.ShareLinkNotificationMessage))
                 Log(args.ShareLinkNotificationMessage);
             if (!string.IsNullOrEmpty(args.ShareLink ?? auth.ShareLink))
+            {
                 Log("Share link: " + (args.ShareLink ?? auth.ShareLink));
+                if (CopyLink)
+                    Clipboard.SetText(args.ShareLink ?? auth.ShareLink);
+            }
             var r = new Running { Form = form, Args = args, Push = Push(args) };
             r.Monitor = args.StreamMonitor ?? form.CreateStreamMonitor(channel.Name);
             r.Monitor?.Start();
@@ -234,13 +248,18 @@ namespace ExampleHost
         {
             using (var form = CreateForm(ServiceOf(output), output.Channel.Clone(), false))
             {
-                var json = form?.StreamAuth.GetPrestreamParams();
+                string json = null;
+                if (form != null && Refused(output.Channel.Name, () => json = form.StreamAuth.GetPrestreamParams()))
+                    return;
                 if (form != null && json == null)
                     Log(output.Channel.Name + ": the plug-in has no stream info.");
                 var edited = json == null ? null : InputBox("Stream info", output.Channel.Name, json);
                 if (edited == null)
                     return;
-                if (!form.StreamAuth.SetPrestreamParams(edited))
+                var accepted = false;
+                if (Refused(output.Channel.Name, () => accepted = form.StreamAuth.SetPrestreamParams(edited)))
+                    return;
+                if (!accepted)
                 {
                     Log(output.Channel.Name + ": the plug-in refused the stream info.");
                     return;
@@ -335,8 +354,28 @@ namespace ExampleHost
             if (!running.TryGetValue(output, out var r))
                 return;
             ushort length = 30;
-            var ok = r.Form.StreamAuth.ShowAds(r.Args.Channel, ref length, r.Monitor);
+            var ok = false;
+            if (Refused(output.Channel.Name, () => ok = r.Form.StreamAuth.ShowAds(r.Args.Channel, ref length, r.Monitor)))
+                return;
             Log(string.Format("Ad break: {0}, {1} s", ok ? "started" : "not started", length));
+        }
+
+        /// <summary>
+        /// A plug-in's call that throws is shown as refused, as a refused start is, and the host goes on.
+        /// </summary>
+        bool Refused(string name, Action call)
+        {
+            try
+            {
+                call();
+                return false;
+            }
+            catch (Exception e)
+            {
+                Log(name + ": refused: " + e.Message);
+                MessageBox.Show(this, e.Message, name, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return true;
+            }
         }
 
         void Log(string line)

@@ -128,12 +128,21 @@ namespace Tests
         }
 
         [Fact]
-        public void Video_ToXmlNodeThenFromXmlNode()
+        public void ExtraVideos_KeepTheirCodecsOnASecondWrite_AndReadBack()
         {
-            var main = EngineXml(X264Channel()).SelectSingleNode("configuration/video");
-            var v = new Channel.Video { VCodec = Channel.NVENCExtEncoderKey, MaxBitrate = "2500k", BufferSize = "2500k", Framerate = "333333" };
-            var back = Channel.Video.FromXmlNode(v.ToXmlNode(main, false));
-            Assert.Equal((Channel.NVENCExtEncoderKey, "2500k", "2500k", "333333"), (back.VCodec, back.MaxBitrate, back.BufferSize, back.Framerate));
+            var c = X264Channel();
+            c.Videos = new List<Channel.Video>
+            {
+                new Channel.Video { VCodec = Channel.NVENCExtEncoderKey, MaxBitrate = "2500k", BufferSize = "2500k", Framerate = "333333", NVENCPresets = new[] { "P4" } },
+                new Channel.Video { VCodec = Channel.NVENCExtEncoderKey, MaxBitrate = "1000k", BufferSize = "1000k", Framerate = "333333" },
+            };
+            string[] Codecs() => EngineXml(c).SelectNodes("configuration/video").Cast<XmlNode>().Select(n => n.Attributes["codec"].Value).ToArray();
+            var first = Codecs();
+            Assert.Equal(3, first.Length);
+            Assert.StartsWith(Channel.NVENCExtEncoderKey + "&", first[1]);
+            Assert.Equal(first, Codecs());
+            var back = Channel.Video.FromXmlNode(EngineXml(c).SelectNodes("configuration/video")[2]);
+            Assert.Equal((Channel.NVENCExtEncoderKey, "1000k", "1000k", "333333"), (back.VCodec, back.MaxBitrate, back.BufferSize, back.Framerate));
         }
     }
 }

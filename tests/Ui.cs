@@ -48,14 +48,15 @@ namespace Tests
         }
 
         /// <summary>
-        /// Acts once on the first visible form of type T, on this UI thread.
+        /// Acts once on the first visible form of type T (that is ready, when ready is given), on
+        /// this UI thread.
         /// </summary>
-        public static void WhenShown<T>(Action<T> act) where T : Form
+        public static void WhenShown<T>(Action<T> act, Func<T, bool> ready = null) where T : Form
         {
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
+                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (ready == null || ready(f)));
                 if (form == null) return;
                 timer.Stop();
                 timer.Dispose();

@@ -24,48 +24,24 @@ namespace Tests
         }
 
         /// <summary>
-        /// Runs the body on its own UI thread, as the host's main thread.
-        /// </summary>
-        static void OnUi(Action body)
-        {
-            Exception error = null;
-            var t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            t.Join();
-            if (error != null)
-                throw new Exception(error.Message, error);
-        }
-
-        /// <summary>
-        /// A signed-in output whose owner is the given team choice.
+        /// A signed-in output whose owner is the given team choice, picked in the form's combo.
         /// </summary>
         static Props SignedIn(TestHost host, string owner = "Vimeo Tester (owner)")
         {
             var props = new Props(new ChannelPropsArgs { AddinHost = host });
-            if (!props.Auth.HasAccessToken || props.Owners.Count == 0)
+            if (!props.Auth.HasAccessToken || Owners(props).Items.Count == 0)
                 Assert.True(props.SignIn());
             props.Channel.Name = "Vimeo out";
-            props.OwnerChoice = owner;
+            Owners(props).SelectedItem = owner;
             return props;
         }
+
+        static ComboBox Owners(Props props) => Ui.Find<ComboBox>(props, "cboStreamChannel");
 
         /// <summary>
         /// Acts on the stream info dialog once it shows with its events loaded, as a person would.
         /// </summary>
-        static void WhenPopupShows(Action<StreamPopup> act)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var popup = Application.OpenForms.OfType<StreamPopup>().FirstOrDefault(p => p.Visible && p.firstLoadEnd);
-                if (popup == null)
-                    return;
-                timer.Stop();
-                act(popup);
-            };
-            timer.Start();
-        }
+        static void WhenPopupShows(Action<StreamPopup> act) => Ui.WhenShown(act, p => p.firstLoadEnd);
 
         static void Fill(StreamPopup p, string eventTitle, string ingest, bool srtEncrypted = false, StreamInfoMode mode = StreamInfoMode.AskEveryTime)
         {
@@ -80,19 +56,32 @@ namespace Tests
         static Api.Event Find(Props props, string title) => props.Auth.GetAllEvents().data.FirstOrDefault(e => e.title == title);
 
         [Fact]
-        public void SignIn_OwnerChoiceListsAccountAndTeams_SignOutClearsIt() => OnUi(() =>
+        public void SignIn_OwnerChoiceListsAccountAndTeams_SignOutClearsIt() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
-            Assert.Equal(new[] { "Vimeo Tester (owner)", "Studio B (admin)", "Corner Shop (contributor)" }, props.Owners.Keys);
+            Assert.Equal(new[] { "Vimeo Tester (owner)", "Studio B (admin)", "Corner Shop (contributor)" }, Owners(props).Items.Cast<string>());
             Assert.Equal("vimeotester", props.Auth.Username);
             props.SignOut();
             Assert.False(props.Auth.HasAccessToken);
-            Assert.Empty(props.Owners);
+            Assert.Empty(Owners(props).Items);
             Assert.True(props.SignIn());
         });
 
         [Fact]
-        public void Start_AskEveryTime_NewEventOverRtmps_ShareLinkIsClipLink() => OnUi(() =>
+        public void SecondAdd_SignInButtonWithTheFirstFormsToken_SignsInAndKeepsTheToken() => Ui.Run(() =>
+        {
+            SignedIn(Host());
+            var second = new Props(new ChannelPropsArgs { AddinHost = Host(), ShowWizardOnLoad = true });
+            var button = Ui.Find<Button>(second, "btnAuthorize");
+            Assert.Equal("Sign in", button.Text);
+            Ui.Click(button);
+            Assert.Equal("vimeotester", second.Auth.Username);
+            Assert.Equal("Sign out", button.Text);
+            Assert.True(new Props(new ChannelPropsArgs { AddinHost = Host() }).Auth.LoadTokenAsync().GetAwaiter().GetResult());
+        });
+
+        [Fact]
+        public void Start_AskEveryTime_NewEventOverRtmps_ShareLinkIsClipLink() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var title = "New " + Guid.NewGuid().ToString("N");
@@ -107,7 +96,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_Srt_UrlCarriesStreamIdAndPassphrase_NoDelay() => OnUi(() =>
+        public void Start_Srt_UrlCarriesStreamIdAndPassphrase_NoDelay() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             props.Channel.Delay = 10;
@@ -124,7 +113,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_ExistingEvent_ChangedIsUpdated_UnchangedIsOnlyRead() => OnUi(() =>
+        public void Start_ExistingEvent_ChangedIsUpdated_UnchangedIsOnlyRead() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
@@ -141,7 +130,20 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_CancelInDialog_CancelsTheStart() => OnUi(() =>
+        public void Start_SavedEventDeletedOnTheSite_IsRefusedWithThePluginsMessage() => Ui.Run(() =>
+        {
+            var props = SignedIn(Host());
+            var ownerId = props.Auth.LoadOwnerId();
+            var ev = Api.CreateEvent(ownerId, "s", "Gone " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmps", false);
+            props.StreamAuth.SetPrestreamParams($"{{\"eventId\":\"{ev.Id}\",\"eventTitle\":\"{ev.title}\",\"streamTitle\":\"s\",\"ingestType\":\"rtmps\",\"streamInfoMode\":\"saveAsDefault\"}}");
+            Api.DeleteEvent(ownerId, ev.Id);
+            var args = new StartStreamArgs { Channel = props.Channel };
+            Assert.False(props.StreamAuth.GetRtmp(args));
+            Assert.StartsWith(props.GetLocalizedText("msgCreateEvent_APIError").Split('{')[0], args.Exception.Message);
+        });
+
+        [Fact]
+        public void Start_CancelInDialog_CancelsTheStart() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             WhenPopupShows(p => ((Button)p.CancelButton).PerformClick());
@@ -151,7 +153,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_SaveAsDefault_NoDialog_UsesSavedEventOverRtmp() => OnUi(() =>
+        public void Start_SaveAsDefault_NoDialog_UsesSavedEventOverRtmp() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var ev = Api.CreateEvent(props.Auth.LoadOwnerId(), "s", "Saved " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmp", false);
@@ -163,7 +165,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_OwnerWithoutLiveSubscription_IsRefused() => OnUi(() =>
+        public void Start_OwnerWithoutLiveSubscription_IsRefused() => Ui.Run(() =>
         {
             var props = SignedIn(Host(), "Corner Shop (contributor)");
             var args = new StartStreamArgs { Channel = props.Channel };
@@ -172,7 +174,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Stop_EndsTheEventOnlyWhenAutoEndIsSet() => OnUi(() =>
+        public void Stop_EndsTheEventOnlyWhenAutoEndIsSet() => Ui.Run(() =>
         {
             var autoEnd = typeof(Auth).GetField("_autoEndLiveEventOnStop", BindingFlags.NonPublic | BindingFlags.Static);
             var props = SignedIn(Host());
@@ -191,7 +193,7 @@ namespace Tests
         });
 
         [Fact]
-        public void BandwidthTest_CreatesThrowawayEvent_DeletedAfterwards() => OnUi(() =>
+        public void BandwidthTest_CreatesThrowawayEvent_DeletedAfterwards() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
@@ -204,7 +206,7 @@ namespace Tests
         });
 
         [Fact]
-        public void PrestreamParams_SavedEventShowsTheServiceTitles() => OnUi(() =>
+        public void PrestreamParams_SavedEventShowsTheServiceTitles() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();

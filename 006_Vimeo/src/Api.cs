@@ -208,8 +208,6 @@ namespace Vimeo
         public class AccessTokenResponse
         {
             public string access_token;
-            public string token_type;
-            public string scope;
 
             public string AccessToken => this.access_token;
         }
@@ -242,7 +240,6 @@ namespace Vimeo
 
         public class Team
         {
-            public string uri;
             public string permission_level;
             public bool can_create_live;
             public TeamData team_data;
@@ -258,7 +255,6 @@ namespace Vimeo
             public class TeamData
             {
                 public long owner_id;
-                public string name;
             }
 
             public class Owner
@@ -290,14 +286,12 @@ namespace Vimeo
 
             public class Clip
             {
-                public string uri;
                 public string link;
             }
         }
 
         public class Events
         {
-            public int total;
             public List<Event> data;
             public string error;
         }

@@ -115,9 +115,8 @@ namespace Vimeo
                     {
                         // The update runs in a try/finally, so the chosen titles, ingest type and
                         // event id are written back to the channel even when the update call
-                        // throws. If the update throws before it returns, eventObj is still null
-                        // when the finally block reads its Id.
-                        this.setPrestreamParams(eventTitle, streamTitle, ingestType, srtEncrypted, eventObj.Id, streamInfoMode);
+                        // throws; the chosen event id is kept then.
+                        this.setPrestreamParams(eventTitle, streamTitle, ingestType, srtEncrypted, eventObj?.Id ?? eventId, streamInfoMode);
                         streamArgs.SaveChannelChanges = true;
                     }
                 }

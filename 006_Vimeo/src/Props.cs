@@ -20,6 +20,7 @@ namespace Vimeo
 
         private readonly Button btnAuthorize = new Button();
         private Dictionary<string, string> owners = new Dictionary<string, string>();
+        private bool signedIn;
 
         public override Guid _serviceId => new Guid("6C1D5E0A-3F7B-4C52-9E1A-56A0D8B4F2C7");
 
@@ -109,7 +110,7 @@ namespace Vimeo
         /// </summary>
         private void showAccount()
         {
-            bool signedIn = this.Auth.HasAccessToken && !string.IsNullOrEmpty(this.Auth.Username);
+            this.signedIn = this.Auth.HasAccessToken && !string.IsNullOrEmpty(this.Auth.Username);
             this.txtUsername.Text = signedIn ? this.Auth.Username : this.GetLocalizedText("lblNotSignedIn", "Not signed in");
             this.btnAuthorize.Text = signedIn ? this.GetLocalizedText("lblDeauthorize", "Sign out") : this.GetLocalizedText("lblAuthorize", "Sign in");
             var channelOwner = this.Channel?.StreamChannel;
@@ -121,16 +122,7 @@ namespace Vimeo
                 this.cboStreamChannel.SelectedItem = this.owners.ContainsKey(channelOwner ?? "") ? channelOwner : this.owners.Keys.FirstOrDefault();
         }
 
-        /// <summary>
-        /// The owner choices as shown, name to owner id.
-        /// </summary>
-        internal IReadOnlyDictionary<string, string> Owners => this.owners;
-
-        internal string OwnerChoice
-        {
-            get => this.cboStreamChannel.SelectedItem as string;
-            set => this.cboStreamChannel.SelectedItem = value;
-        }
+        internal string OwnerChoice => this.cboStreamChannel.SelectedItem as string;
 
         private void ownerChosen()
         {
@@ -140,9 +132,12 @@ namespace Vimeo
             this.Auth.SaveOwnerId(this.Channel, this.owners[name]);
         }
 
+        /// <summary>
+        /// Acts on what the form shows: a token left by another form without its account signs in.
+        /// </summary>
         private void toggleAuthorization()
         {
-            if (this.Auth.HasAccessToken)
+            if (this.signedIn)
                 this.SignOut();
             else
                 this.SignIn();

@@ -41,9 +41,10 @@ namespace BriviRa.Xsplit.AddinFramework
         public virtual string GetLocalizedText(string key, string defaultText) => Localizer.GetLocalizedText(key, defaultText);
 
         /// <summary>
-        /// The monitor that the host polls while this output streams.
+        /// The monitor that the host polls while this output streams; the default one counts no
+        /// viewers, so it hides the count.
         /// </summary>
-        public virtual IStreamStat CreateStreamMonitor(string channelName) => new StreamMonitor();
+        public virtual IStreamStat CreateStreamMonitor(string channelName) => new StreamMonitor { HideViewerCount = true };
 
         public virtual bool SupportsAds => false;
     }

@@ -51,15 +51,17 @@ namespace BriviRa.Xsplit.AddinFramework
         /// <summary>
         /// Splits an encoder string "codecName&amp;key:value&amp;key:value…" into the codec name
         /// and its parameters, in their order. A key is everything before the last colon, so
-        /// "ex:preset:P4" gives key "ex:preset". When includeFilter is given, a parameter is kept
+        /// "ex:preset:P4" gives key "ex:preset". A first part that holds a colon is a parameter,
+        /// and the codec name is then empty. When includeFilter is given, a parameter is kept
         /// only if it returns true for (codecName, key).
         /// </summary>
         public static Dictionary<string, string> ParseEncoderParams(string codecString, out string codecName, Func<string, string, bool> includeFilter = null)
         {
             var result = new Dictionary<string, string>();
             var parts = (codecString ?? "").Split('&');
-            codecName = parts[0];
-            for (int i = 1; i < parts.Length; i++)
+            var first = parts[0].Contains(":") ? 0 : 1;
+            codecName = first == 0 ? "" : parts[0];
+            for (int i = first; i < parts.Length; i++)
             {
                 if (parts[i].Length == 0)
                     continue;

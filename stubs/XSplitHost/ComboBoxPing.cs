@@ -30,6 +30,18 @@ namespace XSplit.ControlLibrary
         }
 
         /// <summary>
+        /// The host draws each row with its ping; the stand-in draws the row's text.
+        /// </summary>
+        protected override void OnDrawItem(DrawItemEventArgs e)
+        {
+            e.DrawBackground();
+            if (e.Index >= 0)
+                TextRenderer.DrawText(e.Graphics, GetItemText(Items[e.Index]), e.Font, e.Bounds, e.ForeColor, TextFormatFlags.Left | TextFormatFlags.VerticalCenter);
+            e.DrawFocusRectangle();
+            base.OnDrawItem(e);
+        }
+
+        /// <summary>
         /// A dictionary as data source lists its pairs.
         /// </summary>
         public new object DataSource
