@@ -377,8 +377,6 @@ namespace ExampleHost
                 case "enable-mainmenu":
                     this.InvokeIfRequired(() => buttons.Enabled = args.Length == 0 || (bool)args[0]);
                     return null;
-                case "inputbox":
-                    return InputBox((string)args[0], (string)args[1], (string)args[2]);
                 case "getlanguage":
                     return "{}";
                 case "GetMixerRect":

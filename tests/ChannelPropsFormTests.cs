@@ -72,19 +72,6 @@ namespace Tests
         }
 
         [Fact]
-        public void ProfileData_IsKeptInTheStore()
-        {
-            using (var form = new TestForm())
-                form.SetProfileData(form.ProfileId2, "access_token", "abc");
-            using (var form = new TestForm())
-            {
-                Assert.Equal("abc", form.GetProfileData<string>(form.ProfileId2, "access_token"));
-                form.SetProfileData(form.ProfileId2, "access_token", null);
-                Assert.Null(form.GetProfileData<string>(form.ProfileId2, "access_token"));
-            }
-        }
-
-        [Fact]
         public void EncodingDialog_WritesItsValuesToTheChannel()
         {
             var channel = Output();

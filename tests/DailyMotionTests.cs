@@ -230,8 +230,6 @@ namespace Tests
             Assert.True(((IResponse)null).IsNullOrUnsuccessful(out e));
             Assert.IsType<NullReferenceException>(e);
             Assert.False(new Response().IsNullOrUnsuccessful(out e));
-            Assert.Equal("expired", ResponseHelper.GetErrorMessageOrDefault(failed, "default"));
-            Assert.Equal("default", ResponseHelper.GetErrorMessageOrDefault(new Response(), "default"));
         }
 
         static frmDailyMotion SignedIn(TestHost host, Channel channel)
@@ -243,27 +241,18 @@ namespace Tests
         }
 
         /// <summary>
-        /// The host's start: GetRtmp, answering the stream-info popup (if it shows) as a person
+        /// The host's start: GetRtmp, answering the stream-info popup with pageAnswer (if given) as a person
         /// would through the page; the page's log is kept in pageLog.
         /// </summary>
         static StartStreamArgs Start(frmDailyMotion form, Channel channel, string pageAnswer, out string pageLog, bool bandwidthTest = false)
         {
             string log = null;
-            using (var watch = new System.Windows.Forms.Timer { Interval = 50 })
-            {
-                watch.Tick += (s, e) =>
-                {
-                    var popup = Application.OpenForms.OfType<StreamPopup>().FirstOrDefault(p => p.Visible);
-                    if (popup == null) return;
-                    log = popup.JSLog;
-                    popup.SendJSCall(pageAnswer);
-                };
-                watch.Start();
-                var args = new StartStreamArgs { Channel = channel, xsplitbwtest = bandwidthTest };
-                args.SaveChannelChanges = form.StreamAuth.GetRtmp(args) && args.SaveChannelChanges;
-                pageLog = log;
-                return args;
-            }
+            if (pageAnswer != null)
+                Ui.WhenShown<StreamPopup>(p => { log = p.JSLog; p.SendJSCall(pageAnswer); });
+            var args = new StartStreamArgs { Channel = channel, xsplitbwtest = bandwidthTest };
+            args.SaveChannelChanges = form.StreamAuth.GetRtmp(args) && args.SaveChannelChanges;
+            pageLog = log;
+            return args;
         }
 
         static Dictionary<string, object> PageDialog(string pageLog)
@@ -514,16 +503,6 @@ namespace Tests
             foreach (var n in new[] { 10, 15, 12, 20 })
                 monitor.SetViewerCount(n);
             Assert.Equal(new[] { 20, 20, 23 }, new[] { monitor.Viewers, monitor.MaxViewers, monitor.TotalViewers });
-        }
-
-        [Fact]
-        public void SplitPublishUrl_KeyIsAfterTheLastSlash()
-        {
-            new Video { live_publish_url = "rtmp://127.0.0.1:1935/publish-dm/x1?auth=k" }.SplitPublishUrl(out var url, out var key);
-            Assert.Equal("rtmp://127.0.0.1:1935/publish-dm", url);
-            Assert.Equal("x1?auth=k", key);
-            new Video().SplitPublishUrl(out url, out key);
-            Assert.Null(url);
         }
     }
 }

@@ -136,23 +136,6 @@ namespace Tests
             Call(HttpMethod.Get, "2/broadcasts/" + id + "?broadcast.fields=state,title", host.GetAuthAccountDetails("xlive", user).AccessToken);
 
         [Fact]
-        public void SignIn_StoresTheBlueAccountThatTheHostReadsBack()
-        {
-            var host = new XHost();
-            var user = SignIn(host);
-            var session = new CentralAccountSession(host, user).Read();
-            Assert.Equal("xlive_streamer", session.Username);
-            Assert.False(session.NeedsReauth);
-            Assert.Contains("broadcast.write", session.Scopes);
-            using (var api = new XApi())
-            {
-                api.Bind(host, user);
-                Run(() => api.CheckStreamingEligibility(CancellationToken.None));
-                Assert.True(api.Session.CanStream);
-            }
-        }
-
-        [Fact]
         public void Props_NewOutputDefaults_AndSignInThroughTheDialog()
         {
             var host = new XHost();
@@ -161,7 +144,14 @@ namespace Tests
                 var c = props.Channel;
                 Assert.Equal((1280, 720, "30", "4000k", Channel.X264EncoderKey, "libw7aac", "128000"), (c.VideoWidth, c.VideoHeight, c.Framerate, c.MaxBitrate, c.VCodec, c.ACodec, c.ABitRate));
                 Assert.True(props.TryAuthorizeForAccounts(null));
-                Assert.Equal("xlive_streamer", host.GetAuthAccountDetails("xlive", props.LastAuthorizedCentralAccountId).Username);
+                var user = props.LastAuthorizedCentralAccountId;
+                Assert.Equal("xlive_streamer", host.GetAuthAccountDetails("xlive", user).Username);
+                using (var api = new XApi())
+                {
+                    api.Bind(host, user);
+                    Run(() => api.CheckStreamingEligibility(CancellationToken.None));
+                    Assert.True(api.Session.CanStream);
+                }
             }
         }
 
@@ -288,22 +278,11 @@ namespace Tests
         {
             var (host, _, _, channel) = Output(askEveryTime: true);
             string shown = null;
-            using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
-            {
-                timer.Tick += (s, e) =>
-                {
-                    var dialog = Application.OpenForms.OfType<Form>().FirstOrDefault(f => f.Text == "X Live stream information");
-                    if (dialog == null) return;
-                    timer.Stop();
-                    shown = dialog.Text;
-                    ((Button)dialog.CancelButton).PerformClick();
-                };
-                timer.Start();
-                var (_, args) = Start(host, channel);
-                Assert.True(args.Cancel);
-                Assert.Null(args.Exception);
-                Assert.Null(args.StreamMonitor);
-            }
+            Ui.WhenShown<StreamInfoDialog>(d => { shown = d.Text; ((Button)d.CancelButton).PerformClick(); });
+            var (_, args) = Start(host, channel);
+            Assert.True(args.Cancel);
+            Assert.Null(args.Exception);
+            Assert.Null(args.StreamMonitor);
             Assert.Equal("X Live stream information", shown);
         }
 

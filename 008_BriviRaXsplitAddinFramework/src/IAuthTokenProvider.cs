@@ -1,6 +1,3 @@
-using System.Threading;
-using System.Threading.Tasks;
-
 namespace BriviRa.Xsplit.AddinFramework
 {
     /// <summary>
@@ -9,10 +6,5 @@ namespace BriviRa.Xsplit.AddinFramework
     /// </summary>
     public interface IAuthTokenProvider
     {
-        /// <summary>
-        /// Trades a refresh token for new tokens; the result carries the tokens, their expiry and
-        /// scopes. Throws InvalidOperationException when the service refuses the refresh token.
-        /// </summary>
-        Task<AuthAccountDetails> RefreshAsync(string refreshToken, CancellationToken ct);
     }
 }

@@ -19,7 +19,7 @@ public static class DailymotionService
 
     class Account
     {
-        public string Id, Username, Status = "active";
+        public string Id, Username;
         public bool CanCreateLive = true;
     }
 
@@ -34,7 +34,6 @@ public static class DailymotionService
         public string Id, Owner, Title, Channel, Mode = "live", Auth;
         public bool Private, Published = true, AutoRecord;
         public DateTime Created = DateTime.UtcNow;
-        public DateTime? AdBreakEnd;
         public readonly List<DateTime> Visits = new();
         public string StreamKey => Id + "?auth=" + Auth;
     }
@@ -74,12 +73,11 @@ public static class DailymotionService
             videos.Add(new Video { Id = "x" + Random(3), Owner = community.Username, Title = "Community live", Channel = "videogames", Auth = Random(8) });
         }
 
-        app.MapGet("/dailymotion/admin/login", (string username, string status, bool? can_create_live) =>
+        app.MapGet("/dailymotion/admin/login", (string username, bool? can_create_live) =>
         {
             lock (gate)
             {
                 var a = AccountFor(username);
-                if (status != null) a.Status = status;
                 if (can_create_live != null) a.CanCreateLive = can_create_live.Value;
                 siteUser = username;
                 return Results.Text("signed in to the site as " + username);
@@ -162,7 +160,7 @@ public static class DailymotionService
 
         app.MapGet("/dailymotion/api/user/me", (HttpContext ctx) => Authorized(ctx, a => Results.Json(Pick(ctx, new Dictionary<string, object>
         {
-            ["id"] = a.Id, ["username"] = a.Username, ["screenname"] = a.Username, ["status"] = a.Status,
+            ["id"] = a.Id, ["username"] = a.Username, ["screenname"] = a.Username, ["status"] = "active",
             ["can_create_live"] = a.CanCreateLive, ["type"] = "user", ["limits"] = new { videos = 100 },
         }))));
 
@@ -220,19 +218,8 @@ public static class DailymotionService
             var f = await ctx.Request.ReadFormAsync();
             return Authorized(ctx, a => Owned(id, a, v =>
             {
-                var access = new Dictionary<string, string>();
-                if (int.TryParse(f["live_launch_ad_break"], out var ads))
-                {
-                    if (Push.IsLive(v.StreamKey) && (v.AdBreakEnd == null || v.AdBreakEnd < DateTime.UtcNow))
-                        v.AdBreakEnd = DateTime.UtcNow.AddSeconds(30 * Math.Clamp(ads, 1, 10));
-                    else
-                        access["message"] = Push.IsLive(v.StreamKey) ? "An ad break is already running" : "The video is not on air";
-                }
                 Apply(v, f);
-                var reply = Fields(ctx, v, true, f);
-                if (reply.ContainsKey("access_error")) reply["access_error"] = access;
-                if (reply.ContainsKey("live_ad_break_end_time") && access.Count > 0) reply["live_ad_break_end_time"] = null;
-                return Results.Json(reply);
+                return Results.Json(Fields(ctx, v, true, f));
             }), f["access_token"]);
         });
 
@@ -298,7 +285,6 @@ public static class DailymotionService
                 ["North America"] = $"rtmp://127.0.0.1:{Push.Port}/publish-dm-na",
             },
             ["audience"] = live ? v.Visits.Count(t => t > DateTime.UtcNow.AddMinutes(-1)) : 0,
-            ["live_ad_break_end_time"] = v.AdBreakEnd > DateTime.UtcNow ? new DateTimeOffset(v.AdBreakEnd.Value).ToUnixTimeSeconds() : null,
         };
         if (owner && v.Mode == "live")
             all["live_publish_url"] = $"rtmp://127.0.0.1:{Push.Port}/publish-dm/{v.StreamKey}";

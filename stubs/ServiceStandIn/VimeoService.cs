@@ -234,9 +234,5 @@ public static class VimeoService
 
         app.MapDelete("/vimeo/users/{owner:long}/live_events/{id:long}", (HttpRequest req, long owner, long id) =>
             Find(req, owner, id, out var error) is LiveEvent e && events.TryRemove(e.Id, out _) ? Results.NoContent() : error);
-
-        // The event's share page.
-        app.MapGet("/vimeo/event/{id:long}", (HttpRequest req, long id) =>
-            events.TryGetValue(id, out var e) ? Results.Text($"{e.Title}: {EventJson(req, e)["status"]}") : Error(404, "The live event couldn't be found."));
     }
 }

@@ -18,9 +18,7 @@ public static class XService
     sealed class Source { public string Id, UserId, Name, Region, Key; }
     sealed class Broadcast
     {
-        public string Id, UserId, SourceId, Region, State = "NOT_STARTED", Title, Locale;
-        public bool LowLatency, ShouldNotTweet;
-        public int ChatOption;
+        public string Id, UserId, SourceId, State = "NOT_STARTED", Title;
         public long CreatedAtMs;
     }
 
@@ -32,7 +30,6 @@ public static class XService
     static readonly List<Broadcast> broadcasts = new();
     static readonly string[] regions = { "ap-south-1", "ap-northeast-2", "ap-southeast-1", "ap-southeast-2", "ap-northeast-1",
         "eu-central-1", "eu-west-1", "eu-west-3", "sa-east-1", "us-east-1", "us-west-1", "us-west-2" };
-    static readonly string[] terminal = { "ENDED", "CANCELED", "TIMED_OUT" };
     static User browserUser;
 
     static string Setting(string name, string def) => Environment.GetEnvironmentVariable(name) is { Length: > 0 } v ? v : def;
@@ -157,9 +154,9 @@ public static class XService
             return Results.Json(new JsonObject { ["data"] = data });
         });
 
-        // The recommended region comes from a regional address that this one redirects to.
+        // The recommended region comes from a regional address that this one redirects to; here
+        // that address is plain http, which the plug-in does not follow.
         api.MapGet("/region", (HttpContext c) => Results.Redirect(c.Request.Scheme + "://" + c.Request.Host + "/x/2/region/nearest", false, true));
-        api.MapGet("/region/nearest", () => Results.Json(new JsonObject { ["region"] = Setting("XLIVE_STANDIN_REGION", "us-east-1") }));
 
         api.MapGet("/users/{user}/sources", (string user) =>
         {
@@ -190,8 +187,7 @@ public static class XService
             {
                 var source = sources.FirstOrDefault(s => s.Id == (string)body["source_id"] && s.UserId == user);
                 if (source == null) return Error(400, "Invalid Request", "Unknown source_id.");
-                var b = new Broadcast { Id = Random(9), UserId = user, SourceId = source.Id, Region = (string)body["region"] ?? source.Region,
-                    LowLatency = (bool?)body["is_low_latency"] ?? false, CreatedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
+                var b = new Broadcast { Id = Random(9), UserId = user, SourceId = source.Id, CreatedAtMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() };
                 broadcasts.Add(b);
                 return Results.Json(new JsonObject { ["broadcast"] = new JsonObject { ["id"] = b.Id, ["state"] = b.State } });
             }
@@ -210,8 +206,7 @@ public static class XService
                         if (source == null || !Push.IsLive(source.Key)) return Error(409, "Conflict", "The source is not receiving video.");
                         var title = (string)body["title"];
                         if (string.IsNullOrWhiteSpace(title) || title.Length > 280) return Error(400, "Invalid Request", "The title must have 1 to 280 characters.");
-                        b.Title = title; b.Locale = (string)body["locale"]; b.ChatOption = (int?)body["chat_option"] ?? 2;
-                        b.ShouldNotTweet = (bool?)body["should_not_tweet"] ?? false; b.State = "RUNNING";
+                        b.Title = title; b.State = "RUNNING";
                         return Results.Json(new JsonObject { ["broadcast"] = new JsonObject { ["id"] = b.Id, ["state"] = b.State } });
                     case "END":
                         if (b.State != "RUNNING") return Error(409, "Conflict", "The broadcast is not running.");

@@ -41,7 +41,6 @@ namespace XSplit.Localization.Localize
             { "btnAuthorize", "Authorize" },
             { "lblDeauthorize", "Sign out" },
             { "lblClickAuthorize", "Click Authorize to sign in" },
-            { "lblNumAds", "Number of ads (1-10):" },
             { "BwTester_Autosel", "Selecting the best server automatically" },
         };
 

@@ -37,9 +37,6 @@ namespace XSplit.ControlLibrary
             {
                 case MessageBoxButtons.OKCancel: return new[] { DialogResult.OK, DialogResult.Cancel };
                 case MessageBoxButtons.YesNo: return new[] { DialogResult.Yes, DialogResult.No };
-                case MessageBoxButtons.YesNoCancel: return new[] { DialogResult.Yes, DialogResult.No, DialogResult.Cancel };
-                case MessageBoxButtons.RetryCancel: return new[] { DialogResult.Retry, DialogResult.Cancel };
-                case MessageBoxButtons.AbortRetryIgnore: return new[] { DialogResult.Abort, DialogResult.Retry, DialogResult.Ignore };
                 default: return new[] { DialogResult.OK };
             }
         }
