@@ -1,5 +1,7 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Collections.Specialized;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -31,9 +33,10 @@ namespace Tests
         /// <summary>
         /// Signs in to the stand-in as a browser would and keeps the tokens.
         /// </summary>
-        static string SignInDirect()
+        static string SignInDirect() => refreshToken ?? (refreshToken = NewSignIn());
+
+        static string NewSignIn()
         {
-            if (refreshToken != null) return refreshToken;
             var request = (HttpWebRequest)WebRequest.Create(Accounts + "/auth?redirect_uri=http://127.0.0.1:9/");
             request.AllowAutoRedirect = false;
             string code;
@@ -44,7 +47,7 @@ namespace Tests
                 web.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
                 var token = Json.Deserialize<Dictionary<string, object>>(web.UploadString(Accounts + "/token", "grant_type=authorization_code&code=" + code));
                 accessToken = (string)token["access_token"];
-                return refreshToken = (string)token["refresh_token"];
+                return (string)token["refresh_token"];
             }
         }
 
@@ -57,6 +60,16 @@ namespace Tests
                 return Json.Deserialize<Dictionary<string, object>>(body == null ? web.DownloadString(Api + path) : web.UploadString(Api + path, method, Json.Serialize(body)));
             }
         }
+
+        /// <summary>
+        /// The first item that the stand-in lists at the path.
+        /// </summary>
+        static object Item(string path) => ((ArrayList)Call("GET", path, null)["items"])[0];
+
+        /// <summary>
+        /// The value at a dotted path of deserialized JSON.
+        /// </summary>
+        static object At(object json, string path) => path.Split('.').Aggregate(json, (o, key) => ((Dictionary<string, object>)o)[key]);
 
         static string Iso(double daysFromNow) => DateTime.UtcNow.AddDays(daysFromNow).ToString("yyyy-MM-ddTHH:mm:ssZ");
 
@@ -122,22 +135,6 @@ namespace Tests
             return ((System.Collections.ArrayList)p["liveEvents"]).Cast<Dictionary<string, object>>().ToArray();
         }
 
-        /// <summary>
-        /// Runs the action on the first open form of type T once the UI thread is idle.
-        /// </summary>
-        static void WhenOpen<T>(Action<T> action) where T : Form
-        {
-            var timer = new Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
-                if (form == null) return;
-                timer.Dispose();
-                action(form);
-            };
-            timer.Start();
-        }
-
         [Fact]
         public void SignIn_ThroughBrowserStandIn_ThenSignOut()
         {
@@ -150,15 +147,45 @@ namespace Tests
         }
 
         [Fact]
-        public void Start_DialogListsBroadcasts_AnswerSavedInStreamInfo_OutputAddressUsed()
+        public void Start_NewEvent_CreatesABroadcastBoundToANewStream_AndStreamsToIt()
+        {
+            var thumbnail = Path.GetTempFileName();
+            File.WriteAllBytes(thumbnail, new byte[] { 1, 2, 3 });
+            var output = Output();
+            Ui.WhenShown<StreamPopup2>(p => p.SendJSCall("start-broadcast id=new&title=Launch&tags=a%2Cb&category=17&privacy=unlisted"
+                + "&latencyPreference=low&ingestionType=srt&thumbnailFilePath=" + Uri.EscapeDataString(thumbnail)));
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.True(output.oauth.GetRtmp(args));
+
+            var id = (string)Json.Deserialize<Dictionary<string, object>>(output.Channel.StreamInfo)["Id"];
+            var broadcast = Item("/liveBroadcasts?part=snippet,status,contentDetails&id=" + id);
+            Assert.Equal("Launch", At(broadcast, "snippet.title"));
+            Assert.Equal("unlisted", At(broadcast, "status.privacyStatus"));
+            Assert.Equal("low", At(broadcast, "contentDetails.latencyPreference"));
+            var stream = Item("/liveStreams?part=cdn&id=" + At(broadcast, "contentDetails.boundStreamId"));
+            Assert.Equal("srt", At(stream, "cdn.ingestionType"));
+            Assert.Equal(At(stream, "cdn.ingestionInfo.ingestionAddress"), args.RtmpUrl);
+            Assert.Equal(At(stream, "cdn.ingestionInfo.streamName"), args.StreamName);
+            Assert.Equal("https://www.youtube.com/watch?v=" + id, args.ShareLink);
+            var video = Item("/videos?part=snippet&id=" + id);
+            Assert.Equal(new[] { "a", "b" }, ((ArrayList)At(video, "snippet.tags")).Cast<string>());
+            Assert.Equal("17", At(video, "snippet.categoryId"));
+            using (var web = new WebClient())
+                Assert.Equal(new byte[] { 1, 2, 3 }, web.DownloadData((string)At(video, "snippet.thumbnails.default.url")));
+        }
+
+        [Fact]
+        public void Start_ExistingBroadcast_IsUpdatedAndItsStreamUsed()
         {
             var output = Output();
-            var upcoming = Broadcast("Upcoming show", -1, scheduledDays: 2);
+            string key = null;
+            var upcoming = Broadcast("Upcoming show", -1, scheduledDays: 2, streamDays: -1, withKey: k => key = k);
             string log = null;
-            WhenOpen<StreamPopup2>(p =>
+            Ui.WhenShown<StreamPopup2>(p =>
             {
                 log = p.JSLog;
-                p.SendJSCall("start-broadcast id=" + upcoming + "&title=My%20show&tags=a%2Cb&category=20&privacy=unlisted&latencyPreference=low&enableDvr=true&streamInfoMode=saveAsDefault");
+                p.SendJSCall("start-broadcast id=" + upcoming + "&title=My%20show&category=20&privacy=unlisted&useBackupServer=true&streamInfoMode=saveAsDefault");
             });
             var args = new StartStreamArgs { Channel = output.Channel };
 
@@ -167,16 +194,14 @@ namespace Tests
             Assert.Contains("\"id\":\"new\"", log);
             Assert.Contains("\"id\":\"" + upcoming + "\"", log);
             Assert.Contains("{\"id\":20,\"title\":\"Gaming\"}", log);
-            Assert.False(args.Cancel);
-            Assert.Equal("rtmp://127.0.0.1/live2", args.RtmpUrl);
-            Assert.Equal("key-1", args.StreamName);
+            var broadcast = Item("/liveBroadcasts?part=snippet,status,contentDetails&id=" + upcoming);
+            Assert.Equal("My show", At(broadcast, "snippet.title"));
+            Assert.Equal("unlisted", At(broadcast, "status.privacyStatus"));
+            var stream = Item("/liveStreams?part=cdn&id=" + At(broadcast, "contentDetails.boundStreamId"));
+            Assert.Equal(key, args.StreamName);
+            Assert.Equal(At(stream, "cdn.ingestionInfo.backupIngestionAddress"), args.RtmpUrl);
             var info = Json.Deserialize<Dictionary<string, object>>(output.Channel.StreamInfo);
             Assert.Equal(upcoming, info["Id"]);
-            Assert.Equal("My show", info["Title"]);
-            Assert.Equal("a,b", info["Tags"]);
-            Assert.Equal("unlisted", info["Privacy"]);
-            Assert.Equal("low", info["LatencyPreference"]);
-            Assert.Equal(true, info["EnableDvr"]);
             Assert.Equal("saveAsDefault", info["streamInfoMode"]);
         }
 
@@ -184,7 +209,7 @@ namespace Tests
         public void Start_CloseDialog_CancelsTheStart()
         {
             var output = Output();
-            WhenOpen<StreamPopup2>(p => p.SendJSCall("close-dialog"));
+            Ui.WhenShown<StreamPopup2>(p => p.SendJSCall("close-dialog"));
             var args = new StartStreamArgs { Channel = output.Channel };
 
             Assert.False(output.oauth.GetRtmp(args));
@@ -202,6 +227,21 @@ namespace Tests
             Assert.False(output.oauth.GetRtmp(args));
             Assert.IsType<BriviRa.StreamingSdk.ShowMessageException>(args.Exception);
             Assert.Null(args.RtmpUrl);
+        }
+
+        [Fact]
+        public void Start_RevokedSignIn_RefusedWithMessageBeforeTheDialog()
+        {
+            var host = Host();
+            var output = Output(host, signedIn: false);
+            output.Channel.Password = NewSignIn();
+            using (var web = new WebClient())
+                web.UploadValues(Accounts + "/revoke?token=" + output.Channel.Password, new NameValueCollection());
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.False(output.oauth.GetRtmp(args));
+            Assert.Equal("The sign-in has expired or is no longer valid. Please sign in again.", args.Exception.Message);
+            Assert.DoesNotContain("GetMixerRect", host.Calls);
         }
 
         [Fact]
@@ -223,7 +263,7 @@ namespace Tests
             var file = Path.GetTempFileName();
             File.WriteAllBytes(file, new byte[2097153]);
             string message = null;
-            WhenOpen<frmMessageBox>(box => { message = box.Controls.Find("message", true)[0].Text; box.Close(); });
+            Ui.WhenShown<frmMessageBox>(box => { message = box.Controls.Find("message", true)[0].Text; box.Close(); });
             Popup(Output(Host(file)), (popup, args) =>
             {
                 popup.SendJSCall("browse-button-clicked");

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -11,6 +13,7 @@ using BriviRa.StreamingSdk;
 using BriviRa.Xsplit.AddinFramework;
 using BriviRa.Xsplit.AddinFramework.Classes;
 using Google.Apis.YouTube.v3;
+using Google.Apis.YouTube.v3.Data;
 using XSplit.ControlLibrary;
 using XSplit.ControlLibrary.Extensions;
 using YouTubeLive.Api;
@@ -20,8 +23,9 @@ namespace YouTubeLive
 {
     /// <summary>
     /// Sign-in to YouTube (OAuth 2 code flow through the system browser and a local callback) and
-    /// the start of a YouTube Live output: the broadcast dialog, then the output's own address and
-    /// key. The refresh token is kept as the output's password.
+    /// the start of a YouTube Live output: the broadcast dialog, then the answer's broadcast set up
+    /// at YouTube and its bound stream's address and key. The refresh token is kept as the
+    /// output's password.
     /// </summary>
     public class oAuthYouTubeLive : StreamAuth
     {
@@ -36,15 +40,15 @@ namespace YouTubeLive
         /// </summary>
         internal static bool LogApiTimes = StaticClass.CheckConfig("YTLOGAPITIMES", "ytlogapitimes", false);
 
-        readonly frmYouTubeLive parent;
-        string accessToken;
-        DateTime accessExpires;
-        YouTubeClient ytClient;
-        IDictionary<string, string> ytCategories;
+        readonly frmYouTubeLive _parent;
+        string _accessToken;
+        DateTime _accessExpires;
+        YouTubeClient _ytClient;
+        IDictionary<string, string> _ytCategories;
 
         public oAuthYouTubeLive(frmYouTubeLive parent)
         {
-            this.parent = parent;
+            _parent = parent;
         }
 
         public bool IsSignedIn => !string.IsNullOrEmpty(Channel?.Password);
@@ -56,19 +60,19 @@ namespace YouTubeLive
         {
             get
             {
-                if (accessToken == null || DateTime.UtcNow >= accessExpires)
-                    RequestToken(new NameValueCollection { { "grant_type", "refresh_token" }, { "refresh_token", Channel.Password } });
-                if (ytClient == null)
-                    ytClient = new YouTubeClient(new YouTubeService(ApiBase, accessToken));
-                ytClient.Service.AccessToken = accessToken;
-                return ytClient;
+                if (_accessToken == null || DateTime.UtcNow >= _accessExpires)
+                    RefreshToken();
+                if (_ytClient == null)
+                    _ytClient = new YouTubeClient(new YouTubeService(ApiBase, _accessToken));
+                _ytClient.Service.AccessToken = _accessToken;
+                return _ytClient;
             }
         }
 
         /// <summary>
         /// The video categories, title to id; read once.
         /// </summary>
-        public IDictionary<string, string> YTCategories => ytCategories ?? (ytCategories = YTClient.GetVideoCategories("US"));
+        public IDictionary<string, string> YTCategories => _ytCategories ?? (_ytCategories = YTClient.GetVideoCategories("US"));
 
         internal static bool IsNewLiveEventId(string id) => string.IsNullOrEmpty(id) || id == StreamPopup2.NewLiveEventId;
 
@@ -151,9 +155,28 @@ namespace YouTubeLive
             }
             catch (WebException ex) { Utils.LogException(ex, "YouTube sign-out"); }
             Channel.Password = null;
-            accessToken = null;
-            ytClient = null;
-            ytCategories = null;
+            _accessToken = null;
+            _ytClient = null;
+            _ytCategories = null;
+        }
+
+        void RefreshToken() => RequestToken(new NameValueCollection { { "grant_type", "refresh_token" }, { "refresh_token", Channel.Password } });
+
+        /// <summary>
+        /// False when YouTube refuses the refresh token: revoked, or no longer valid.
+        /// </summary>
+        bool TryRefreshToken()
+        {
+            try
+            {
+                RefreshToken();
+                return true;
+            }
+            catch (WebException ex) when (ex.Response != null)
+            {
+                Utils.LogException(ex, "YouTube token refresh");
+                return false;
+            }
         }
 
         /// <summary>
@@ -167,39 +190,108 @@ namespace YouTubeLive
             using (var web = new WebClient())
                 json = Encoding.UTF8.GetString(web.UploadValues(AccountsBase + "/token", form));
             var token = Utils.FromJson<Dictionary<string, object>>(json);
-            accessToken = (string)token["access_token"];
-            accessExpires = DateTime.UtcNow.AddSeconds(Convert.ToInt32(token["expires_in"]) - 60);
+            _accessToken = (string)token["access_token"];
+            _accessExpires = DateTime.UtcNow.AddSeconds(Convert.ToInt32(token["expires_in"]) - 60);
             return token.TryGetValue("refresh_token", out var refresh) ? (string)refresh : null;
         }
 
         /// <summary>
-        /// At start the broadcast dialog comes first (signed in only); its answer is saved in the
-        /// output's stream info. Cancel stops the start; otherwise the output's own address and
-        /// key are used.
+        /// At start the sign-in is checked and the broadcast dialog comes first, unless its answer
+        /// is kept as the default; the answer is saved in the output's stream info. Cancel stops
+        /// the start; otherwise the answer's broadcast is set up at YouTube and the start streams
+        /// to its bound stream. The bandwidth test uses the output's own address and key.
         /// </summary>
         public override bool GetRtmp(StartStreamArgs streamArgs)
         {
-            if (!streamArgs.xsplitbwtest && !streamArgs.SuppressPrestreamDialog)
+            if (streamArgs.xsplitbwtest)
+                return base.GetRtmp(streamArgs);
+            if (!IsSignedIn || !TryRefreshToken())
             {
-                if (!IsSignedIn)
-                {
-                    streamArgs.Exception = new ShowMessageException(parent.GetLocalizedText("msgAuthExpiredOrInvalid"));
-                    return false;
-                }
-                if (showPrestreamDialog(streamArgs) != DialogResult.OK)
-                {
-                    streamArgs.Cancel = true;
-                    return false;
-                }
-                streamArgs.SaveChannelChanges = true;
+                streamArgs.Exception = new ShowMessageException(_parent.GetLocalizedText("msgAuthExpiredOrInvalid"));
+                return false;
             }
-            return base.GetRtmp(streamArgs);
+            if (!streamArgs.SuppressPrestreamDialog
+                && StreamInfoModeHelper.ParseJsOrDefault(SavedInfo.streamInfoMode) != StreamInfoMode.SaveAsDefault
+                && showPrestreamDialog(streamArgs) != DialogResult.OK)
+            {
+                streamArgs.Cancel = true;
+                return false;
+            }
+            var info = SavedInfo;
+            SetUpBroadcast(info, streamArgs);
+            Channel.StreamInfo = Utils.ToJson(info);
+            streamArgs.SaveChannelChanges = true;
+            return true;
+        }
+
+        PrestreamInfo SavedInfo => string.IsNullOrEmpty(Channel.StreamInfo) ? new PrestreamInfo() : Utils.FromJson<PrestreamInfo>(Channel.StreamInfo);
+
+        /// <summary>
+        /// Inserts the answer's broadcast ("new event") or updates the chosen one, binds it to a
+        /// stream when it has none, and gives its video the tags, category and thumbnail. The
+        /// broadcast's id goes into the answer; the stream's address (or backup address) and name
+        /// and the watch address go into the arguments.
+        /// </summary>
+        void SetUpBroadcast(PrestreamInfo info, StartStreamArgs streamArgs)
+        {
+            var client = YTClient;
+            var isNew = IsNewLiveEventId(info.Id);
+            var broadcast = isNew
+                ? new LiveBroadcast
+                {
+                    Snippet = new LiveBroadcastSnippet { ScheduledStartTimeRaw = DateTime.UtcNow.ToString("o") },
+                    Status = new LiveBroadcastStatus(),
+                    ContentDetails = new LiveBroadcastContentDetails { MonitorStream = new MonitorStreamInfo() },
+                }
+                : client.GetLiveBroadcast(info.Id) ?? throw new ShowMessageException("The broadcast " + info.Id + " is no longer on YouTube.");
+            broadcast.Snippet.Title = info.Title;
+            broadcast.Snippet.Description = info.Description;
+            if (DateTime.TryParse(info.DateEnd, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeLocal, out var end))
+                broadcast.Snippet.ScheduledEndTimeRaw = end.ToUniversalTime().ToString("o");
+            broadcast.Status.PrivacyStatus = info.Privacy;
+            var details = broadcast.ContentDetails;
+            details.LatencyPreference = info.LatencyPreference;
+            details.EnableDvr = info.EnableDvr;
+            details.Projection = info.Enable360Video ? "360" : "rectangular";
+            details.EnableAutoStart = !info.ManualTransition;
+            details.MonitorStream.EnableMonitorStream = info.ManualTransition;
+            details.EnableAutoStop = info.AutoEndLive;
+            details.ClosedCaptionsType = info.EnableClosedCaption ? "closedCaptionsEmbedded" : "closedCaptionsDisabled";
+            broadcast = isNew ? client.InsertLiveBroadcast(broadcast) : client.UpdateLiveBroadcast(broadcast);
+
+            var streamId = broadcast.ContentDetails.BoundStreamId;
+            var stream = string.IsNullOrEmpty(streamId) ? null : client.GetLiveStreams(new[] { streamId })?.FirstOrDefault();
+            if (stream == null)
+            {
+                stream = client.InsertLiveStream(info.Title, info.IngestionType ?? "rtmp");
+                client.BindLiveBroadcast(broadcast.Id, stream.Id);
+            }
+
+            client.UpdateVideo(new Video
+            {
+                Id = broadcast.Id,
+                Snippet = new VideoSnippet
+                {
+                    Title = info.Title,
+                    Description = info.Description,
+                    Tags = (info.Tags ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToList(),
+                    CategoryId = string.IsNullOrEmpty(info.Category) ? null : info.Category,
+                },
+            });
+            if (!string.IsNullOrEmpty(info.ThumbnailFile))
+                client.SetThumbnail(broadcast.Id, info.ThumbnailFile);
+
+            info.Id = broadcast.Id;
+            var ingestion = stream.Cdn.IngestionInfo;
+            streamArgs.RtmpUrl = info.UseBackupServer ? ingestion.BackupIngestionAddress : ingestion.IngestionAddress;
+            streamArgs.StreamName = ingestion.StreamName;
+            streamArgs.ShareLink = "https://www.youtube.com/watch?v=" + broadcast.Id;
         }
 
         internal DialogResult showPrestreamDialog(StartStreamArgs streamArgs)
         {
-            var info = string.IsNullOrEmpty(Channel.StreamInfo) ? new PrestreamInfo() : Utils.FromJson<PrestreamInfo>(Channel.StreamInfo);
-            var frm = (Form)parent.Host.CallFunction2("getmainform");
+            var info = SavedInfo;
+            var frm = (Form)_parent.Host.CallFunction2("getmainform");
             var dialogRes = DialogResult.None;
             StreamPopup2 popup = null;
             try
@@ -207,7 +299,7 @@ namespace YouTubeLive
                 frm.InvokeIfRequired(() =>
                 {
                     var url = CefControl.GetResourceFileContent(typeof(StreamPopup2).Assembly, "prestream_dialog_youtube.html", true);
-                    popup = new StreamPopup2(url, parent)
+                    popup = new StreamPopup2(url, _parent)
                     {
                         Id = info.Id,
                         Title = info.Title,
@@ -238,7 +330,7 @@ namespace YouTubeLive
                     Thread.Sleep(10);
                 }
 
-                var owner = parent.Visible ? (Form)parent : frm;
+                var owner = _parent.Visible ? (Form)_parent : frm;
                 owner.InvokeIfRequired(() => dialogRes = popup.ShowDialog(owner));
 
                 if (dialogRes == DialogResult.OK)

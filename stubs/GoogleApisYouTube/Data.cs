@@ -1,5 +1,5 @@
 // Stand-in for the Google.Apis.YouTube.v3.Data resource classes: the fields that the YouTube Live
-// plug-in reads, named as in the API's JSON.
+// plug-in reads and sends, named as in the API's JSON.
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -43,6 +43,9 @@ namespace Google.Apis.YouTube.v3.Data
         [JsonProperty("latencyPreference")] public string LatencyPreference { get; set; }
         [JsonProperty("projection")] public string Projection { get; set; }
         [JsonProperty("monitorStream")] public MonitorStreamInfo MonitorStream { get; set; }
+        [JsonProperty("enableAutoStart")] public bool? EnableAutoStart { get; set; }
+        [JsonProperty("enableAutoStop")] public bool? EnableAutoStop { get; set; }
+        [JsonProperty("closedCaptionsType")] public string ClosedCaptionsType { get; set; }
     }
 
     public class MonitorStreamInfo
@@ -59,12 +62,23 @@ namespace Google.Apis.YouTube.v3.Data
 
     public class LiveStreamSnippet
     {
+        [JsonProperty("title")] public string Title { get; set; }
         [JsonProperty("publishedAt")] public string PublishedAtRaw { get; set; }
     }
 
     public class CdnSettings
     {
         [JsonProperty("ingestionType")] public string IngestionType { get; set; }
+        [JsonProperty("resolution")] public string Resolution { get; set; }
+        [JsonProperty("frameRate")] public string FrameRate { get; set; }
+        [JsonProperty("ingestionInfo")] public IngestionInfo IngestionInfo { get; set; }
+    }
+
+    public class IngestionInfo
+    {
+        [JsonProperty("streamName")] public string StreamName { get; set; }
+        [JsonProperty("ingestionAddress")] public string IngestionAddress { get; set; }
+        [JsonProperty("backupIngestionAddress")] public string BackupIngestionAddress { get; set; }
     }
 
     public class Video
@@ -75,6 +89,8 @@ namespace Google.Apis.YouTube.v3.Data
 
     public class VideoSnippet
     {
+        [JsonProperty("title")] public string Title { get; set; }
+        [JsonProperty("description")] public string Description { get; set; }
         [JsonProperty("tags")] public IList<string> Tags { get; set; }
         [JsonProperty("categoryId")] public string CategoryId { get; set; }
     }

@@ -1,9 +1,10 @@
 // Stand-in for YouTube's sign-in (OAuth 2 code flow) and the YouTube Data API calls that the
 // YouTube Live plug-in makes, under /youtube. One channel; it keeps its live broadcasts and live
 // streams in memory (a persistent "default" broadcast bound to a default stream from the start,
-// others inserted through the API) and answers the lists from them. A broadcast is live while the
-// example host pushes its bound stream's key (Push.IsLive). The insert calls keep a publishedAt
-// that the caller sends, so entries of any age can be set up.
+// others inserted through the API and updated, bound and given a thumbnail) and answers the lists
+// from them. A broadcast is live while the example host pushes its bound stream's key
+// (Push.IsLive). The insert calls keep a publishedAt that the caller sends, so entries of any age
+// can be set up.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -15,9 +16,11 @@ public static class YouTubeService
     class Broadcast
     {
         public string Id, Title, Description, CategoryId = "20", PublishedAt, ScheduledStart, ScheduledEnd;
-        public string Privacy = "private", BoundStreamId, LatencyPreference = "normal", Projection = "rectangular";
+        public string Privacy = "private", BoundStreamId, LatencyPreference = "normal", Projection = "rectangular", ClosedCaptionsType = "closedCaptionsDisabled";
         public List<string> Tags = new();
         public bool Persistent, EnableDvr = true, EnableEmbed = true, RecordFromStart = true, EnableMonitorStream = true, EnableLowLatency;
+        public bool EnableAutoStart, EnableAutoStop;
+        public byte[] Thumbnail;
     }
 
     class LiveStream
@@ -101,25 +104,16 @@ public static class YouTubeService
 
         api.MapPost("/liveBroadcasts", async (HttpRequest req) =>
         {
-            var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
-            var s = body?["snippet"];
-            var c = body?["contentDetails"];
-            var b = new Broadcast
-            {
-                Id = Random(11),
-                Title = (string)s?["title"] ?? "",
-                Description = (string)s?["description"] ?? "",
-                PublishedAt = (string)s?["publishedAt"] ?? Now(),
-                ScheduledStart = (string)s?["scheduledStartTime"],
-                ScheduledEnd = (string)s?["scheduledEndTime"],
-                Privacy = (string)body?["status"]?["privacyStatus"] ?? "private",
-                LatencyPreference = (string)c?["latencyPreference"] ?? "normal",
-                Projection = (string)c?["projection"] ?? "rectangular",
-                EnableDvr = (bool?)c?["enableDvr"] ?? true,
-                EnableMonitorStream = (bool?)c?["monitorStream"]?["enableMonitorStream"] ?? true,
-            };
+            var b = Apply(new Broadcast { Id = Random(11), Title = "", Description = "", PublishedAt = Now() }, JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync()));
             broadcasts[b.Id] = b;
             return Results.Json(BroadcastJson(b));
+        });
+
+        api.MapPut("/liveBroadcasts", async (HttpRequest req) =>
+        {
+            var body = JsonNode.Parse(await new StreamReader(req.Body).ReadToEndAsync());
+            if (!broadcasts.TryGetValue((string)body?["id"] ?? "", out var b)) return NotFound("liveBroadcastNotFound");
+            return Results.Json(BroadcastJson(Apply(b, body)));
         });
 
         api.MapPost("/liveBroadcasts/bind", (string id, string streamId) =>
@@ -148,12 +142,16 @@ public static class YouTubeService
             return Results.Json(StreamJson(s));
         });
 
-        // A broadcast is also a video: its tags and category.
-        api.MapGet("/videos", (string id) =>
+        // A broadcast is also a video: its tags, category and thumbnail.
+        api.MapGet("/videos", (string id, HttpRequest req) =>
             Items(broadcasts.Values.Where(b => id != null && id.Split(',').Contains(b.Id)).Select(b => new
             {
                 id = b.Id,
-                snippet = new { title = b.Title, description = b.Description, tags = b.Tags, categoryId = b.CategoryId, channelId },
+                snippet = new
+                {
+                    title = b.Title, description = b.Description, tags = b.Tags, categoryId = b.CategoryId, channelId,
+                    thumbnails = b.Thumbnail == null ? null : new { @default = new { url = ThumbnailUrl(req, b) } },
+                },
             })));
 
         api.MapPut("/videos", async (HttpRequest req) =>
@@ -168,9 +166,46 @@ public static class YouTubeService
             return Results.Json(new { id = b.Id, snippet = new { title = b.Title, description = b.Description, tags = b.Tags, categoryId = b.CategoryId } });
         });
 
+        api.MapPost("/thumbnails/set", async (string videoId, HttpRequest req) =>
+        {
+            if (!broadcasts.TryGetValue(videoId ?? "", out var b)) return NotFound("videoNotFound");
+            var image = new MemoryStream();
+            await req.Body.CopyToAsync(image);
+            b.Thumbnail = image.ToArray();
+            return Results.Json(new { items = new[] { new { @default = new { url = ThumbnailUrl(req, b) } } } });
+        });
+
+        app.MapGet("/youtube/vi/{id}/default.jpg", (string id) =>
+            broadcasts.TryGetValue(id, out var b) && b.Thumbnail != null ? Results.Bytes(b.Thumbnail, "application/octet-stream") : Results.NotFound());
+
         api.MapGet("/videoCategories", () =>
             Items(categories.Select(c => new { id = c.id, snippet = new { title = c.title, assignable = true, channelId } })));
     }
+
+    /// <summary>
+    /// Takes the snippet, status and content details that the body holds; what it leaves out is kept.
+    /// </summary>
+    static Broadcast Apply(Broadcast b, JsonNode body)
+    {
+        var s = body?["snippet"];
+        var c = body?["contentDetails"];
+        b.Title = (string)s?["title"] ?? b.Title;
+        b.Description = (string)s?["description"] ?? b.Description;
+        b.PublishedAt = (string)s?["publishedAt"] ?? b.PublishedAt;
+        b.ScheduledStart = (string)s?["scheduledStartTime"] ?? b.ScheduledStart;
+        b.ScheduledEnd = (string)s?["scheduledEndTime"] ?? b.ScheduledEnd;
+        b.Privacy = (string)body?["status"]?["privacyStatus"] ?? b.Privacy;
+        b.LatencyPreference = (string)c?["latencyPreference"] ?? b.LatencyPreference;
+        b.Projection = (string)c?["projection"] ?? b.Projection;
+        b.EnableDvr = (bool?)c?["enableDvr"] ?? b.EnableDvr;
+        b.EnableMonitorStream = (bool?)c?["monitorStream"]?["enableMonitorStream"] ?? b.EnableMonitorStream;
+        b.EnableAutoStart = (bool?)c?["enableAutoStart"] ?? b.EnableAutoStart;
+        b.EnableAutoStop = (bool?)c?["enableAutoStop"] ?? b.EnableAutoStop;
+        b.ClosedCaptionsType = (string)c?["closedCaptionsType"] ?? b.ClosedCaptionsType;
+        return b;
+    }
+
+    static string ThumbnailUrl(HttpRequest req, Broadcast b) => $"{req.Scheme}://{req.Host}/youtube/vi/{b.Id}/default.jpg";
 
     static IResult Items<T>(IEnumerable<T> items) => Results.Json(new { items = items.ToList() });
 
@@ -196,6 +231,7 @@ public static class YouTubeService
             recordFromStart = b.RecordFromStart, enableLowLatency = b.EnableLowLatency,
             latencyPreference = b.LatencyPreference, projection = b.Projection,
             monitorStream = new { enableMonitorStream = b.EnableMonitorStream },
+            enableAutoStart = b.EnableAutoStart, enableAutoStop = b.EnableAutoStop, closedCaptionsType = b.ClosedCaptionsType,
         },
     };
 
@@ -206,7 +242,11 @@ public static class YouTubeService
         cdn = new
         {
             ingestionType = s.IngestionType,
-            ingestionInfo = new { streamName = s.Key, ingestionAddress = $"{s.IngestionType}://127.0.0.1:{Push.Port}/live2" },
+            ingestionInfo = new
+            {
+                streamName = s.Key, ingestionAddress = $"{s.IngestionType}://127.0.0.1:{Push.Port}/live2",
+                backupIngestionAddress = $"{s.IngestionType}://127.0.0.1:{Push.Port}/live2?backup=1",
+            },
         },
         status = new { streamStatus = Push.IsLive(s.Key) ? "active" : "ready" },
     };

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Google.Apis.YouTube.v3;
 using Google.Apis.YouTube.v3.Data;
@@ -38,6 +39,33 @@ namespace YouTubeLive.Api
             return request.Execute().Items;
         }
 
+        public LiveBroadcast GetLiveBroadcast(string id)
+        {
+            var request = Service.LiveBroadcasts.List(BroadcastParts);
+            request.Id = id;
+            return request.Execute().Items?.FirstOrDefault();
+        }
+
+        public LiveBroadcast InsertLiveBroadcast(LiveBroadcast broadcast) => Service.LiveBroadcasts.Insert(broadcast, BroadcastParts).Execute();
+
+        public LiveBroadcast UpdateLiveBroadcast(LiveBroadcast broadcast) => Service.LiveBroadcasts.Update(broadcast, BroadcastParts).Execute();
+
+        public LiveBroadcast BindLiveBroadcast(string id, string streamId)
+        {
+            var request = Service.LiveBroadcasts.Bind(id, BroadcastParts);
+            request.StreamId = streamId;
+            return request.Execute();
+        }
+
+        /// <summary>
+        /// A stream of any resolution and frame rate.
+        /// </summary>
+        public LiveStream InsertLiveStream(string title, string ingestionType) => Service.LiveStreams.Insert(new LiveStream
+        {
+            Snippet = new LiveStreamSnippet { Title = title },
+            Cdn = new CdnSettings { IngestionType = ingestionType, Resolution = "variable", FrameRate = "variable" },
+        }, "snippet,cdn").Execute();
+
         public IEnumerable<LiveStream> GetLiveStreams(string[] ids)
         {
             var request = Service.LiveStreams.List("id,snippet,cdn");
@@ -53,6 +81,21 @@ namespace YouTubeLive.Api
             var request = Service.Videos.List("snippet");
             request.Id = id;
             return request.Execute().Items?.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Replaces the video's snippet: title, description, tags and category.
+        /// </summary>
+        public Video UpdateVideo(Video video) => Service.Videos.Update(video, "snippet").Execute();
+
+        public void SetThumbnail(string videoId, string file)
+        {
+            using (var stream = File.OpenRead(file))
+            {
+                var progress = Service.Thumbnails.Set(videoId, stream, "application/octet-stream").Upload();
+                if (progress.Exception != null)
+                    throw progress.Exception;
+            }
         }
 
         /// <summary>
