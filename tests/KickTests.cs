@@ -48,21 +48,6 @@ namespace Tests
             return props;
         }
 
-        static void OnForm(Func<Form, bool> which, Action<Form> act)
-        {
-            var timer = new System.Windows.Forms.Timer { Interval = 50 };
-            timer.Tick += (s, e) =>
-            {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Visible && which(f));
-                if (form == null) return;
-                timer.Dispose();
-                act(form);
-            };
-            timer.Start();
-        }
-
-        static T Find<T>(Form form, string name) where T : Control => (T)form.Controls.Find(name, true)[0];
-
         static Dictionary<string, object> StandInChannel()
         {
             using (var web = new WebClient())
@@ -90,7 +75,7 @@ namespace Tests
         public void SignIn_ThroughBrowser_ShowsChannel_SecondOutputReusesIt_SignOutRevokes()
         {
             var props = SignedIn();
-            Assert.Equal("Signed in as kickstreamer", Find<Label>(props, "account").Text);
+            Assert.Equal("Signed in as kickstreamer", Ui.Find<Label>(props, "_account").Text);
             Assert.Equal("kickstreamer", props.Channel.StreamChannel);
             Assert.StartsWith("rtmp://127.0.0.1:", props.Channel.RtmpUrl);
 
@@ -98,7 +83,7 @@ namespace Tests
             Api.ClearAccessToken();
             second.Channel.Name = "Kick 2";
             second.Show();
-            Assert.Equal("Signed in as kickstreamer", Find<Label>(second, "account").Text);
+            Assert.Equal("Signed in as kickstreamer", Ui.Find<Label>(second, "_account").Text);
             Assert.True(second.ValidateAndSave(false));
             Assert.Equal((props.Channel.RtmpUrl, props.Channel.StreamName, "Kick 2"), (second.Channel.RtmpUrl, second.Channel.StreamName, second.Channel.Name));
 
@@ -114,14 +99,14 @@ namespace Tests
         public void Start_AskEveryTime_DialogPatchesChannel_ThenStopEnablesMenu()
         {
             var props = SignedIn();
-            OnForm(f => f is StreamPopup, popup =>
+            Ui.WhenShown<StreamPopup>(popup =>
             {
-                Find<TextBox>(popup, "title").Text = "Evening run";
-                Find<TextBox>(popup, "categorySearch").Text = "chat";
-                Find<Button>(popup, "searchButton").PerformClick();
-                Find<ListBox>(popup, "categories").SelectedIndex = 0;
-                Find<TextBox>(popup, "tags").Text = "speedrun, chill";
-                Find<Button>(popup, "ok").PerformClick();
+                Ui.Find<TextBox>(popup, "_title").Text = "Evening run";
+                Ui.Find<TextBox>(popup, "_categorySearch").Text = "chat";
+                Ui.Find<Button>(popup, "_searchButton").PerformClick();
+                Ui.Find<ListBox>(popup, "_categories").SelectedIndex = 0;
+                Ui.Find<TextBox>(popup, "_tags").Text = "speedrun, chill";
+                popup.AcceptButton.PerformClick();
             });
             var args = Start(props, "{\"title\":\"old\",\"streamInfoMode\":\"askEveryTime\"}");
 
@@ -144,7 +129,7 @@ namespace Tests
         public void Start_DialogCancelled_CancelsStart()
         {
             var props = SignedIn();
-            OnForm(f => f is StreamPopup, popup => Find<Button>(popup, "cancel").PerformClick());
+            Ui.WhenShown<StreamPopup>(popup => popup.CancelButton.PerformClick());
             var args = Start(props, "{\"streamInfoMode\":\"askEveryTime\"}");
             Assert.True(args.Cancel);
             Assert.Null(args.RtmpUrl);
@@ -155,11 +140,11 @@ namespace Tests
         {
             var props = SignedIn();
             string message = null;
-            OnForm(f => f is StreamPopup, popup => Find<Button>(popup, "ok").PerformClick());
-            OnForm(f => f is XSplit.ControlLibrary.frmMessageBox, box =>
+            Ui.WhenShown<StreamPopup>(popup => popup.AcceptButton.PerformClick());
+            Ui.WhenShown<XSplit.ControlLibrary.frmMessageBox>(box =>
             {
-                message = Find<Label>(box, "message").Text;
-                Find<Button>(box, "Cancel").PerformClick();
+                message = Ui.Find<Label>(box, "message").Text;
+                box.CancelButton.PerformClick();
             });
             var args = Start(props, "{\"title\":\"x\",\"categoryId\":\"999\",\"streamInfoMode\":\"askEveryTime\"}");
             Assert.True(args.Cancel);

@@ -17,20 +17,20 @@ namespace Kick
     /// </summary>
     public static class Api
     {
-        static readonly string authBase = StaticClass.CheckConfig("KICK_AUTH", "kickauth", "https://id.kick.com");
-        static readonly string apiBase = StaticClass.CheckConfig("KICK_API", "kickapi", "https://api.kick.com/public/v1");
-        static readonly string clientId = StaticClass.CheckConfig("KICK_CLIENT_ID", "kickclientid", "");
+        private static readonly string _authBase = StaticClass.CheckConfig("KICK_AUTH", "kickauth", "https://id.kick.com");
+        private static readonly string _apiBase = StaticClass.CheckConfig("KICK_API", "kickapi", "https://api.kick.com/public/v1");
+        private static readonly string _clientId = StaticClass.CheckConfig("KICK_CLIENT_ID", "kickclientid", "");
         // The page that the sign-in returns to; it hands the code on to the local port named in
         // the state parameter.
-        static readonly string redirectUri = StaticClass.CheckConfig("KICK_REDIRECT_URI", "kickredirecturi", "https://id.kick.com/oauth/callback");
-        const string scopes = "user:read channel:read channel:write";
-        const int timeout = 10 * 1000;
+        private static readonly string _redirectUri = StaticClass.CheckConfig("KICK_REDIRECT_URI", "kickredirecturi", "https://id.kick.com/oauth/callback");
+        private const string scopes = "user:read channel:read channel:write";
+        private const int timeout = 10 * 1000;
 
         // The verifier of the sign-in in progress, for a code that arrives without one.
-        static string codeVerifier;
+        private static string _codeVerifier;
         // The token last cleared locally, kept so that it can still be revoked on the service.
-        static AccessToken clearedToken;
-        static DateTime expiresAt = DateTime.MaxValue;
+        private static AccessToken _clearedToken;
+        private static DateTime _expiresAt = DateTime.MaxValue;
 
         public static AccessToken AccessTokenInstance { get; private set; }
 
@@ -41,9 +41,9 @@ namespace Kick
 
         public static string GetAuthUrl(string verifier)
         {
-            codeVerifier = verifier;
+            _codeVerifier = verifier;
             return string.Format("{0}/oauth/authorize?response_type=code&client_id={1}&redirect_uri={2}&scope={3}&code_challenge={4}&code_challenge_method=S256",
-                authBase, Uri.EscapeDataString(clientId), Uri.EscapeDataString(redirectUri), Uri.EscapeDataString(scopes), Utility.GetCodeChallenge(verifier));
+                _authBase, Uri.EscapeDataString(_clientId), Uri.EscapeDataString(_redirectUri), Uri.EscapeDataString(scopes), Utility.GetCodeChallenge(verifier));
         }
 
         /// <summary>
@@ -52,13 +52,13 @@ namespace Kick
         public static bool GetAccessTokenFromCode(string code, string verifier)
         {
             return requestToken(string.Format("grant_type=authorization_code&code={0}&client_id={1}&redirect_uri={2}&code_verifier={3}",
-                Uri.EscapeDataString(code), Uri.EscapeDataString(clientId), Uri.EscapeDataString(redirectUri), Uri.EscapeDataString(verifier ?? codeVerifier ?? "")), null);
+                Uri.EscapeDataString(code), Uri.EscapeDataString(_clientId), Uri.EscapeDataString(_redirectUri), Uri.EscapeDataString(verifier ?? _codeVerifier ?? "")), null);
         }
 
-        static bool requestToken(string form, string keptRefreshToken)
+        private static bool requestToken(string form, string keptRefreshToken)
         {
             HttpStatusCode status;
-            var text = send("POST", authBase + "/oauth/token", form, "application/x-www-form-urlencoded", null, out status);
+            var text = send("POST", _authBase + "/oauth/token", form, "application/x-www-form-urlencoded", null, out status);
             var reply = parse(text);
             if (status != HttpStatusCode.OK || !reply.ContainsKey("access_token"))
             {
@@ -74,14 +74,14 @@ namespace Kick
                 token_type = valueOf(reply, "token_type")
             };
             int seconds;
-            expiresAt = int.TryParse(AccessTokenInstance.expires_in, out seconds) ? DateTime.UtcNow.AddSeconds(seconds) : DateTime.MaxValue;
+            _expiresAt = int.TryParse(AccessTokenInstance.expires_in, out seconds) ? DateTime.UtcNow.AddSeconds(seconds) : DateTime.MaxValue;
             return true;
         }
 
         public static void SetAccessToken(string access_token, string refresh_token, string expires_in, string scope, string token_type)
         {
             AccessTokenInstance = new AccessToken { access_token = access_token, refresh_token = refresh_token, expires_in = expires_in, scope = scope, token_type = token_type };
-            expiresAt = DateTime.MaxValue;
+            _expiresAt = DateTime.MaxValue;
         }
 
         /// <summary>
@@ -91,7 +91,7 @@ namespace Kick
         {
             if (HasAccessToken)
             {
-                clearedToken = AccessTokenInstance;
+                _clearedToken = AccessTokenInstance;
             }
             AccessTokenInstance = null;
         }
@@ -101,8 +101,8 @@ namespace Kick
         /// </summary>
         public static void RemoveAccessToken()
         {
-            var token = HasAccessToken ? AccessTokenInstance : clearedToken;
-            clearedToken = null;
+            var token = HasAccessToken ? AccessTokenInstance : _clearedToken;
+            _clearedToken = null;
             if (token == null)
             {
                 return;
@@ -110,7 +110,7 @@ namespace Kick
             HttpStatusCode status;
             foreach (var t in new[] { new[] { token.access_token, "access_token" }, new[] { token.refresh_token, "refresh_token" } }.Where(t => !string.IsNullOrEmpty(t[0])))
             {
-                send("POST", string.Format("{0}/oauth/revoke?token={1}&token_type_hint={2}", authBase, Uri.EscapeDataString(t[0]), t[1]), "", "application/x-www-form-urlencoded", null, out status);
+                send("POST", string.Format("{0}/oauth/revoke?token={1}&token_type_hint={2}", _authBase, Uri.EscapeDataString(t[0]), t[1]), "", "application/x-www-form-urlencoded", null, out status);
             }
         }
 
@@ -125,13 +125,13 @@ namespace Kick
             {
                 return false;
             }
-            if (!(isTokenDataExpired ?? DateTime.UtcNow >= expiresAt))
+            if (!(isTokenDataExpired ?? DateTime.UtcNow >= _expiresAt))
             {
                 return true;
             }
             var refreshToken = AccessTokenInstance.refresh_token;
             if (string.IsNullOrEmpty(refreshToken) || !requestToken(string.Format("grant_type=refresh_token&refresh_token={0}&client_id={1}",
-                Uri.EscapeDataString(refreshToken), Uri.EscapeDataString(clientId)), refreshToken))
+                Uri.EscapeDataString(refreshToken), Uri.EscapeDataString(_clientId)), refreshToken))
             {
                 ClearAccessToken();
                 return false;
@@ -210,13 +210,13 @@ namespace Kick
         /// <summary>
         /// An API call that throws ApiException when the service answers with an error.
         /// </summary>
-        static T call<T>(string method, string path, object body, bool refreshAsNeeded) where T : class
+        private static T call<T>(string method, string path, object body, bool refreshAsNeeded) where T : class
         {
             HttpStatusCode status;
             var text = sendApi(method, path, body, refreshAsNeeded, out status);
             if ((int)status >= 400)
             {
-                throw new ApiException(messageOf(parse(text), status), status);
+                throw new ApiException(messageOf(parse(text), status));
             }
             return string.IsNullOrEmpty(text) ? null : Utils.FromJson<T>(text);
         }
@@ -224,7 +224,7 @@ namespace Kick
         /// <summary>
         /// An API call whose error comes back in the result instead of an exception.
         /// </summary>
-        static TResult getResult<TResult, TData>(string method, string path, bool refreshAsNeeded) where TResult : Result<TData>, new()
+        private static TResult getResult<TResult, TData>(string method, string path, bool refreshAsNeeded) where TResult : Result<TData>, new()
         {
             HttpStatusCode status;
             var text = sendApi(method, path, null, refreshAsNeeded, out status);
@@ -235,19 +235,19 @@ namespace Kick
             return result;
         }
 
-        static string sendApi(string method, string path, object body, bool refreshAsNeeded, out HttpStatusCode status)
+        private static string sendApi(string method, string path, object body, bool refreshAsNeeded, out HttpStatusCode status)
         {
             var json = body == null ? null : Utils.ToJson(body);
-            var text = send(method, apiBase + path, json, "application/json", HasAccessToken ? AccessTokenInstance.access_token : null, out status);
+            var text = send(method, _apiBase + path, json, "application/json", HasAccessToken ? AccessTokenInstance.access_token : null, out status);
             bool refreshed;
             if (status == HttpStatusCode.Unauthorized && refreshAsNeeded && RefreshAccessTokenAsNeeded(out refreshed, true) && refreshed)
             {
-                text = send(method, apiBase + path, json, "application/json", AccessTokenInstance.access_token, out status);
+                text = send(method, _apiBase + path, json, "application/json", AccessTokenInstance.access_token, out status);
             }
             return text;
         }
 
-        static string send(string method, string url, string body, string contentType, string bearer, out HttpStatusCode status)
+        private static string send(string method, string url, string body, string contentType, string bearer, out HttpStatusCode status)
         {
             var request = (HttpWebRequest)WebRequest.Create(url);
             request.Method = method;
@@ -279,7 +279,7 @@ namespace Kick
                 var response = ex.Response as HttpWebResponse;
                 if (response == null)
                 {
-                    throw new ApiException(ex.Message, 0, ex);
+                    throw new ApiException(ex.Message, ex);
                 }
                 using (response)
                 {
@@ -288,7 +288,7 @@ namespace Kick
             }
         }
 
-        static string read(HttpWebResponse response, out HttpStatusCode status)
+        private static string read(HttpWebResponse response, out HttpStatusCode status)
         {
             status = response.StatusCode;
             using (var reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8))
@@ -297,7 +297,7 @@ namespace Kick
             }
         }
 
-        static Dictionary<string, object> parse(string text)
+        private static Dictionary<string, object> parse(string text)
         {
             try
             {
@@ -309,13 +309,13 @@ namespace Kick
             }
         }
 
-        static string valueOf(Dictionary<string, object> reply, string name)
+        private static string valueOf(Dictionary<string, object> reply, string name)
         {
             object value;
             return reply.TryGetValue(name, out value) && value != null ? Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : null;
         }
 
-        static string messageOf(Dictionary<string, object> reply, HttpStatusCode status)
+        private static string messageOf(Dictionary<string, object> reply, HttpStatusCode status)
         {
             return valueOf(reply, "message") ?? valueOf(reply, "error_description") ?? valueOf(reply, "error") ?? status.ToString();
         }
@@ -323,7 +323,6 @@ namespace Kick
         public class Result<T>
         {
             public T data { get; set; }
-            public string message { get; set; }
             public bool IsSuccessful { get; set; }
             public string ErrorMessage { get; set; }
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Net;
 
 namespace Kick.ApiBase
 {
@@ -8,12 +7,9 @@ namespace Kick.ApiBase
     /// </summary>
     public class ApiException : Exception
     {
-        public ApiException(string message, HttpStatusCode statusCode = 0, Exception innerException = null)
+        public ApiException(string message, Exception innerException = null)
             : base(message, innerException)
         {
-            StatusCode = statusCode;
         }
-
-        public HttpStatusCode StatusCode { get; private set; }
     }
 }

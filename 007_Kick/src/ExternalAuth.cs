@@ -14,23 +14,23 @@ namespace Kick
     /// </summary>
     internal class ExternalAuth : IDisposable
     {
-        ExternalAuthHandler externalAuthHandler;
-        SkinForm waitForm;
-        Auth auth;
-        bool authComplete;
+        private ExternalAuthHandler _externalAuthHandler;
+        private SkinForm _waitForm;
+        private Auth _auth;
+        private bool _authComplete;
 
-        const string serviceName = "kick";
+        private const string serviceName = "kick";
 
         private ExternalAuthHandler ExternalAuthHandler
         {
             get
             {
-                if (externalAuthHandler == null)
+                if (_externalAuthHandler == null)
                 {
-                    externalAuthHandler = new ExternalAuthHandler();
-                    externalAuthHandler.OnAuthPostHandler = new ExternalAuthHandler.OnAuthPost(preExternalAuthHandler);
+                    _externalAuthHandler = new ExternalAuthHandler();
+                    _externalAuthHandler.OnAuthPostHandler = new ExternalAuthHandler.OnAuthPost(preExternalAuthHandler);
                 }
-                return externalAuthHandler;
+                return _externalAuthHandler;
             }
         }
 
@@ -38,17 +38,17 @@ namespace Kick
         /// Runs on the listener's thread when the browser calls back: the result is processed on
         /// the dialog's thread, which then closes the dialog.
         /// </summary>
-        void preExternalAuthHandler(string param, string content)
+        private void preExternalAuthHandler(string param, string content)
         {
             ExternalAuthHandler.StopPortListener();
-            var form = waitForm;
+            var form = _waitForm;
             if (form == null)
             {
                 return;
             }
             form.BeginInvoke(new Action(() =>
             {
-                authComplete = auth.ProcessAuthResult(content);
+                _authComplete = _auth.ProcessAuthResult(content);
                 form.DialogResult = DialogResult.OK;
             }));
         }
@@ -58,36 +58,36 @@ namespace Kick
         /// </summary>
         public bool DoAuthProc(Auth auth, Props props, IAddinHost host, string authUrl, out bool authComplete)
         {
-            authComplete = this.authComplete = false;
-            this.auth = auth;
+            authComplete = _authComplete = false;
+            _auth = auth;
             ExternalAuthHandler.StopPortListener(false);
             string port = ExternalAuthHandler.StartPortListener(serviceName, null, true);
             if (string.IsNullOrEmpty(port))
             {
                 return false;
             }
-            using (waitForm = createWaitForm(props.Text))
+            using (_waitForm = createWaitForm(props.Text))
             {
                 // The handle must exist before the browser can call back.
-                var handle = waitForm.Handle;
+                var handle = _waitForm.Handle;
                 var state = Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{{\"cbport\":{0}}}", port)));
                 BriviRa.Xsplit.AddinFramework.Utils.OpenLinkInBrowser(authUrl + "&state=" + Uri.EscapeDataString(state));
                 if (props.Visible)
                 {
-                    waitForm.ShowDialog(props);
+                    _waitForm.ShowDialog(props);
                 }
                 else
                 {
-                    waitForm.ShowDialog();
+                    _waitForm.ShowDialog();
                 }
-                authComplete = this.authComplete;
+                authComplete = _authComplete;
             }
-            waitForm = null;
+            _waitForm = null;
             ExternalAuthHandler.StopPortListener();
             return true;
         }
 
-        static SkinForm createWaitForm(string title)
+        private static SkinForm createWaitForm(string title)
         {
             var form = new SkinForm
             {
@@ -108,9 +108,9 @@ namespace Kick
 
         public void Dispose()
         {
-            if (externalAuthHandler != null)
+            if (_externalAuthHandler != null)
             {
-                externalAuthHandler.Close();
+                _externalAuthHandler.Close();
             }
         }
     }

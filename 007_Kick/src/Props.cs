@@ -26,11 +26,11 @@ namespace Kick
         public static int MaxStreamableResolution = MaxStreamableResolutionWidth * MaxStreamableResolutionHeight;
         public static int MaxBitrateUpperLimit = 8000;
 
-        readonly Label account = new Label { Name = "account", AutoSize = true };
-        readonly Label channel = new Label { Name = "channel", AutoSize = true };
-        readonly Button signIn = new Button { Name = "signIn", AutoSize = true };
-        readonly Button streamInfo = new Button { Name = "streamInfo", Text = "Stream information…", AutoSize = true };
-        StreamMonitor monitor;
+        private readonly Label _account = new Label { Name = "account", AutoSize = true };
+        private readonly Label _channel = new Label { Name = "channel", AutoSize = true };
+        private readonly Button _signIn = new Button { Name = "signIn", AutoSize = true };
+        private readonly Button _streamInfo = new Button { Name = "streamInfo", Text = "Stream information…", AutoSize = true };
+        private StreamMonitor _monitor;
 
         public override Guid _serviceId => new Guid("3E8B7C21-5A4D-4F0B-9C6E-1D2F7A9B4E63");
 
@@ -70,7 +70,7 @@ namespace Kick
             get { return (Auth)StreamAuth; }
         }
 
-        static Bitmap createIcon(int size)
+        private static Bitmap createIcon(int size)
         {
             var icon = new Bitmap(size, size);
             using (var g = Graphics.FromImage(icon))
@@ -80,21 +80,21 @@ namespace Kick
             return icon;
         }
 
-        void buildUi()
+        private void buildUi()
         {
             // The account rows go below the output's own rows; the account gives the address,
             // key and link.
             txtRtmpUrl.ReadOnly = txtStreamName.ReadOnly = txtLink.ReadOnly = true;
             var panel = new FlowLayoutPanel { Location = new Point(6, 150), AutoSize = true, FlowDirection = FlowDirection.TopDown };
-            panel.Controls.AddRange(new Control[] { account, channel, signIn, streamInfo });
+            panel.Controls.AddRange(new Control[] { _account, _channel, _signIn, _streamInfo });
             grpChannelCustom.Controls.Add(panel);
             grpChannelCustom.Height += 120;
-            signIn.Click += (s, e) =>
+            _signIn.Click += (s, e) =>
             {
                 Auth.ToggleAuthorization(this);
                 RefreshAccount();
             };
-            streamInfo.Click += (s, e) =>
+            _streamInfo.Click += (s, e) =>
             {
                 string title, catId;
                 BriviRa.Xsplit.AddinFramework.Classes.StreamInfoMode mode;
@@ -126,28 +126,28 @@ namespace Kick
                 txtStreamName.Text = Channel.StreamName;
                 txtLink.Text = Channel.Link;
             }
-            account.Text = signedIn ? "Signed in as " + Auth.User.name : "Not signed in";
-            channel.Text = signedIn && channels != null && channels.Count > 0 ? string.Format("Channel: {0} ({1})", Channel.StreamChannel, Channel.RtmpUrl) : "";
-            signIn.Text = signedIn ? "Sign out" : "Sign in with Kick";
-            streamInfo.Enabled = signedIn;
+            _account.Text = signedIn ? "Signed in as " + Auth.User.name : "Not signed in";
+            _channel.Text = signedIn && channels != null && channels.Count > 0 ? string.Format("Channel: {0} ({1})", Channel.StreamChannel, Channel.RtmpUrl) : "";
+            _signIn.Text = signedIn ? "Sign out" : "Sign in with Kick";
+            _streamInfo.Enabled = signedIn;
         }
 
         public override IStreamStat CreateStreamMonitor(string channelName)
         {
-            if (monitor == null)
+            if (_monitor == null)
             {
-                monitor = new StreamMonitor();
-                monitor.SetFetchChannelMetricsHandler(onFetchChannelMetrics);
+                _monitor = new StreamMonitor();
+                _monitor.SetFetchChannelMetricsHandler(onFetchChannelMetrics);
             }
-            return monitor;
+            return _monitor;
         }
 
-        void onFetchChannelMetrics()
+        private void onFetchChannelMetrics()
         {
             try
             {
                 int viewers = Auth.GetViewerCount();
-                if (viewers >= 0) monitor.SetViewerCount(viewers);
+                if (viewers >= 0) _monitor.SetViewerCount(viewers);
             }
             catch (Exception ex)
             {

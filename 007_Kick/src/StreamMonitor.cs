@@ -3,7 +3,7 @@ namespace Kick
     /// <summary>
     /// The SDK stream monitor fed with the channel's live viewer count.
     /// </summary>
-    class StreamMonitor : BriviRa.StreamingSdk.StreamMonitor
+    internal class StreamMonitor : BriviRa.StreamingSdk.StreamMonitor
     {
         public void SetViewerCount(int viewers)
         {

@@ -16,21 +16,21 @@ namespace Kick
     /// </summary>
     internal sealed class StreamPopup : SkinForm
     {
-        readonly Props parent;
-        readonly TextBox title = new TextBox { Name = "title", Dock = DockStyle.Fill, MaxLength = 140 };
-        readonly Label category = new Label { Name = "category", AutoSize = true, Margin = new Padding(0, 6, 0, 6) };
-        readonly TextBox categorySearch = new TextBox { Name = "categorySearch", Dock = DockStyle.Fill };
-        readonly Button searchButton = new Button { Name = "searchButton", Text = "Search", AutoSize = true };
-        readonly ListBox categories = new ListBox { Name = "categories", Dock = DockStyle.Fill, Height = 90 };
-        readonly TextBox tags = new TextBox { Name = "tags", Dock = DockStyle.Fill };
-        readonly RadioButton askEveryTime = new RadioButton { Name = "askEveryTime", Text = "Ask every time", AutoSize = true };
-        readonly RadioButton saveAsDefault = new RadioButton { Name = "saveAsDefault", Text = "Save as default", AutoSize = true };
-        readonly RadioButton askButDoNotSave = new RadioButton { Name = "askButDoNotSave", Text = "Ask, but don't save", AutoSize = true };
-        readonly Button ok = new Button { Name = "ok", Text = "OK", AutoSize = true };
-        readonly Label status = new Label { Name = "status", AutoSize = true, ForeColor = Color.Silver };
+        private readonly Props _parent;
+        private readonly TextBox _title = new TextBox { Name = "title", Dock = DockStyle.Fill, MaxLength = 140 };
+        private readonly Label _category = new Label { Name = "category", AutoSize = true, Margin = new Padding(0, 6, 0, 6) };
+        private readonly TextBox _categorySearch = new TextBox { Name = "categorySearch", Dock = DockStyle.Fill };
+        private readonly Button _searchButton = new Button { Name = "searchButton", Text = "Search", AutoSize = true };
+        private readonly ListBox _categories = new ListBox { Name = "categories", Dock = DockStyle.Fill, Height = 90 };
+        private readonly TextBox _tags = new TextBox { Name = "tags", Dock = DockStyle.Fill };
+        private readonly RadioButton _askEveryTime = new RadioButton { Name = "askEveryTime", Text = "Ask every time", AutoSize = true };
+        private readonly RadioButton _saveAsDefault = new RadioButton { Name = "saveAsDefault", Text = "Save as default", AutoSize = true };
+        private readonly RadioButton _askButDoNotSave = new RadioButton { Name = "askButDoNotSave", Text = "Ask, but don't save", AutoSize = true };
+        private readonly Button _ok = new Button { Name = "ok", Text = "OK", AutoSize = true };
+        private readonly Label _status = new Label { Name = "status", AutoSize = true, ForeColor = Color.Silver };
 
-        string initialTitle, initialCategoryId, initialTags;
-        StreamInfoMode initialInfoMode;
+        private string _initialTitle, _initialCategoryId, _initialTags;
+        private StreamInfoMode _initialInfoMode;
 
         /// <summary>
         /// True until Init has filled the dialog.
@@ -51,14 +51,14 @@ namespace Kick
         {
             get
             {
-                return InfoMode != initialInfoMode || (InfoMode != StreamInfoMode.AskEveryTimeButDoNotSave
-                    && (Title != initialTitle || CategoryId != initialCategoryId || joinTags(Tags) != initialTags));
+                return InfoMode != _initialInfoMode || (InfoMode != StreamInfoMode.AskEveryTimeButDoNotSave
+                    && (Title != _initialTitle || CategoryId != _initialCategoryId || joinTags(Tags) != _initialTags));
             }
         }
 
         internal StreamPopup(Props parent)
         {
-            this.parent = parent;
+            _parent = parent;
             Text = "Kick stream information";
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MinimizeBox = MaximizeBox = false;
@@ -72,66 +72,66 @@ namespace Kick
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
             layout.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 350));
             var mode = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Margin = new Padding(0, 0, 0, 12) };
-            mode.Controls.AddRange(new Control[] { askEveryTime, saveAsDefault, askButDoNotSave });
+            mode.Controls.AddRange(new Control[] { _askEveryTime, _saveAsDefault, _askButDoNotSave });
             layout.Controls.Add(mode, 0, 0);
             layout.SetColumnSpan(mode, 2);
-            addRow(layout, 1, "Title", title);
-            addRow(layout, 2, "Category", category);
+            addRow(layout, 1, "Title", _title);
+            addRow(layout, 2, "Category", _category);
             var search = new TableLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, ColumnCount = 2, Margin = new Padding(0) };
             search.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             search.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
-            search.Controls.Add(categorySearch, 0, 0);
-            search.Controls.Add(searchButton, 1, 0);
+            search.Controls.Add(_categorySearch, 0, 0);
+            search.Controls.Add(_searchButton, 1, 0);
             addRow(layout, 3, "Find category", search);
-            addRow(layout, 4, "", categories);
-            addRow(layout, 5, "Tags (comma separated)", tags);
-            layout.Controls.Add(status, 0, 6);
-            layout.SetColumnSpan(status, 2);
+            addRow(layout, 4, "", _categories);
+            addRow(layout, 5, "Tags (comma separated)", _tags);
+            layout.Controls.Add(_status, 0, 6);
+            layout.SetColumnSpan(_status, 2);
             var buttons = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft };
             var cancel = new Button { Name = "cancel", Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel };
-            buttons.Controls.Add(ok);
+            buttons.Controls.Add(_ok);
             buttons.Controls.Add(cancel);
             layout.Controls.Add(buttons, 0, 7);
             layout.SetColumnSpan(buttons, 2);
             Controls.Add(layout);
-            AcceptButton = ok;
+            AcceptButton = _ok;
             CancelButton = cancel;
 
-            searchButton.Click += (s, e) => searchCategories();
-            categories.SelectedIndexChanged += (s, e) =>
+            _searchButton.Click += (s, e) => searchCategories();
+            _categories.SelectedIndexChanged += (s, e) =>
             {
-                var selected = categories.SelectedItem as Api.Category;
+                var selected = _categories.SelectedItem as Api.Category;
                 if (selected != null)
                 {
                     CategoryId = selected.id.ToString();
-                    category.Text = selected.name;
+                    _category.Text = selected.name;
                 }
             };
-            ok.Click += (s, e) =>
+            _ok.Click += (s, e) =>
             {
-                Title = title.Text.Trim();
-                Tags = tags.Text.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
-                InfoMode = saveAsDefault.Checked ? StreamInfoMode.SaveAsDefault
-                    : askButDoNotSave.Checked ? StreamInfoMode.AskEveryTimeButDoNotSave : StreamInfoMode.AskEveryTime;
+                Title = _title.Text.Trim();
+                Tags = _tags.Text.Split(',').Select(t => t.Trim()).Where(t => t.Length > 0).ToArray();
+                InfoMode = _saveAsDefault.Checked ? StreamInfoMode.SaveAsDefault
+                    : _askButDoNotSave.Checked ? StreamInfoMode.AskEveryTimeButDoNotSave : StreamInfoMode.AskEveryTime;
                 DialogResult = DialogResult.OK;
                 Close();
             };
         }
 
-        static void addRow(TableLayoutPanel layout, int row, string label, Control control)
+        private static void addRow(TableLayoutPanel layout, int row, string label, Control control)
         {
             layout.Controls.Add(new Label { Text = label, AutoSize = true, Margin = new Padding(0, 6, 12, 6) }, 0, row);
             layout.Controls.Add(control, 1, row);
         }
 
-        static string joinTags(IEnumerable<string> values)
+        private static string joinTags(IEnumerable<string> values)
         {
             return values == null ? "" : string.Join(",", values);
         }
 
-        Auth auth
+        private Auth auth
         {
-            get { return (Auth)parent.StreamAuth; }
+            get { return (Auth)_parent.StreamAuth; }
         }
 
         /// <summary>
@@ -139,31 +139,31 @@ namespace Kick
         /// </summary>
         internal void Init()
         {
-            initialTitle = Title;
-            initialCategoryId = CategoryId;
-            initialTags = joinTags(Tags);
-            initialInfoMode = InfoMode;
-            title.Text = Title ?? "";
-            tags.Text = string.Join(", ", Tags ?? Enumerable.Empty<string>());
-            askEveryTime.Checked = InfoMode == StreamInfoMode.AskEveryTime;
-            saveAsDefault.Checked = InfoMode == StreamInfoMode.SaveAsDefault;
-            askButDoNotSave.Checked = InfoMode == StreamInfoMode.AskEveryTimeButDoNotSave;
-            ok.Text = Mode == "prestream" ? "Start" : "OK";
-            category.Text = string.IsNullOrEmpty(CategoryId) ? "(none)" : auth.GetCategory(CategoryId) ?? "(unknown category " + CategoryId + ")";
+            _initialTitle = Title;
+            _initialCategoryId = CategoryId;
+            _initialTags = joinTags(Tags);
+            _initialInfoMode = InfoMode;
+            _title.Text = Title ?? "";
+            _tags.Text = string.Join(", ", Tags ?? Enumerable.Empty<string>());
+            _askEveryTime.Checked = InfoMode == StreamInfoMode.AskEveryTime;
+            _saveAsDefault.Checked = InfoMode == StreamInfoMode.SaveAsDefault;
+            _askButDoNotSave.Checked = InfoMode == StreamInfoMode.AskEveryTimeButDoNotSave;
+            _ok.Text = Mode == "prestream" ? "Start" : "OK";
+            _category.Text = string.IsNullOrEmpty(CategoryId) ? "(none)" : auth.GetCategory(CategoryId) ?? "(unknown category " + CategoryId + ")";
             firstLoadEnd = false;
         }
 
-        void searchCategories()
+        private void searchCategories()
         {
-            categories.Items.Clear();
-            var found = auth.GetCategories(categorySearch.Text.Trim());
+            _categories.Items.Clear();
+            var found = auth.GetCategories(_categorySearch.Text.Trim());
             if (found == null)
             {
-                status.Text = "The categories could not be searched.";
+                _status.Text = "The categories could not be searched.";
                 return;
             }
-            categories.Items.AddRange(found.Cast<object>().ToArray());
-            status.Text = categories.Items.Count == 0 ? "No category found." : "";
+            _categories.Items.AddRange(found.Cast<object>().ToArray());
+            _status.Text = _categories.Items.Count == 0 ? "No category found." : "";
         }
     }
 }

@@ -30,7 +30,7 @@ namespace Kick
             }
         }
 
-        static string Base64Url(byte[] bytes)
+        private static string Base64Url(byte[] bytes)
         {
             return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         }
