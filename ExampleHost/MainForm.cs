@@ -189,14 +189,10 @@ namespace ExampleHost
             var args = new StartStreamArgs { Channel = channel, formToBeDisposed = form, xsplitbwtest = bandwidthTest };
             Log((bandwidthTest ? "Testing bandwidth: " : "Starting: ") + channel.Name);
             var started = false;
-            try
+            if (Refused(channel.Name, () => { auth.CheckRtmp(); started = auth.GetRtmp(args); }))
             {
-                auth.CheckRtmp();
-                started = auth.GetRtmp(args);
-            }
-            catch (Exception e)
-            {
-                args.Exception = e;
+                form.Dispose();
+                return;
             }
             if (!started || args.Cancel)
             {
@@ -361,7 +357,7 @@ namespace ExampleHost
         }
 
         /// <summary>
-        /// A plug-in's call that throws is shown as refused, as a refused start is, and the host goes on.
+        /// A plug-in's call that throws is shown as refused (log and error box), and the host goes on.
         /// </summary>
         bool Refused(string name, Action call)
         {
