@@ -143,6 +143,20 @@ namespace Tests
         });
 
         [Fact]
+        public void Start_AskEveryTime_SavedEventDeletedOnTheSite_GoLiveCreatesANewEvent() => Ui.Run(() =>
+        {
+            var props = SignedIn(Host());
+            var ownerId = props.Auth.LoadOwnerId();
+            var ev = Api.CreateEvent(ownerId, "s", "Gone " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmps", false);
+            props.StreamAuth.SetPrestreamParams($"{{\"eventId\":\"{ev.Id}\",\"eventTitle\":\"{ev.title}\",\"streamTitle\":\"s\",\"ingestType\":\"rtmps\",\"streamInfoMode\":\"askEveryTime\"}}");
+            Api.DeleteEvent(ownerId, ev.Id);
+            WhenPopupShows(p => ((Button)p.AcceptButton).PerformClick());
+            var args = new StartStreamArgs { Channel = props.Channel };
+            Assert.True(props.StreamAuth.GetRtmp(args));
+            Assert.Equal(Find(props, ev.title).stream_key, args.StreamName);
+        });
+
+        [Fact]
         public void Start_CancelInDialog_CancelsTheStart() => Ui.Run(() =>
         {
             var props = SignedIn(Host());

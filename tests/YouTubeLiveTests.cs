@@ -128,9 +128,9 @@ namespace Tests
             }
         }
 
-        static Dictionary<string, object>[] Events(StreamPopup2 popup)
+        static Dictionary<string, object>[] Events(string log)
         {
-            var line = popup.JSLog.Split('\n').First(l => l.StartsWith("show-prestream-dialog: "));
+            var line = log.Split('\n').First(l => l.StartsWith("show-prestream-dialog: "));
             var p = Json.Deserialize<Dictionary<string, object>>(line.Substring(23));
             return ((System.Collections.ArrayList)p["liveEvents"]).Cast<Dictionary<string, object>>().ToArray();
         }
@@ -203,6 +203,43 @@ namespace Tests
             var info = Json.Deserialize<Dictionary<string, object>>(output.Channel.StreamInfo);
             Assert.Equal(upcoming, info["Id"]);
             Assert.Equal("saveAsDefault", info["streamInfoMode"]);
+        }
+
+        [Fact]
+        public void SetStreamInfo_EditsTheSavedAnswer_WithoutChangingYouTube()
+        {
+            var saved = Broadcast("Show A", -1, scheduledDays: 1);
+            var output = Output();
+            output.Channel.StreamInfo = Json.Serialize(new { Id = saved, Title = "Saved title", streamInfoMode = "saveAsDefault" });
+            string log = null;
+            Ui.WhenShown<StreamPopup2>(p =>
+            {
+                log = p.JSLog;
+                p.SendJSCall("start-broadcast id=new&title=Next&streamInfoMode=askEveryTime");
+            });
+
+            Ui.Click(Ui.Find<Button>(output, "btnSetStreamInfo"));
+
+            Assert.Contains("\"mode\":\"editchannel\"", log);
+            Assert.Equal("Saved title", Uri.UnescapeDataString((string)Events(log).Single(e => (string)e["id"] == saved)["title"]));
+            var info = Json.Deserialize<Dictionary<string, object>>(output.Channel.StreamInfo);
+            Assert.Equal("new", info["Id"]);
+            Assert.Equal("askEveryTime", info["streamInfoMode"]);
+            Assert.Equal("Show A", At(Item("/liveBroadcasts?part=snippet&id=" + saved), "snippet.title"));
+        }
+
+        [Fact]
+        public void Start_SavedAnswerWithMissingThumbnail_RefusedBeforeYouTubeChanges()
+        {
+            var saved = Broadcast("Show B", -1, scheduledDays: 1);
+            var output = Output();
+            output.Channel.StreamInfo = Json.Serialize(new { Id = saved, Title = "Changed", ThumbnailFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".png"), streamInfoMode = "saveAsDefault" });
+            var args = new StartStreamArgs { Channel = output.Channel };
+
+            Assert.False(output.oauth.GetRtmp(args));
+
+            Assert.Equal("The file does not exist.", args.Exception.Message);
+            Assert.Equal("Show B", At(Item("/liveBroadcasts?part=snippet&id=" + saved), "snippet.title"));
         }
 
         [Fact]
@@ -284,14 +321,14 @@ namespace Tests
 
             Popup(Output(), (popup, args) =>
             {
-                var ids = Events(popup).Select(e => (string)e["id"]).ToList();
+                var ids = Events(popup.JSLog).Select(e => (string)e["id"]).ToList();
                 Assert.Equal("new", ids[0]);
                 Assert.DoesNotContain(oldScheduled, ids);
                 Assert.DoesNotContain(oldWithOldStream, ids);
                 Assert.Contains(recentScheduled, ids);
                 Assert.Contains(oldWithNewStream, ids);
                 Assert.Contains(recentUnscheduled, ids);
-                var scheduled = Events(popup).Single(e => (string)e["id"] == recentScheduled);
+                var scheduled = Events(popup.JSLog).Single(e => (string)e["id"] == recentScheduled);
                 Assert.True((bool)scheduled["scheduled"]);
                 Assert.Equal(DateTime.UtcNow.AddDays(-20).ToLocalTime().ToString("yyyy/MM/dd"), ((string)scheduled["dateStart"]).Substring(0, 10));
             });
@@ -315,7 +352,7 @@ namespace Tests
                     System.Threading.Thread.Sleep(300);
                     Popup(Output(), (popup, args) =>
                     {
-                        var events = Events(popup);
+                        var events = Events(popup.JSLog);
                         Assert.Equal("Default broadcast", Uri.UnescapeDataString((string)events[1]["title"]));
                         var live = events.Single(e => (string)e["id"] == active);
                         Assert.False((bool)live["scheduled"]);

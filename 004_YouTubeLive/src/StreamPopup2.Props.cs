@@ -52,7 +52,7 @@ namespace YouTubeLive
         public bool HasDelay { get; set; }
 
         /// <summary>
-        /// Why the dialog opens: "prestream" at start.
+        /// Why the dialog opens: "prestream" at start, "editchannel" from the settings form.
         /// </summary>
         public string Mode { get; set; }
 

@@ -8,8 +8,8 @@ using XSplit.ControlLibrary;
 namespace YouTubeLive
 {
     /// <summary>
-    /// The YouTube Live output's settings form: the common settings, and signing in to and out of
-    /// YouTube.
+    /// The YouTube Live output's settings form: the common settings, signing in to and out of
+    /// YouTube, and the broadcast dialog's answer kept as the output's stream info.
     /// </summary>
     public partial class frmYouTubeLive : ChannelPropsForm1
     {
@@ -26,6 +26,7 @@ namespace YouTubeLive
         internal oAuthYouTubeLive oauth;
 
         Button btnSignIn;
+        Button btnSetStreamInfo;
         Label lblAccount;
 
         public frmYouTubeLive()
@@ -60,6 +61,17 @@ namespace YouTubeLive
             RefreshAuthorizedState();
         }
 
+        /// <summary>
+        /// Signed in, the broadcast dialog opens to edit the answer; nothing changes at YouTube.
+        /// </summary>
+        void btnSetStreamInfo_Click(object sender, EventArgs e)
+        {
+            if (!oauth.IsSignedIn || !oauth.TryRefreshToken())
+                frmMessageBox.Show(this, GetLocalizedText("msgAuthExpiredOrInvalid"), Text, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
+            else
+                oauth.showPrestreamDialog(new StartStreamArgs { Channel = Channel }, "editchannel");
+        }
+
         void RefreshAuthorizedState()
         {
             lblAccount.Text = oauth.IsSignedIn ? GetLocalizedText("lblYouTubeSignedIn", "Signed in to YouTube.") : GetLocalizedText("lblYouTubeSignedOut", "Not signed in.");
@@ -74,11 +86,13 @@ namespace YouTubeLive
             if (btnSignIn == null) return;
             lblAccount.Top = btnDeleteChannel.Top + 5;
             btnSignIn.Top = btnDeleteChannel.Top;
+            btnSetStreamInfo.Top = btnDeleteChannel.Top;
         }
 
         private void InitializeComponent()
         {
             this.btnSignIn = new System.Windows.Forms.Button();
+            this.btnSetStreamInfo = new System.Windows.Forms.Button();
             this.lblAccount = new System.Windows.Forms.Label();
             this.SuspendLayout();
             // 
@@ -95,10 +109,19 @@ namespace YouTubeLive
             this.btnSignIn.Name = "btnSignIn";
             this.btnSignIn.Click += new System.EventHandler(this.btnSignIn_Click);
             // 
+            // btnSetStreamInfo
+            // 
+            this.btnSetStreamInfo.AutoSize = true;
+            this.btnSetStreamInfo.Location = new System.Drawing.Point(400, 0);
+            this.btnSetStreamInfo.Name = "btnSetStreamInfo";
+            this.btnSetStreamInfo.Text = "Set stream info";
+            this.btnSetStreamInfo.Click += new System.EventHandler(this.btnSetStreamInfo_Click);
+            // 
             // frmYouTubeLive
             // 
             this.Controls.Add(this.lblAccount);
             this.Controls.Add(this.btnSignIn);
+            this.Controls.Add(this.btnSetStreamInfo);
             this.Name = "frmYouTubeLive";
             this.Text = "YouTube Live";
             this.ResumeLayout(false);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Diagnostics;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -165,7 +166,7 @@ namespace YouTubeLive
         /// <summary>
         /// False when YouTube refuses the refresh token: revoked, or no longer valid.
         /// </summary>
-        bool TryRefreshToken()
+        internal bool TryRefreshToken()
         {
             try
             {
@@ -198,8 +199,8 @@ namespace YouTubeLive
         /// <summary>
         /// At start the sign-in is checked and the broadcast dialog comes first, unless its answer
         /// is kept as the default; the answer is saved in the output's stream info. Cancel stops
-        /// the start; otherwise the answer's broadcast is set up at YouTube and the start streams
-        /// to its bound stream. The bandwidth test uses the output's own address and key.
+        /// the start, and so does a thumbnail that is missing or over 2 MB; otherwise the answer's
+        /// broadcast is set up at YouTube and the start streams to its bound stream. The bandwidth test uses the output's own address and key.
         /// </summary>
         public override bool GetRtmp(StartStreamArgs streamArgs)
         {
@@ -218,6 +219,12 @@ namespace YouTubeLive
                 return false;
             }
             var info = SavedInfo;
+            var thumbnail = string.IsNullOrEmpty(info.ThumbnailFile) ? null : new FileInfo(info.ThumbnailFile);
+            if (thumbnail != null && (!thumbnail.Exists || thumbnail.Length > 2097152L))
+            {
+                streamArgs.Exception = new ShowMessageException(_parent.GetLocalizedText(thumbnail.Exists ? "msgFileIsBiggerThan2MB" : "msgFileDoesNotExist"));
+                return false;
+            }
             SetUpBroadcast(info, streamArgs);
             Channel.StreamInfo = Utils.ToJson(info);
             streamArgs.SaveChannelChanges = true;
@@ -288,7 +295,7 @@ namespace YouTubeLive
             streamArgs.ShareLink = "https://www.youtube.com/watch?v=" + broadcast.Id;
         }
 
-        internal DialogResult showPrestreamDialog(StartStreamArgs streamArgs)
+        internal DialogResult showPrestreamDialog(StartStreamArgs streamArgs, string mode = "prestream")
         {
             var info = SavedInfo;
             var frm = (Form)_parent.Host.CallFunction2("getmainform");
@@ -318,7 +325,7 @@ namespace YouTubeLive
                         EnableClosedCaption = info.EnableClosedCaption,
                         InfoMode = StreamInfoModeHelper.ParseJsOrDefault(info.streamInfoMode),
                         HasDelay = Channel.Delay > 0,
-                        Mode = "prestream",
+                        Mode = mode,
                     };
                     popup.Init(streamArgs);
                 });

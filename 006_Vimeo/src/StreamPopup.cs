@@ -240,16 +240,20 @@ namespace Vimeo
                 this.lblError.Text = events.error;
             events?.data?.ForEach(e => this.cboEvent.Items.Add(new EventItem(e, e.title)));
             this.cboEvent.Enabled = true;
-            this.selectEvent();
             this.firstLoadEnd = true;
+            this.selectEvent();
         }
 
         private void selectEvent()
         {
             var item = this.cboEvent.Items.OfType<EventItem>().FirstOrDefault(i => i.Event?.Id == this.eventId);
-            // The chosen event may not be loaded yet; it is selected once the list is in.
+            // The chosen event may not be loaded yet; it is selected once the list is in, and an id
+            // that is not in the list gives a new event.
             if (item != null || this.firstLoadEnd)
+            {
                 this.cboEvent.SelectedItem = item ?? this.cboEvent.Items[0];
+                this.onEventChosen();
+            }
         }
 
         private void onEventChosen()

@@ -16,7 +16,7 @@ namespace XSplit.ControlLibrary
             StartPosition = FormStartPosition.CenterParent;
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
-            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Padding = new Padding(12) };
             layout.Controls.Add(new Label { Name = "message", Text = text, AutoSize = true, MaximumSize = new Size(420, 0) });
             var row = new FlowLayoutPanel { AutoSize = true };
             var results = Results(buttons);
