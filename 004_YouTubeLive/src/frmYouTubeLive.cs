@@ -79,14 +79,15 @@ namespace YouTubeLive
         }
 
         /// <summary>
-        /// The account line sits beside the Delete button.
+        /// The account line sits beside the Delete button, Set stream info under Sign in.
         /// </summary>
         protected override void OnAfterPositionVesTable()
         {
             if (btnSignIn == null) return;
             lblAccount.Top = btnDeleteChannel.Top + 5;
             btnSignIn.Top = btnDeleteChannel.Top;
-            btnSetStreamInfo.Top = btnDeleteChannel.Top;
+            btnSetStreamInfo.Top = btnDeleteChannel.Top + 30;
+            ClientSize = new Size(ClientSize.Width, btnSetStreamInfo.Top + 32);
         }
 
         private void InitializeComponent()
@@ -112,7 +113,7 @@ namespace YouTubeLive
             // btnSetStreamInfo
             // 
             this.btnSetStreamInfo.AutoSize = true;
-            this.btnSetStreamInfo.Location = new System.Drawing.Point(400, 0);
+            this.btnSetStreamInfo.Location = new System.Drawing.Point(320, 0);
             this.btnSetStreamInfo.Name = "btnSetStreamInfo";
             this.btnSetStreamInfo.Text = "Set stream info";
             this.btnSetStreamInfo.Click += new System.EventHandler(this.btnSetStreamInfo_Click);
