@@ -130,7 +130,7 @@ namespace Tests
         });
 
         [Fact]
-        public void Start_SavedEventDeletedOnTheSite_IsRefusedWithThePluginsMessage() => Ui.Run(() =>
+        public void Start_SavedEventDeletedOnTheSite_IsRefusedWithThePluginsMessage_AskEveryTimeThenCreatesANewEvent() => Ui.Run(() =>
         {
             var props = SignedIn(Host());
             var ownerId = props.Auth.LoadOwnerId();
@@ -140,18 +140,10 @@ namespace Tests
             var args = new StartStreamArgs { Channel = props.Channel };
             Assert.False(props.StreamAuth.GetRtmp(args));
             Assert.StartsWith(props.GetLocalizedText("msgCreateEvent_APIError").Split('{')[0], args.Exception.Message);
-        });
 
-        [Fact]
-        public void Start_AskEveryTime_SavedEventDeletedOnTheSite_GoLiveCreatesANewEvent() => Ui.Run(() =>
-        {
-            var props = SignedIn(Host());
-            var ownerId = props.Auth.LoadOwnerId();
-            var ev = Api.CreateEvent(ownerId, "s", "Gone " + Guid.NewGuid().ToString("N"), "anybody", true, true, "rtmps", false);
-            props.StreamAuth.SetPrestreamParams($"{{\"eventId\":\"{ev.Id}\",\"eventTitle\":\"{ev.title}\",\"streamTitle\":\"s\",\"ingestType\":\"rtmps\",\"streamInfoMode\":\"askEveryTime\"}}");
-            Api.DeleteEvent(ownerId, ev.Id);
+            props.StreamAuth.SetPrestreamParams(props.StreamAuth.GetPrestreamParams().Replace("saveAsDefault", "askEveryTime"));
             WhenPopupShows(p => ((Button)p.AcceptButton).PerformClick());
-            var args = new StartStreamArgs { Channel = props.Channel };
+            args = new StartStreamArgs { Channel = props.Channel };
             Assert.True(props.StreamAuth.GetRtmp(args));
             Assert.Equal(Find(props, ev.title).stream_key, args.StreamName);
         });
