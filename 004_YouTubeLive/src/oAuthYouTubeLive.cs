@@ -200,7 +200,8 @@ namespace YouTubeLive
         /// At start the sign-in is checked and the broadcast dialog comes first, unless its answer
         /// is kept as the default; the answer is saved in the output's stream info. Cancel stops
         /// the start, and so does a thumbnail that is missing or over 2 MB; otherwise the answer's
-        /// broadcast is set up at YouTube and the start streams to its bound stream. The bandwidth test uses the output's own address and key.
+        /// broadcast is set up at YouTube and the start streams to its bound stream. The bandwidth
+        /// test uses the output's own address and key.
         /// </summary>
         public override bool GetRtmp(StartStreamArgs streamArgs)
         {
