@@ -143,6 +143,9 @@ namespace Tests
             Assert.Equal(first, Codecs());
             var back = Channel.Video.FromXmlNode(EngineXml(c).SelectNodes("configuration/video")[2]);
             Assert.Equal((Channel.NVENCExtEncoderKey, "1000k", "1000k", "333333"), (back.VCodec, back.MaxBitrate, back.BufferSize, back.Framerate));
+
+            c.Videos = new List<Channel.Video> { new Channel.Video { VCodec = Channel.QuickSyncExtEncoderKey, MaxBitrate = "2500k", BufferSize = "2500k", Framerate = "333333", BFrames = 3 } };
+            Assert.Equal(3, Channel.Video.FromXmlNode(EngineXml(c).SelectNodes("configuration/video")[1]).BFrames);
         }
     }
 }

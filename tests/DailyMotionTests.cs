@@ -220,6 +220,20 @@ namespace Tests
         }
 
         [Fact]
+        public void FailedCodeExchange_LeavesSignedOut_StartLoadsTheSavedSignIn()
+        {
+            Ui.Run(() =>
+            {
+                var channel = new Channel { Name = "Dailymotion 1" };
+                var form = SignedIn(Host(), channel);
+                Assert.Null(form.oauth.ExchangeOAuthCodeToToken("not-a-code"));
+                Assert.False(form.oauth.HasSavedAuthorization);
+                Assert.True(Start(form, channel, "close-dialog", out _).Cancel);
+                Assert.True(form.oauth.HasSavedAuthorization);
+            });
+        }
+
+        [Fact]
         public void ResponseHelper_ErrorReplies()
         {
             var failed = new Response { error = new DMError { code = ErrorCode.AccessTokenExpired, message = "expired" } };
@@ -413,6 +427,7 @@ namespace Tests
         [Fact]
         public void DeleteVideos_DeletesTheSelected_WithProgress_StopAfterTheCurrentOne()
         {
+            Control.CheckForIllegalCrossThreadCalls = true;
             Ui.Run(() =>
             {
                 var form = SignedIn(Host(), new Channel { Name = "Dailymotion 1" });
@@ -445,6 +460,7 @@ namespace Tests
                 Assert.Equal(new[] { "1/3", "1/2", "2/2" }, progress);
                 Assert.Empty(MyVideos(form));
             });
+            Control.CheckForIllegalCrossThreadCalls = false;
         }
 
         [Fact]

@@ -55,14 +55,16 @@ namespace Tests
 
         /// <summary>
         /// The sign-in as Props runs it: the browser (stubs/browser) through X's page to the loopback
-        /// callback, the token exchange and identity, then the host stores the account.
+        /// callback, the token exchange and identity, then the host stores the account. With
+        /// boundTo, the client is bound to that account first.
         /// </summary>
-        static string SignIn(XHost host)
+        static string SignIn(XHost host, string boundTo = null)
         {
             using (var dialog = new Form())
             using (var api = new XApi())
             {
                 var handle = dialog.Handle;
+                if (boundTo != null) api.Bind(host, boundTo);
                 var grant = Run(() => XLiveExternalAuth.AuthorizeAsync(dialog, new CancellationTokenSource(20000).Token));
                 Run(() => api.Exchange(grant, CancellationToken.None));
                 var s = api.Session;
@@ -169,6 +171,14 @@ namespace Tests
                 var error = Assert.Throws<InvalidOperationException>(() => Run(() => api.CheckStreamingEligibility(CancellationToken.None)));
                 Assert.StartsWith("Streaming is unavailable for this account.", error.Message);
             }
+        }
+
+        [Fact]
+        public void SignIn_OnABoundClient_VerifiesTheNewToken()
+        {
+            var host = new XHost();
+            var user = SignIn(host);
+            Assert.Equal(user, SignIn(host, user));
         }
 
         [Fact]

@@ -157,9 +157,8 @@ namespace LimelightNetworks {
 			this.llSubaccount = nonceStartIdx > -1 ? rtmpUrl.Substring(nonceStartIdx + 1) : "_definst_";
 
 			UriBuilder b = new UriBuilder(rtmpUrl);
-			// No slash is added when the URL ends in "?", because the path then already ends where
-			// the subaccount goes.
-			b.Path += nonceStartIdx == -1 ? (queryStartIdx == rtmpUrl.Length - 1 ? llSubaccount : "/" + llSubaccount) : "";
+			// No slash is added when the path already ends in one.
+			b.Path += nonceStartIdx == -1 ? (b.Path.EndsWith("/") ? llSubaccount : "/" + llSubaccount) : "";
 			// The query is dropped so that later steps can append "?authmod=..." and then "&..."
 			// to a clean URL.
 			b.Query = "";

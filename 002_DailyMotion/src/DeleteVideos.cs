@@ -85,7 +85,9 @@ namespace DailyMotion
             });
 
             bStopDeleting = false;
-            int selectedItemsCount = videos.SelectedItems.Count;
+            var selectedItems = new List<object>();
+            this.InvokeIfRequired(() => selectedItems.AddRange(videos.SelectedItems.Cast<object>()));
+            int selectedItemsCount = selectedItems.Count;
             for (int i = 0; i < selectedItemsCount; i++)
             {
                 // Shown 1-based, e.g. "3/5" while the third of five selected videos is handled.
@@ -93,7 +95,7 @@ namespace DailyMotion
                 KeyValuePair<string, string> kvp = new KeyValuePair<string, string>();
                 try
                 {
-                    kvp = (KeyValuePair<string, string>)videos.SelectedItems[i];
+                    kvp = (KeyValuePair<string, string>)selectedItems[i];
                 }
                 catch { }
                 string id = kvp.Key;
@@ -113,7 +115,7 @@ namespace DailyMotion
                 }
             }
             // Rebinds to the cached list, which no longer holds the deleted entries.
-            SetData(videoList);
+            this.InvokeIfRequired(() => SetData(videoList));
 
             this.InvokeIfRequired(() =>
             {

@@ -59,6 +59,7 @@ namespace DailyMotion
         public bool DoAuthProc(oAuthDailyMotion oauthInst, Form authWindowForm, IAddinHost host, string authUrl, out bool authComplete)
         {
             authComplete = false;
+            this.authComplete = false;
             this.oauthInst = oauthInst;
             // The first form's handle is kept for later calls.
             if (mainHandle == IntPtr.Zero)

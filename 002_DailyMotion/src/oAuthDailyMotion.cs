@@ -374,11 +374,12 @@ namespace DailyMotion
                         Utility.WriteException(e);
                     }
                     Utils.LogException(e, "Error in getting live videos");
-                    // With showErrorMessage the timeout is shown to the user and swallowed, so
-                    // allLiveVideos stays null and the Where below throws ArgumentNullException.
+                    // With showErrorMessage the timeout is shown to the user and an empty list is
+                    // returned; allLiveVideos stays null, so the next call fetches again.
                     if (showErrorMessage)
                     {
                         Parent.ShowError(Parent.GetLocalizedText("msgAPIError"));
+                        return Enumerable.Empty<Video>();
                     }
                     else
                     {
@@ -874,6 +875,7 @@ namespace DailyMotion
             {
                 Utility.WriteException(e);
                 Utility.WriteToDebugView("Video update failed:" + e, "Dailymotion :: ");
+                throw;
             }
             return video;
         }
@@ -1087,7 +1089,7 @@ namespace DailyMotion
                 return false;
             }
 
-            // UpdateVideo swallows errors and returns null, so a null video here fails with no
+            // A call made without a token object answers null, so a null video here fails with no
             // exception set.
             if (video == null)
             {
@@ -1340,8 +1342,8 @@ namespace DailyMotion
                     Utility.WriteToDebugView(string.Format("now: {0}, end: {1}", now, end), "Dailymotion :: ");
                     var diff = end - now;
                     // The length is the time left until the server's end time, cut to whole
-                    // seconds. A negative or over-range difference does not fit in ushort.
-                    length = (ushort)diff.TotalSeconds;
+                    // seconds; an end time already passed gives 0.
+                    length = (ushort)Math.Max(0, diff.TotalSeconds);
                     return true;
                 }
                 catch (Exception e)
@@ -1415,7 +1417,7 @@ namespace DailyMotion
         public override string ExchangeOAuthCodeToToken(string code)
         {
             // The old token is dropped first, so a failed exchange leaves the user signed out.
-            AccessTokenJson = null;
+            AccessTokenJson = new AuthToken();
             if (!string.IsNullOrEmpty(code) && getAccessToken(code))
             {
                 doPostAuthProc();

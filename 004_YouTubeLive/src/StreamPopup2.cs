@@ -177,6 +177,7 @@ namespace YouTubeLive
             }
 
             //we need to call this as the parent form positioning at and for the first time might be affected when we directly set the position as owner center (auto hiding mixer)
+            firstLoadDelayTimer?.Dispose();
             firstLoadDelayTimer = new System.Threading.Timer(firstLoadDelayTimerCallback, null, 200, -1);
         }
 
@@ -226,8 +227,8 @@ namespace YouTubeLive
                 out dtEnd)
                 ? dtEnd.ToString("yyyy/MM/dd HH:mm:ss") : null;
 
-            // .Value throws if RecordFromStart is absent. The result is not used further below.
-            var recordFromStart = liveBroadcastContentDetails.RecordFromStart.Value;
+            // A missing RecordFromStart reads as false. The result is not used further below.
+            var recordFromStart = liveBroadcastContentDetails.RecordFromStart ?? false;
             String projection = string.IsNullOrEmpty(
                 (String)liveBroadcastContentDetails.Projection)
                 ? "rectangular" : liveBroadcastContentDetails.Projection;
@@ -403,11 +404,13 @@ namespace YouTubeLive
                         {
                             // An unscheduled broadcast published too long ago is kept only if its
                             // bound stream was published within LiveAgeDays. This costs one extra
-                            // API call per such broadcast, and that call is outside watchApiCall
-                            // and any try block.
+                            // API call per such broadcast; a failed call is logged and the
+                            // broadcast skipped.
                             if ((date - dtPublish).TotalDays > LiveAgeDays)
                             {
-                                var streams = _auth.YTClient.GetLiveStreams(new[] { liveObj.ContentDetails.BoundStreamId });
+                                IEnumerable<LiveStream> streams = null;
+                                try { streams = _auth.YTClient.GetLiveStreams(new[] { liveObj.ContentDetails.BoundStreamId }); }
+                                catch (Exception ex) { Utils.LogException(ex, "", "", "retry later"); }
                                 if (streams == null)
                                     continue;
                                 var stream = streams.ElementAtOrDefault(0);

@@ -86,7 +86,7 @@ public sealed class Auth : StreamAuth, IDisposable {
             ReleaseRuntime();return false;
         }
     }
-    public override void OnBeforeStreamStop(StartStreamArgs args){if(runtime!=null)runtime.Cancel();}
+    public override void OnBeforeStreamStop(StartStreamArgs args){runtime?.Cancel();}
     public override void OnAfterStreamStop(StartStreamArgs args) {
         string error;
         // The error is read before release, because release clears the runtime reference.

@@ -82,8 +82,17 @@ namespace XLive
                 session.Dispose();
                 throw;
             }
-            var path = OutputStorage.PathFor(account) + ".lock";
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string path;
+            try
+            {
+                path = OutputStorage.PathFor(account) + ".lock";
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
+            }
+            catch
+            {
+                session.Dispose();
+                throw;
+            }
             try
             {
                 // FileShare.None turns the lock file into an exclusive lease; a second open for

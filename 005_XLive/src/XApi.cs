@@ -31,14 +31,14 @@ namespace XLive {
    candidate.ExpiresUtc = DateTime.UtcNow.AddSeconds(expires.Value); await Identity(candidate, ct); ct.ThrowIfCancellationRequested(); Session = candidate;
   }
   async Task Identity(Session session, CancellationToken ct) {
-   // With no Central account the new candidate token is used directly. Otherwise the request goes
-   // through LiveRequest, which reads its session from Central. The id must be non-empty and
-   // digits only.
-   var json = Central == null ? await Request(HttpMethod.Get, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "users/me?user.fields=verified_type", null, session.AccessToken, ct) : await LiveRequest(HttpMethod.Get, "users/me?user.fields=verified_type", null, ct); var data = json["data"] as JObject; var id = (string)data?["id"]; if (data == null || string.IsNullOrEmpty(id) || !Regex.IsMatch(id, "^[0-9]+$") || string.IsNullOrWhiteSpace((string)data["username"])) throw new InvalidOperationException("X Live returned an invalid account response.");
+   // A new candidate token (or any token with no Central account) is used directly. The bound
+   // session goes through LiveRequest, which reads its session from Central. The id must be
+   // non-empty and digits only.
+   var bound = Central != null && session == Session; var json = !bound ? await Request(HttpMethod.Get, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "users/me?user.fields=verified_type", null, session.AccessToken, ct) : await LiveRequest(HttpMethod.Get, "users/me?user.fields=verified_type", null, ct); var data = json["data"] as JObject; var id = (string)data?["id"]; if (data == null || string.IsNullOrEmpty(id) || !Regex.IsMatch(id, "^[0-9]+$") || string.IsNullOrWhiteSpace((string)data["username"])) throw new InvalidOperationException("X Live returned an invalid account response.");
    // A bound account must keep the same user id. Any other id is refused instead of silently
    // switching accounts.
    if (Central != null && id != Central.UserId) throw new InvalidOperationException("The X Live account changed. Select the account again before streaming.");
-   (Central == null ? session : Session).UserId = id; (Central == null ? session : Session).Username = (string)data["username"]; (Central == null ? session : Session).DisplayName = (string)data["name"]; (Central == null ? session : Session).VerifiedType = (string)data["verified_type"];
+   (!bound ? session : Session).UserId = id; (!bound ? session : Session).Username = (string)data["username"]; (!bound ? session : Session).DisplayName = (string)data["name"]; (!bound ? session : Session).VerifiedType = (string)data["verified_type"];
   }
   internal async Task Refresh(CancellationToken ct) {
    // GetAsync is passed null here, unlike the retry in LiveRequest, which passes the current

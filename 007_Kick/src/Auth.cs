@@ -75,10 +75,10 @@ namespace Kick
 					return false;
 				}
 
-				// Errors are logged, not shown, here; on failure or no token the stored RtmpUrl
-				// and StreamName stay as they were.
+				// Errors are logged, not shown, here; on failure, no token or no channel the
+				// stored RtmpUrl and StreamName stay as they were.
 				var channels = getChannels(false);
-				if (channels != null)
+				if (channels != null && channels.Any())
 				{
 					// Only the first channel returned is used for the ingest address and key.
 					var selectedChannel = channels.FirstOrDefault();
@@ -416,6 +416,7 @@ namespace Kick
                         setPrestreamParams(title, catId, infoMode, customTags);
                         saveChannelChanges = popup.HasChanges;
                     }
+                    mainForm.InvokeIfRequired(() => popup.Dispose());
                 }
             }
 

@@ -2406,9 +2406,9 @@ namespace BriviRa.Xsplit.AddinFramework
                 v.TwoPass =
                     ((s == "32" || s == "16") || Xml.GetXmlValueDef(xnV, "twoPass", null) == "1");
                 decimal d;
-                // Without a "bframes" attribute, B-frames are derived as frameIntervalP - 1, e.g.
+                // Without a "bFrames" attribute, B-frames are derived as frameIntervalP - 1, e.g.
                 // 3 gives 2. With neither, BFrames is 0.
-                if (!decimal.TryParse(Xml.GetXmlValueDef(xnV, "bframes", null), NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo, out d))
+                if (!decimal.TryParse(Xml.GetXmlValueDef(xnV, "bFrames", null), NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo, out d))
                 {
                     if (extras.TryGetValue("ex:frameIntervalP", out s) && decimal.TryParse(s, NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo, out d))
                     {
