@@ -157,8 +157,8 @@ namespace LimelightNetworks {
 			this.llSubaccount = nonceStartIdx > -1 ? rtmpUrl.Substring(nonceStartIdx + 1) : "_definst_";
 
 			UriBuilder b = new UriBuilder(rtmpUrl);
-			// No slash is added when the path already ends in one.
-			b.Path += nonceStartIdx == -1 ? (b.Path.EndsWith("/") ? llSubaccount : "/" + llSubaccount) : "";
+			// No slash is added when the URL ends in "?" after a path that already ends in one.
+			b.Path += nonceStartIdx == -1 ? (queryStartIdx == rtmpUrl.Length - 1 && b.Path.EndsWith("/") ? llSubaccount : "/" + llSubaccount) : "";
 			// The query is dropped so that later steps can append "?authmod=..." and then "&..."
 			// to a clean URL.
 			b.Query = "";
