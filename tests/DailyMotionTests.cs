@@ -427,19 +427,20 @@ namespace Tests
         [Fact]
         public void DeleteVideos_DeletesTheSelected_WithProgress_StopAfterTheCurrentOne()
         {
-            Control.CheckForIllegalCrossThreadCalls = true;
             Ui.Run(() =>
             {
                 var form = SignedIn(Host(), new Channel { Name = "Dailymotion 1" });
                 for (int i = 0; i < 3; i++)
                     form.oauth.CreateLiveVideo("v" + i, "news", null, false, true, false);
                 var progress = new List<string>();
+                var reboundOffTheUiThread = false;
                 Ui.WhenShown<DeleteVideos>(d =>
                 {
                     var list = Ui.Find<ListBox>(d, "videos");
                     var label = Ui.Find<Label>(d, "lblProgress");
                     var delete = Ui.Find<Button>(d, "btnDeleteSelected");
                     Assert.Equal(3, list.Items.Count);
+                    list.DataSourceChanged += (s, e) => reboundOffTheUiThread |= list.InvokeRequired;
                     label.TextChanged += (s, e) =>
                     {
                         if (label.Text.Length > 0) progress.Add(label.Text);
@@ -459,8 +460,8 @@ namespace Tests
                 button.PerformClick();
                 Assert.Equal(new[] { "1/3", "1/2", "2/2" }, progress);
                 Assert.Empty(MyVideos(form));
+                Assert.False(reboundOffTheUiThread);
             });
-            Control.CheckForIllegalCrossThreadCalls = false;
         }
 
         [Fact]
