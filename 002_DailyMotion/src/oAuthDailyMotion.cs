@@ -845,8 +845,8 @@ namespace DailyMotion
         }
 
         /// <summary>
-        /// Returns null on any failure after logging it, so callers must check for null rather than
-        /// catch.
+        /// A failed call is logged and rethrown; a call that answers no video returns null, so
+        /// callers catch and check for null.
         /// </summary>
         private Video UpdateVideo(string id, string title, string category, IEnumerable<string> tags, bool isPrivate, bool isPublished, bool autoRecord)
         {
