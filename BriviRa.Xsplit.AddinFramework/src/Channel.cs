@@ -125,8 +125,8 @@ namespace BriviRa.Xsplit.AddinFramework
                     // The quality is read from "vmrq" in VBR mode and from "q" otherwise, because
                     // SetSpeexParams writes the fractional value to the first and the truncated
                     // value to the second.
-                    quality = (decimal)Convert.ToDecimal(Utils.GetXmlValueDef(spxNode, vbr ? "vmrq" : "q", "10"));
-                    bitrate = (string)Utils.GetXmlValueDef(spxNode, "abr", bitrate);
+                    quality = Convert.ToDecimal(Utils.GetXmlValueDef(spxNode, vbr ? "vmrq" : "q", "10"));
+                    bitrate = Utils.GetXmlValueDef(spxNode, "abr", bitrate);
                     complexity = Convert.ToInt32(Utils.GetXmlValueDef(spxNode, "complexity", "4"));
                     vad = Convert.ToInt32(Utils.GetXmlValueDef(spxNode, "vad", "0")) != 0;
                     dtx = Convert.ToInt32(Utils.GetXmlValueDef(spxNode, "dtx", "0")) != 0;
@@ -1355,7 +1355,7 @@ namespace BriviRa.Xsplit.AddinFramework
                     // WHIP output always disables x264 B-frames.
                     if (IsWhipServiceTypeNow)
                     {
-                        extras.AppendFormat(string.Format($"&ex:bframes:0"));
+                        extras.Append("&ex:bframes:0");
                     }
 
                     if (!string.IsNullOrEmpty(CodecCommands))
@@ -1443,7 +1443,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 {
                     // Each extra output is built from the main video node and appended beside it.
                     // Each output inherits the main node's codec options.
-                    var node = xnParent.AppendChild(v.ToXmlNode(xnV, isLocalRec,GetRtmpConfig("enhbroadcast")=="1"));
+                    xnParent.AppendChild(v.ToXmlNode(xnV, isLocalRec,GetRtmpConfig("enhbroadcast")=="1"));
                 }
             }
             #endregion
@@ -1579,7 +1579,7 @@ namespace BriviRa.Xsplit.AddinFramework
             {
                 var xfHk = xd.CreateNode(XmlNodeType.Element, "hotkey", "");
                 xfHk.InnerXml = HotkeyXml;
-                var xfRetHk = xnChannel.AppendChild(xfHk);
+                xnChannel.AppendChild(xfHk);
             }
            
             Utils.SetAttribute(xd, xnChannel, "streamInfo", StreamInfo);
@@ -1647,8 +1647,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 {
                     if (kvp.Key == "rtmp_pwd" && obfuscatePassword)
                     {
-                        var count = kvp.Value.Length;
-                        sb.AppendFormat(@"\{0}:{1}", kvp.Key, new string('*', count));
+                        sb.AppendFormat(@"\{0}:{1}", kvp.Key, new string('*', kvp.Value.Length));
                     }
                     else
                         sb.AppendFormat(@"\{0}:{1}", kvp.Key, kvp.Value);
@@ -2007,7 +2006,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 
 
                 var oldCodecCommands = Utils.ParseEncoderParams(Xml.GetXmlValueDef(xdMain, "codec", null),
-                    out string s_, (vcodecTemp, keyTemp) =>
+                    out _, (vcodecTemp, keyTemp) =>
                     {
                         if (string.IsNullOrEmpty(codecName))
                         {
@@ -2400,7 +2399,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 v.AspectMode = Xml.GetXmlValueDef(xnV, "aspectmode", null);
 
                 v.AdaptiveBR = Xml.GetXmlValueDef(xnV, "adaptivebr", null) == "1";
-                var hasEVBR = extras.TryGetValue(exRateControlMode, out s);
+                extras.TryGetValue(exRateControlMode, out s);
                 // TwoPass is recovered from the combined rate-control modes 32 or 16, or from the
                 // twoPass attribute. A split multiPass key alone does not set it.
                 v.TwoPass =
@@ -2418,9 +2417,9 @@ namespace BriviRa.Xsplit.AddinFramework
                 v.BFrames = d;
                 extras.TryGetValue("ex:enableLookahead", out s);
                 v.LookAhead = Xml.GetXmlValueDef(xnV, "lookAhead", null) == "1" || s == "1";
-                var haveAQ = extras.TryGetValue("ex:enableAQ", out s);
+                extras.TryGetValue("ex:enableAQ", out s);
                 v.SpatialAQ = (Xml.GetXmlValueDef(xnV, "spatialAQ", null) == "1" || s == "1");
-                var haveTempAQ = extras.TryGetValue("ex:enableTemporalAQ", out s);
+                extras.TryGetValue("ex:enableTemporalAQ", out s);
                 v.TemporalAQ = (Xml.GetXmlValueDef(xnV, "temporalAQ", null) == "1" || s == "1");
                 v.Framerate = Xml.GetXmlValueDef(xnV, "framerate", null);
                 if (float.TryParse(v.Framerate, NumberStyles.AllowDecimalPoint, NumberFormatInfo.InvariantInfo, out float fFPS))
@@ -2610,7 +2609,7 @@ namespace BriviRa.Xsplit.AddinFramework
 
             // A leading '&' is added because the parser expects the codec-name part before the
             // first '&'. The name it returns here is not used.
-            var extras = Utils.ParseEncoderParams(string.IsNullOrEmpty(codecCommands) ? null : "&" + codecCommands, out var nvcodec_);
+            var extras = Utils.ParseEncoderParams(string.IsNullOrEmpty(codecCommands) ? null : "&" + codecCommands, out _);
             
             if (extras == null)
                 extras = new Dictionary<string, string>();
@@ -2779,10 +2778,9 @@ namespace BriviRa.Xsplit.AddinFramework
         /// </summary>
         public static string GetNameWithOutputId(string name, string outputId)
         {
-            var fmt = "{0}{1}";
             name = name ?? "";
             var oid = string.IsNullOrEmpty(outputId) ? "" : string.Format("&output:{0}", outputId);
-            return string.Format(fmt, name, oid);
+            return string.Format("{0}{1}", name, oid);
         }
 
         /// <summary>
