@@ -774,12 +774,12 @@ namespace BriviRa.Xsplit.AddinFramework
             XmlNodeList nodeList = xnChannel.SelectNodes("configuration/video");
             XmlNode xnV = nodeList.Item(0);
             var extras = new StringBuilder();
-            float fFPS;
-            // The parse uses NumberStyles.Integer, so a value with a decimal point leaves fFPS at
-            // 0. Every later "10000000 / fFPS" then yields float infinity, and those steps are
-            // skipped by their IsInfinity checks. Here Framerate holds a frame duration in 100 ns
-            // units: "333333" gives 10000000 / 333333 ≈ 30 frames per second.
-            float.TryParse(Framerate, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out fFPS);
+            float fFrameTime;
+            // The parse uses NumberStyles.Integer, so a value with a decimal point leaves
+            // fFrameTime at 0. Every later "10000000 / fFrameTime" then yields float infinity, and
+            // those steps are skipped by their IsInfinity checks. Here Framerate holds a frame
+            // duration in 100 ns units: "333333" gives 10000000 / 333333 ≈ 30 frames per second.
+            float.TryParse(Framerate, NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out fFrameTime);
 
 
             #region Video
@@ -829,9 +829,9 @@ namespace BriviRa.Xsplit.AddinFramework
                             fKeyInt = 0;
                         if (fKeyInt > 0)
                         {
-                            float fTmp = 10000000 / fFPS;
-                            if (!float.IsInfinity(fTmp))
-                                extras.AppendFormat("&g:{0}", Math.Round(fTmp * fKeyInt));
+                            float fps = 10000000 / fFrameTime;
+                            if (!float.IsInfinity(fps))
+                                extras.AppendFormat("&g:{0}", Math.Round(fps * fKeyInt));
                         }
                         else
                             extras.AppendFormat("&g:{0}", 300);
@@ -851,9 +851,9 @@ namespace BriviRa.Xsplit.AddinFramework
                     // "333333" with KeyInt "2" gives GopPicSize 60.
                     if (!string.IsNullOrEmpty(KeyInt) && float.TryParse(KeyInt, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out fKeyInt))
                     {
-                        float fTmp = 10000000 / fFPS;
-                        if (!float.IsInfinity(fTmp))
-                            extras.AppendFormat("&ex:GopPicSize:{0}", Math.Round(fTmp * fKeyInt));
+                        float fps = 10000000 / fFrameTime;
+                        if (!float.IsInfinity(fps))
+                            extras.AppendFormat("&ex:GopPicSize:{0}", Math.Round(fps * fKeyInt));
                     }
                     if (!string.IsNullOrEmpty(Framerate))
                         extras.Append("&ex:fps:10000000/" + Framerate);
@@ -938,9 +938,9 @@ namespace BriviRa.Xsplit.AddinFramework
                     }
                     if (!string.IsNullOrEmpty(KeyInt) && float.TryParse(KeyInt, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out fKeyInt))
                     {
-                        float fTmp = 10000000 / fFPS;
-                        if (!float.IsInfinity(fTmp))
-                            extras.AppendFormat("&ex:GopPicSize:{0}", Math.Round(fTmp * fKeyInt));
+                        float fps = 10000000 / fFrameTime;
+                        if (!float.IsInfinity(fps))
+                            extras.AppendFormat("&ex:GopPicSize:{0}", Math.Round(fps * fKeyInt));
                     }
                     if (!string.IsNullOrEmpty(BufferSize))
                     {
@@ -998,12 +998,12 @@ namespace BriviRa.Xsplit.AddinFramework
                     var isAv1 = Regex.IsMatch(VCodec, AV1AMDExtEncoderKey);
                     var prefix = isAv1 ? "Av1" : isHevc ? "Hevc" : "";
 
-                    if (fFPS > 0.0f)
+                    if (fFrameTime > 0.0f)
                     {
                         // The frame-rate value is rounded frames per second followed by ",1":
                         // Framerate "333333" gives "30,1". It is omitted when the frame rate did
                         // not parse.
-                        extras.AppendFormat($"&ex:{(isAv1 || isVce2 || isHevc ? $"{prefix}FrameRate" : "encRateControlFrameRateNumerator")}:{Convert.ToInt32(Math.Round(10000000 / fFPS, 0))},1");
+                        extras.AppendFormat($"&ex:{(isAv1 || isVce2 || isHevc ? $"{prefix}FrameRate" : "encRateControlFrameRateNumerator")}:{Convert.ToInt32(Math.Round(10000000 / fFrameTime, 0))},1");
                     }
 
                     string szMaxBitrate = null;
@@ -1038,12 +1038,12 @@ namespace BriviRa.Xsplit.AddinFramework
                     }
                     if (!string.IsNullOrEmpty(KeyInt) && float.TryParse(KeyInt, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out fKeyInt))
                     {
-                        float fTmp = 10000000 / fFPS;
-                        if (!float.IsInfinity(fTmp))
+                        float fps = 10000000 / fFrameTime;
+                        if (!float.IsInfinity(fps))
                         {
                             // Rounded frames per key interval: 30 fps with KeyInt "2" gives 60.
                             // Without a usable KeyInt, a fixed interval of 30 frames is sent.
-                            var framesCount = Math.Round(fTmp * fKeyInt);
+                            var framesCount = Math.Round(fps * fKeyInt);
                             if (isAv1 || isHevc)
                                 extras.AppendFormat($"&ex:{prefix}GOPSize:{framesCount}");
                             else if (isVce2)
@@ -1085,7 +1085,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 {
                     // Starts from the codec name plus any parameters already embedded in VCodec,
                     // so later assignments override those embedded values key by key.
-                    var Nvcodec_ = Utils.ParseEncoderParams(VCodec, out string codecName);
+                    var nvencParams = Utils.ParseEncoderParams(VCodec, out string codecName);
 
                     extras.Append(codecName);
                     if (isNVENCAv1 && isLocalRec)
@@ -1093,7 +1093,7 @@ namespace BriviRa.Xsplit.AddinFramework
 
                     if (!isLocalRec)
                     {
-                        var NvParams = new StringBuilder();
+                        var sbPresets = new StringBuilder();
                         if (NVENCPresets != null && NVENCPresets.Length > 0)
                         {
                             // Each listed preset overwrites "ex:preset", so only the last one ends
@@ -1101,11 +1101,11 @@ namespace BriviRa.Xsplit.AddinFramework
                             // attribute.
                             foreach (var p in NVENCPresets)
                             {
-                                Nvcodec_["ex:preset"] = p;
-                                NvParams.Append("&" + p);
+                                nvencParams["ex:preset"] = p;
+                                sbPresets.Append("&" + p);
                             }
                         }
-                        Utils.SetAttribute(xd, xnV, "nvencPresets", NvParams.ToString());
+                        Utils.SetAttribute(xd, xnV, "nvencPresets", sbPresets.ToString());
                     }
                     
                     string szMaxBitrate = null;
@@ -1122,7 +1122,7 @@ namespace BriviRa.Xsplit.AddinFramework
                         out int maxBitrate) 
                         && maxBitrate > 0)
                     {
-                         Nvcodec_["ex:averageBitRate"] = (maxBitrate * 1000).ToString(NumberFormatInfo.InvariantInfo);
+                         nvencParams["ex:averageBitRate"] = (maxBitrate * 1000).ToString(NumberFormatInfo.InvariantInfo);
                     }
 
                     // In variable-rate mode, the rate-control mode is 32 with TwoPass and 1
@@ -1133,12 +1133,12 @@ namespace BriviRa.Xsplit.AddinFramework
                     if (CBR.Equals("0"))
                     {
                         if (!string.IsNullOrEmpty(szMaxBitrate))
-                            Nvcodec_["ex:maxBitRate"] = szMaxBitrate;
+                            nvencParams["ex:maxBitRate"] = szMaxBitrate;
                         
                         if (!isLocalRec)
-                            Nvcodec_[exRateControlMode] = TwoPass ? "32" : "1";
+                            nvencParams[exRateControlMode] = TwoPass ? "32" : "1";
                         else if (!isLocalRec)
-                            Nvcodec_[exRateControlMode] = "1";
+                            nvencParams[exRateControlMode] = "1";
                     }
                     else
                     {
@@ -1147,14 +1147,14 @@ namespace BriviRa.Xsplit.AddinFramework
                             // This copies averageBitRate, which is set only when the bitrate
                             // parsed as a positive integer. Otherwise the indexer throws
                             // KeyNotFoundException, and that exception escapes ToXmlDocument.
-                            Nvcodec_["b"] = Nvcodec_["ex:maxBitRate"] = Nvcodec_["ex:averageBitRate"];
+                            nvencParams["b"] = nvencParams["ex:maxBitRate"] = nvencParams["ex:averageBitRate"];
                         }
-                        Nvcodec_[exRateControlMode] = TwoPass ? "16" : "2";
+                        nvencParams[exRateControlMode] = TwoPass ? "16" : "2";
 
                         // Strict CBR ("2") also turns on filler data. FromXmlNode reads that flag
                         // back as CBR "2".
                         if (CBR == "2")
-                            Nvcodec_["ex:enableFillerDataInsertion"] = "1";
+                            nvencParams["ex:enableFillerDataInsertion"] = "1";
 
 
                     }
@@ -1163,15 +1163,15 @@ namespace BriviRa.Xsplit.AddinFramework
                     // a plain mode plus "ex:multiPass:1": 32 becomes 1, 16 becomes 2.
                     if (!isLocalRec && (StaticClass.IsNVENCSDK12PresetAvail || isNVENCAv1))
                     {
-                        if (Nvcodec_.TryGetValue(exRateControlMode, out string twopass))
+                        if (nvencParams.TryGetValue(exRateControlMode, out string twopass))
                         {
                             bool multipass;
                             if (multipass = "32".Equals(twopass)) //enhanced vbr
-                                Nvcodec_[exRateControlMode] = "1";
+                                nvencParams[exRateControlMode] = "1";
                             else if (multipass = "16".Equals(twopass))
-                                Nvcodec_[exRateControlMode] = "2";
+                                nvencParams[exRateControlMode] = "2";
                             if (multipass)
-                                Nvcodec_["ex:multiPass"] = "1";
+                                nvencParams["ex:multiPass"] = "1";
                         }
                     }
                     
@@ -1182,35 +1182,35 @@ namespace BriviRa.Xsplit.AddinFramework
                         // frameIntervalP is B-frames plus one, capped at the device maximum:
                         // BFrames 3 with MaxBFrames 2 gives 3.
                         if (CodecCaps.MaxBFrames.HasValue)
-                            Nvcodec_["ex:frameIntervalP"] = (Math.Min(CodecCaps.MaxBFrames.Value, BFrames) + 1).ToString();
+                            nvencParams["ex:frameIntervalP"] = (Math.Min(CodecCaps.MaxBFrames.Value, BFrames) + 1).ToString();
                         else
-                            Nvcodec_["ex:frameIntervalP"] = (BFrames + 1).ToString();
+                            nvencParams["ex:frameIntervalP"] = (BFrames + 1).ToString();
                         Utils.SetAttribute(xd, xnV, "bFrames", BFrames.ToString());
                         // Look-ahead and temporal AQ are sent only when the device reports
                         // support. Otherwise their keys are removed, so stale values from VCodec
                         // never reach the encoder.
                         if (LookAhead && CodecCaps.SupportLookahead == 1)
                         {
-                            Nvcodec_["ex:enableLookahead"] = "1";
-                            Nvcodec_["ex:lookaheadDepth"] = StaticClass.NvencParamLookaheadDepth;
+                            nvencParams["ex:enableLookahead"] = "1";
+                            nvencParams["ex:lookaheadDepth"] = StaticClass.NvencParamLookaheadDepth;
                         }
                         else
                         {
-                            Nvcodec_.Remove("ex:enableLookahead");
-                            Nvcodec_.Remove("ex:lookaheadDepth");
+                            nvencParams.Remove("ex:enableLookahead");
+                            nvencParams.Remove("ex:lookaheadDepth");
                         }
                         Utils.SetAttribute(xd, xnV, "lookAhead", LookAhead && CodecCaps.SupportLookahead == 1 ? "1" : "0");
 
                         if (SpatialAQ)
                         {
-                            Nvcodec_["ex:enableAQ"] = "1";
+                            nvencParams["ex:enableAQ"] = "1";
                         }
                         Utils.SetAttribute(xd, xnV, "spatialAQ", SpatialAQ ? "1" : "0");
 
                         //TemporalAQ
                         if (TemporalAQ && CodecCaps.SupportTemporalAQ == 1)
                         {
-                            Nvcodec_["ex:enableTemporalAQ"] = "1";
+                            nvencParams["ex:enableTemporalAQ"] = "1";
                         }
                         Utils.SetAttribute(xd, xnV, "temporalAQ", TemporalAQ && CodecCaps.SupportTemporalAQ == 1 ? "1" : "0");
                     }
@@ -1221,11 +1221,11 @@ namespace BriviRa.Xsplit.AddinFramework
                         // + 1, and CodecCommands is rewritten in place.
                         if (CodecCaps.MaxBFrames.HasValue)
                         {
-                            if (Nvcodec_.ContainsKey("ex:frameIntervalP")
-                                && int.TryParse(Nvcodec_["ex:frameIntervalP"], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int ifip)
+                            if (nvencParams.ContainsKey("ex:frameIntervalP")
+                                && int.TryParse(nvencParams["ex:frameIntervalP"], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int ifip)
                                 && ifip > CodecCaps.MaxBFrames.Value + 1)
                             {
-                                Nvcodec_["ex:frameIntervalP"] = (CodecCaps.MaxBFrames.Value + 1).ToString();
+                                nvencParams["ex:frameIntervalP"] = (CodecCaps.MaxBFrames.Value + 1).ToString();
                             }
                             if (!string.IsNullOrEmpty(CodecCommands))
                             {
@@ -1253,37 +1253,37 @@ namespace BriviRa.Xsplit.AddinFramework
 
                     if (!string.IsNullOrEmpty(KeyInt) && float.TryParse(KeyInt, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out fKeyInt))
                     {
-                        float fTmp = 10000000 / fFPS;
-                        if (!float.IsInfinity(fTmp))
+                        float fps = 10000000 / fFrameTime;
+                        if (!float.IsInfinity(fps))
                         {
                             // Local recordings always use a 250-frame GOP, with or without KeyInt.
                             // Otherwise 30 fps and KeyInt "2" give gopLength and idrPeriod of 60.
-                            var framesCount = isLocalRec ? 250 : Math.Round(fTmp * fKeyInt);
-                            Nvcodec_["ex:gopLength"] = framesCount.ToString(NumberFormatInfo.InvariantInfo);
-                            Nvcodec_["ex:idrPeriod"] = framesCount.ToString(NumberFormatInfo.InvariantInfo);
+                            var framesCount = isLocalRec ? 250 : Math.Round(fps * fKeyInt);
+                            nvencParams["ex:gopLength"] = framesCount.ToString(NumberFormatInfo.InvariantInfo);
+                            nvencParams["ex:idrPeriod"] = framesCount.ToString(NumberFormatInfo.InvariantInfo);
                         }
                     }
                     else if (isLocalRec)
                     {
-                        Nvcodec_["ex:gopLength"] = "250";
-                        Nvcodec_["ex:idrPeriod"] = "250";
+                        nvencParams["ex:gopLength"] = "250";
+                        nvencParams["ex:idrPeriod"] = "250";
                     }
                     if (!string.IsNullOrEmpty(BufferSize))
                     {
                         // The buffer size is given in kilobits, and "000" turns it into bits:
                         // "6000k" gives 6000000.
                         var vbvbufsize = Regex.Replace(BufferSize, "k", "", RegexOptions.IgnoreCase) + "000";                        
-                        Nvcodec_["ex:vbvBufferSize"] = vbvbufsize;
+                        nvencParams["ex:vbvBufferSize"] = vbvbufsize;
                     }
 
                     // Profile 100 is only a default. Any profile already present in VCodec is
                     // kept.
-                    if (!Nvcodec_.ContainsKey("ex:profile"))
-                        Nvcodec_["ex:profile"] = "100";
+                    if (!nvencParams.ContainsKey("ex:profile"))
+                        nvencParams["ex:profile"] = "100";
 
                     // The merged parameter dictionary is serialised as "key:value" pairs joined by
                     // "&".
-                    extras.Append("&" + Nvcodec_.ToString("&", ":"));
+                    extras.Append("&" + nvencParams.ToString("&", ":"));
 
                     if (!string.IsNullOrEmpty(CodecCommands))
                         extras.Append("&" + CodecCommands);
@@ -1346,9 +1346,9 @@ namespace BriviRa.Xsplit.AddinFramework
                     {
                         if (float.TryParse(KeyInt, NumberStyles.Float, NumberFormatInfo.InvariantInfo, out fKeyInt))
                         {
-                            float fTmp = 10000000 / fFPS;
-                            if (!float.IsInfinity(fTmp))
-                                extras.AppendFormat("&ex:{0}:{1}", "keyint", Math.Round(fTmp * fKeyInt));
+                            float fps = 10000000 / fFrameTime;
+                            if (!float.IsInfinity(fps))
+                                extras.AppendFormat("&ex:{0}:{1}", "keyint", Math.Round(fps * fKeyInt));
                         }
                     }
 
@@ -1495,7 +1495,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 Utils.SetAttribute(xd, xnChannel, "token", Token);
             if (!string.IsNullOrEmpty(ExtraPropsXml))
             {
-                XmlNode xn_ex = xd.CreateNode(XmlNodeType.Element, "extra", "");
+                XmlNode xnExtra = xd.CreateNode(XmlNodeType.Element, "extra", "");
                 string xml = string.Empty;
 
                 // ExtraPropsXml may hold a full "<extra>" document, bare fragments, or invalid
@@ -1529,8 +1529,8 @@ namespace BriviRa.Xsplit.AddinFramework
                 else
                     xml = tempDoc.InnerXml;
 
-                xn_ex.InnerXml = xml;
-                xnChannel.AppendChild(xn_ex);
+                xnExtra.InnerXml = xml;
+                xnChannel.AppendChild(xnExtra);
             }
 
             // Speex is forced to 16 kHz mono, and the format properties are overwritten to match.
@@ -1983,7 +1983,7 @@ namespace BriviRa.Xsplit.AddinFramework
             /// order of keys stays stable. The resulting command string is stored back into
             /// CodecCommands.
             /// </summary>
-            public XmlNode ToXmlNode(XmlNode xdMain, bool isLR, bool isEnhancedBroadcasting = false)
+            public XmlNode ToXmlNode(XmlNode xdMain, bool isLocalRec, bool isEnhancedBroadcasting = false)
             {
                 var xd = xdMain.OwnerDocument;
                 var xe = xd.CreateNode(XmlNodeType.Element, "video", null);
@@ -2150,7 +2150,7 @@ namespace BriviRa.Xsplit.AddinFramework
 
                 }
                 Xml.SetAttribute(xd, xe, "cbr", CBR);
-                if (!isLR && !isVCEAv1 && !isVCE2 && !isVCEHevc && !isQS && (StaticClass.IsNVENCSDK12PresetAvail || Regex.IsMatch(codecName, AV1NVencExtEncoderKey)))
+                if (!isLocalRec && !isVCEAv1 && !isVCE2 && !isVCEHevc && !isQS && (StaticClass.IsNVENCSDK12PresetAvail || Regex.IsMatch(codecName, AV1NVencExtEncoderKey)))
                 {
                     if (extras.TryGetValue(exRateControlMode, out string twopass))
                     {
@@ -2177,17 +2177,17 @@ namespace BriviRa.Xsplit.AddinFramework
                     // "4". Otherwise it is derived from Preset or the first NVENC preset.
                     if (extras.TryGetValue("ex:TargetUsage", out string oTarget))
                     {
-                        var tugot = GetQSTargetUsageValueFromName(oTarget);
-                        if (!string.IsNullOrEmpty(tugot))
-                            extras["ex:TargetUsage"] = tugot;
+                        var targetUsage = GetQSTargetUsageValueFromName(oTarget);
+                        if (!string.IsNullOrEmpty(targetUsage))
+                            extras["ex:TargetUsage"] = targetUsage;
                     }
                     else
                     {
-                        var tugot = GetQSTargetUsageValueFromName(Preset);
-                        if (string.IsNullOrEmpty(tugot) && NVENCPresets != null && NVENCPresets.Length > 0)
-                            tugot = GetQSTargetUsageValueFromName(NVENCPresets[0]);
-                        if (!string.IsNullOrEmpty(tugot))
-                            extras["ex:TargetUsage"] = tugot;
+                        var targetUsage = GetQSTargetUsageValueFromName(Preset);
+                        if (string.IsNullOrEmpty(targetUsage) && NVENCPresets != null && NVENCPresets.Length > 0)
+                            targetUsage = GetQSTargetUsageValueFromName(NVENCPresets[0]);
+                        if (!string.IsNullOrEmpty(targetUsage))
+                            extras["ex:TargetUsage"] = targetUsage;
                     }
                     if (!extras.ContainsKey("ex:BRefType"))
                         extras["ex:BRefType"] = "2";//Hierarchical
@@ -2265,18 +2265,18 @@ namespace BriviRa.Xsplit.AddinFramework
                     Xml.SetAttribute(xd, xe, "keyint", KeyInt);
                     // Frames per key interval is fFPS times KeyInt: "30" and "2" give 60. When
                     // Framerate did not parse, fFPS is 0 and the interval is "0".
-                    var key_Interval = Math.Round(fFPS * fKeyInt).ToString(NumberFormatInfo.InvariantInfo);
+                    var keyInterval = Math.Round(fFPS * fKeyInt).ToString(NumberFormatInfo.InvariantInfo);
 
                     if (isVCEAv1 || isVCEHevc)
-                        extras[$"ex:{prefix}GOPSize"] = key_Interval;
+                        extras[$"ex:{prefix}GOPSize"] = keyInterval;
                     else if (isVCE2)
-                        extras["ex:IDRPeriod"] = key_Interval;
+                        extras["ex:IDRPeriod"] = keyInterval;
                     else if (isQS)
-                        extras["ex:GopPicSize"] = key_Interval;
+                        extras["ex:GopPicSize"] = keyInterval;
                     else
                     {
-                        extras["ex:gopLength"] = key_Interval;
-                        extras["ex:idrPeriod"] = key_Interval;
+                        extras["ex:gopLength"] = keyInterval;
+                        extras["ex:idrPeriod"] = keyInterval;
                     }
                 }
 
@@ -2603,9 +2603,9 @@ namespace BriviRa.Xsplit.AddinFramework
         /// </summary>
         static string ApplyQSTargetUsageToCodecCommands(string codecCommands, string preset, string[] nvencPresets)
         {
-            var tugot = GetQSTargetUsageValueFromName(preset);
-            if (string.IsNullOrEmpty(tugot) && nvencPresets != null && nvencPresets.Length > 0)
-                tugot = GetQSTargetUsageValueFromName(nvencPresets[0]);
+            var targetUsage = GetQSTargetUsageValueFromName(preset);
+            if (string.IsNullOrEmpty(targetUsage) && nvencPresets != null && nvencPresets.Length > 0)
+                targetUsage = GetQSTargetUsageValueFromName(nvencPresets[0]);
 
             // A leading '&' is added because the parser expects the codec-name part before the
             // first '&'. The name it returns here is not used.
@@ -2616,12 +2616,12 @@ namespace BriviRa.Xsplit.AddinFramework
            
             if (extras.TryGetValue("ex:TargetUsage", out string oTarget))
             {
-                var tugot2 = GetQSTargetUsageValueFromName(oTarget);
-                if (!string.IsNullOrEmpty(tugot2))
-                    extras["ex:TargetUsage"] = tugot2;
+                var existingTargetUsage = GetQSTargetUsageValueFromName(oTarget);
+                if (!string.IsNullOrEmpty(existingTargetUsage))
+                    extras["ex:TargetUsage"] = existingTargetUsage;
             }
-            else if (!string.IsNullOrEmpty(tugot))
-                extras["ex:TargetUsage"] = tugot;
+            else if (!string.IsNullOrEmpty(targetUsage))
+                extras["ex:TargetUsage"] = targetUsage;
 
             if (extras.Count == 0)
                 return codecCommands;
