@@ -952,13 +952,13 @@ namespace BriviRa.Xsplit.AddinFramework
                     }
 
                     // The H.265 encoder gets profile 1. The others get 100.
-                    extras.AppendFormat("&ex:profile:{0}", isHevc ? "1" : "100");
+                    extras.AppendFormat("&ex:profile:{0}", isHevc ? "1" : QuickSyncExProfileDefault);
 
                     // WHIP output disables B-frames with a reference distance of 1. With enhanced
                     // broadcasting the distance is BFrames + 1, so 2 B-frames give 3. Otherwise it
                     // is 4.
                     int gopRefDist = IsWhipServiceTypeNow ? 1 : 4;
-                    if (!IsWhipServiceTypeNow && GetRtmpConfig("enhbroadcast") == "1")
+                    if (!IsWhipServiceTypeNow && GetRtmpConfig(RtmpConfig.EnhancedBroadcasting) == "1")
                         gopRefDist = (int)BFrames + 1;
                     extras.Append(string.Format("&ex:GopRefDist:{0}", gopRefDist));
                     extras.Append("&ex:BRefType:2");
@@ -990,7 +990,7 @@ namespace BriviRa.Xsplit.AddinFramework
 
                     Utils.SetAttribute(xd, xnV, "codecCommands", CodecCommands);
                 }
-                else if (Regex.IsMatch(VCodec, "libh264vceext|libh264vce2ext|libhevcvce2ext|libav1vce2ext"))
+                else if (Regex.IsMatch(VCodec, $"{VideoCodecEngineExtEncoderKey}|{VideoCodecEngine2ExtEncoderKey}|{VCEHevcEncoderKey}|{AV1AMDExtEncoderKey}"))
                 {
                     extras.Append(VCodec);
                     var isVce2 = Regex.IsMatch(VCodec, VideoCodecEngine2ExtEncoderKey);
@@ -1279,7 +1279,7 @@ namespace BriviRa.Xsplit.AddinFramework
                     // Profile 100 is only a default. Any profile already present in VCodec is
                     // kept.
                     if (!nvencParams.ContainsKey("ex:profile"))
-                        nvencParams["ex:profile"] = "100";
+                        nvencParams["ex:profile"] = NVENCExProfileDefault;
 
                     // The merged parameter dictionary is serialised as "key:value" pairs joined by
                     // "&".
@@ -1443,7 +1443,7 @@ namespace BriviRa.Xsplit.AddinFramework
                 {
                     // Each extra output is built from the main video node and appended beside it.
                     // Each output inherits the main node's codec options.
-                    xnParent.AppendChild(v.ToXmlNode(xnV, isLocalRec,GetRtmpConfig("enhbroadcast")=="1"));
+                    xnParent.AppendChild(v.ToXmlNode(xnV, isLocalRec,GetRtmpConfig(RtmpConfig.EnhancedBroadcasting)=="1"));
                 }
             }
             #endregion
@@ -1645,7 +1645,7 @@ namespace BriviRa.Xsplit.AddinFramework
             {
                 if ((excludeKeys == null || excludeKeys.Length == 0 || !excludeKeys.Contains(kvp.Key)) && !string.IsNullOrEmpty(kvp.Value))
                 {
-                    if (kvp.Key == "rtmp_pwd" && obfuscatePassword)
+                    if (kvp.Key == RtmpConfig.RtmpConfig_Password && obfuscatePassword)
                     {
                         sb.AppendFormat(@"\{0}:{1}", kvp.Key, new string('*', kvp.Value.Length));
                     }
@@ -2330,9 +2330,9 @@ namespace BriviRa.Xsplit.AddinFramework
                 if (!extras.ContainsKey("ex:profile"))
                 {
                     if (isQS)
-                        extras["ex:profile"] = isQSHevc ? "1" : "100";
+                        extras["ex:profile"] = isQSHevc ? "1" : QuickSyncExProfileDefault;
                     else if (!isVCEAv1 && !isVCE2 && !isVCEHevc)
-                        extras["ex:profile"] = "100"; 
+                        extras["ex:profile"] = NVENCExProfileDefault;
                 }
 
                 CodecCommands = extras.ToString("&", ":");
