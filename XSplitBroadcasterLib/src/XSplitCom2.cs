@@ -8,7 +8,7 @@ namespace XSplitBroadcasterLib
   /// Declared as IUnknown-based, so calls go through the vtable: members must stay in this exact
   /// order, and none may be added, removed or reordered.
   /// </summary>
-  [ComImport, Guid("18424E8C-7FD1-4CEB-A5C6-CBB093A3A9BE"), InterfaceType((short) 1)]
+  [ComImport, Guid("18424E8C-7FD1-4CEB-A5C6-CBB093A3A9BE"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
   public interface IXSplitBroadcasterDuplication
   {
     [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
@@ -25,7 +25,7 @@ namespace XSplitBroadcasterLib
     ulong SharedHandleNT { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)] [return: ComAliasName("XSplitBroadcasterLib.UINT_PTR")] get; }
   }
 
-  [ComImport, Guid("4A05B64D-4158-48D9-B84B-8567A43DD50C"), InterfaceType((short) 1)]
+  [ComImport, Guid("4A05B64D-4158-48D9-B84B-8567A43DD50C"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
   public interface IXSplitBroadcasterScriptDllContext
   {
     [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
@@ -34,7 +34,7 @@ namespace XSplitBroadcasterLib
     void IsValid([Out, ComAliasName("XSplitBroadcasterLib.INT_PTR")] out long pEvBreak);
   }
 
-  [ComImport, Guid("6598E8C6-CE22-45D7-B592-41BB55A9C5E3"), TypeLibType((short) 0x10c0)]
+  [ComImport, Guid("6598E8C6-CE22-45D7-B592-41BB55A9C5E3"), TypeLibType(TypeLibTypeFlags.FDual | TypeLibTypeFlags.FNonExtensible | TypeLibTypeFlags.FDispatchable)]
   public interface IXSplitBroadcasterVideoItem
   {
     /// <summary>
