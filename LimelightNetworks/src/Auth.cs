@@ -30,7 +30,7 @@ namespace LimelightNetworks {
 		}
 
 		public override bool CheckRtmp () {
-			bool onRtampCmdReceived = false;
+			bool onRtmpCmdReceived = false;
 
 			XmlDocument extraPropsXml = Utils.LoadExtraPropsXml(Channel.ExtraPropsXml);
 			XmlNode pushFmsUrlNode = extraPropsXml.SelectSingleNode("extra/params");
@@ -46,7 +46,7 @@ namespace LimelightNetworks {
 				// We will just configure RTMP_USER and RTMP_PWD here.
 				Channel.SetRtmpConfig("rtmp_user", Channel.Username);
 				Channel.SetRtmpConfig("rtmp_pwd", Channel.Password);
-				onRtampCmdReceived = true;
+				onRtmpCmdReceived = true;
 			} else {
 				// Older media libraries cannot sign in themselves, so up to three bandwidth-test
 				// connections are run in turn; each sets a flag in OnRtmpCmdRecv that decides
@@ -55,11 +55,11 @@ namespace LimelightNetworks {
 				if (llDoSecondAuth) llSecondAuth();
 				if (llDoThirdAuth) {
 					llThirdAuth(llNonce);
-					onRtampCmdReceived = !llAuthFailed;
+					onRtmpCmdReceived = !llAuthFailed;
 				}
 			}
 
-			return onRtampCmdReceived;
+			return onRtmpCmdReceived;
 		}
 
 		public override bool GetRtmp (StartStreamArgs streamArgs) {
