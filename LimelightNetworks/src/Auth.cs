@@ -44,8 +44,8 @@ namespace LimelightNetworks {
 			if (medialibVersion >= new Version("2.0.2116.1203") || medialibVersion >= new Version("2.0.2104.1202")) {
 				// On XSplit 2.8 and above, medialibs supports Limelight authentication.
 				// We will just configure RTMP_USER and RTMP_PWD here.
-				Channel.SetRtmpConfig("rtmp_user", Channel.Username);
-				Channel.SetRtmpConfig("rtmp_pwd", Channel.Password);
+				Channel.SetRtmpConfig(Channel.RtmpConfig.RtmpConfig_Username, Channel.Username);
+				Channel.SetRtmpConfig(Channel.RtmpConfig.RtmpConfig_Password, Channel.Password);
 				onRtmpCmdReceived = true;
 			} else {
 				// Older media libraries cannot sign in themselves, so up to three bandwidth-test
