@@ -357,15 +357,15 @@ namespace Vimeo
             {
                 using (new WaitCursorBackground())
                 {
-                    var iw = (Form)this.parent.Host.CallFunction2("getmainform");
-                    if (iw.WindowState == FormWindowState.Minimized)
-                        iw.WindowState = FormWindowState.Normal;
+                    var mainForm = (Form)this.parent.Host.CallFunction2("getmainform");
+                    if (mainForm.WindowState == FormWindowState.Minimized)
+                        mainForm.WindowState = FormWindowState.Normal;
 
                     StreamPopup popup = null;
 
                     try
                     {
-                        iw.InvokeIfRequired(new Action(() =>
+                        mainForm.InvokeIfRequired(new Action(() =>
                         {
                             popup = new StreamPopup(this.parent);
                             popup.StreamTitle = stitle;
@@ -378,7 +378,7 @@ namespace Vimeo
                                 && delay > 0;
                             popup.Mode = mode;
                             popup.InfoMode = infoMode;
-                            if (XSplit.ControlLibrary.Win32.IsWindowTopMost(iw.Handle))
+                            if (XSplit.ControlLibrary.Win32.IsWindowTopMost(mainForm.Handle))
                                 popup.TopMost = true;
                             popup.Init();
                         }), false, false);
@@ -397,13 +397,13 @@ namespace Vimeo
                             dialogResult = popup.ShowDialog(this.parent);
                         else
                         {
-                            iw.InvokeIfRequired(new Action(() =>
+                            mainForm.InvokeIfRequired(new Action(() =>
                               {
-                                  if (!iw.Enabled)
-                                      iw.Enabled = true;
-                                  dialogResult = popup.ShowDialog(iw);
-                                  if (iw != null)
-                                      _ = WinApi.SendMessage(iw.Handle, 0x06U, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), iw.Handle);
+                                  if (!mainForm.Enabled)
+                                      mainForm.Enabled = true;
+                                  dialogResult = popup.ShowDialog(mainForm);
+                                  if (mainForm != null)
+                                      _ = WinApi.SendMessage(mainForm.Handle, 0x06U, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), mainForm.Handle);
                               }), false, false);
                         }
 
@@ -534,8 +534,8 @@ namespace Vimeo
         internal bool Authorize()
         {
             bool authResult;
-            using (var ea = new ExternalAuth())
-                ea.DoAuthProc(this, this.parent, out authResult);
+            using (var externalAuth = new ExternalAuth())
+                externalAuth.DoAuthProc(this, this.parent, out authResult);
             return authResult;
         }
 
