@@ -171,14 +171,14 @@ namespace Vimeo
 
         private bool loadTokenAndGetUserCapabilities(out ShowMessageException smex, bool async = true)
         {
-            bool flag = false;
+            bool succeeded = false;
             smex = null;
             try
             {
                 // The async path blocks on LoadTokenAsync with ConfigureAwait(false). This keeps
                 // the continuation off the caller's synchronization context, which avoids
                 // deadlocking the UI thread while it waits.
-                flag = async ? this.LoadTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult()
+                succeeded = async ? this.LoadTokenAsync().ConfigureAwait(false).GetAwaiter().GetResult()
                     : this.loadToken();
             }
             catch (Exception ex)
@@ -187,14 +187,14 @@ namespace Vimeo
                 smex = new ShowMessageException(string.Format(this.parent.GetLocalizedText("msgLoadToken_APIError"), $"{Environment.NewLine}{Environment.NewLine}{exMsg}{Environment.NewLine}{Environment.NewLine}"));
                 return false;
             }
-            if (!flag)
+            if (!succeeded)
             {
                 smex = new ShowMessageException(this.parent.GetLocalizedText("msgAuthExpiredOrInvalid"));
                 return false;
             }
 
-            flag = this.GetUserCapabilities(out string errorMessage, out bool? hasLiveSubscription, out bool? canCreateLive);
-            if (!flag)
+            succeeded = this.GetUserCapabilities(out string errorMessage, out bool? hasLiveSubscription, out bool? canCreateLive);
+            if (!succeeded)
             {
                 smex = new ShowMessageException(string.Format(this.parent.GetLocalizedText("msgAPIError"), $"{Environment.NewLine}{Environment.NewLine}{errorMessage}{Environment.NewLine}{Environment.NewLine}"));
                 return false;
@@ -202,25 +202,25 @@ namespace Vimeo
             // A missing capability counts as false. The method returns true only when the user can
             // create live events for the resolved owner. Every other outcome fills smex with a
             // localized message.
-            bool flag1 = hasLiveSubscription.GetValueOrDefault(false), flag2 = canCreateLive.GetValueOrDefault(false);
-            if (!flag1 && !flag2)
+            bool hasSubscription = hasLiveSubscription.GetValueOrDefault(false), canCreate = canCreateLive.GetValueOrDefault(false);
+            if (!hasSubscription && !canCreate)
             {
                 smex = new ShowMessageException(this.parent.GetLocalizedText("UserHasNoLiveSubscriptionAndRoleCantCreateLive"));
                 return false;
             }
-            flag = flag1 || flag2;
-            if (!flag)
+            succeeded = hasSubscription || canCreate;
+            if (!succeeded)
             {
                 smex = new ShowMessageException(this.parent.GetLocalizedText("UserHasNoLiveSubscription"));
                 return false;
             }
-            flag = flag2;
-            if (!flag)
+            succeeded = canCreate;
+            if (!succeeded)
             {
                 smex = new ShowMessageException(this.parent.GetLocalizedText("UserRoleCantCreateLive"));
                 return false;
             }
-            return flag;
+            return succeeded;
         }
 
         public override bool GetRtmp(out string rtmpUrl, out string streamName)
