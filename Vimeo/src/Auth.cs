@@ -63,8 +63,8 @@ namespace Vimeo
                 eventTitle = "XSplit bandwidth test - " + DateTime.UtcNow.ToString("u");
             else if (streamArgs.SuppressPrestreamDialog)
                 this.getPrestreamParams(out streamTitle, out eventTitle, out eventId, out ingestType, out srtEncrypted, out streamInfoMode);
-            else if (this.showPrestreamDialog(this.Channel, out streamTitle, out eventTitle, out eventId, out ingestType, out srtEncrypted, out streamInfoMode, out bool saveXbcchannel, mode: "prestream") == DialogResult.OK)
-                streamArgs.SaveChannelChanges = saveXbcchannel;
+            else if (this.showPrestreamDialog(this.Channel, out streamTitle, out eventTitle, out eventId, out ingestType, out srtEncrypted, out streamInfoMode, out bool saveChannelChanges, mode: "prestream") == DialogResult.OK)
+                streamArgs.SaveChannelChanges = saveChannelChanges;
             else
             {
                 streamArgs.Cancel = true;
@@ -243,7 +243,7 @@ namespace Vimeo
 
         public override string GetPrestreamParams()
         {
-            this.getPrestreamParams(out string streamTitle, out string eventTitle, out string eventId, out string ingestion_type, out bool srtEncrypted, out StreamInfoMode streamInfoMode);
+            this.getPrestreamParams(out string streamTitle, out string eventTitle, out string eventId, out string ingestType, out bool srtEncrypted, out StreamInfoMode streamInfoMode);
             // A missing event id is treated as "new", which never needs a call to the service.
             if (string.IsNullOrEmpty(eventId))
                 eventId = "new";
@@ -256,13 +256,13 @@ namespace Vimeo
                 {
                     try
                     {
-                        var e = Api.GetEvent(ownerId, eventId, ingestion_type);
-                        if (e.Id == eventId)
+                        var eventObj = Api.GetEvent(ownerId, eventId, ingestType);
+                        if (eventObj.Id == eventId)
                         {
-                            streamTitle = e.stream_title;
-                            eventTitle = e.title;
-                            if (ingestion_type == Auth.IngestionTypes.SRT)
-                                srtEncrypted = e.srt_encryption_enabled;
+                            streamTitle = eventObj.stream_title;
+                            eventTitle = eventObj.title;
+                            if (ingestType == Auth.IngestionTypes.SRT)
+                                srtEncrypted = eventObj.srt_encryption_enabled;
                         }
                     }
                     catch (Exception ex)
@@ -275,7 +275,7 @@ namespace Vimeo
                 else
                     return Utils.ToJson(new ErrorObj() { error = smex?.Message ?? "Unexpected result: Exception is null and result is 'false'." });
             }
-            return Utils.ToJson(new PrestreamParams() { streamTitle = streamTitle, eventTitle = eventTitle, eventId = eventId, ingestType = ingestion_type, srtEncrypted = srtEncrypted, streamInfoMode = StreamInfoModeHelper.ToJsString(streamInfoMode) });
+            return Utils.ToJson(new PrestreamParams() { streamTitle = streamTitle, eventTitle = eventTitle, eventId = eventId, ingestType = ingestType, srtEncrypted = srtEncrypted, streamInfoMode = StreamInfoModeHelper.ToJsString(streamInfoMode) });
         }
 
         private void getPrestreamParams(out string streamTitle, out string eventTitle, out string eventId, out string ingestType, out bool srtEncrypted, out StreamInfoMode streamInfoMode)
@@ -293,8 +293,8 @@ namespace Vimeo
                 // The legacy flag is read as object, so a missing value becomes false instead of
                 // throwing on the cast.
                 var legacyAlwaysUseThisInfo = this.getProfileData<object>(Auth.PROFILE_DATA_ALWAYS_USE_THIS_STREAM_INFO);
-                bool _alwaysUseThisInfo = legacyAlwaysUseThisInfo != null && (bool) legacyAlwaysUseThisInfo;
-                streamInfoMode = StreamInfoModeHelper.FromLegacyAlwaysUseThisInfo(_alwaysUseThisInfo);
+                bool alwaysUseThisInfo = legacyAlwaysUseThisInfo != null && (bool) legacyAlwaysUseThisInfo;
+                streamInfoMode = StreamInfoModeHelper.FromLegacyAlwaysUseThisInfo(alwaysUseThisInfo);
             }
             else
             {
@@ -335,9 +335,9 @@ namespace Vimeo
             return true;
         }
 
-        private void setPrestreamParams(string etitle, string stitle, string eingesttype, bool esrtencrypted, string eid, StreamInfoMode streamInfoMode)
+        private void setPrestreamParams(string eventTitle, string streamTitle, string ingestType, bool srtEncrypted, string eventId, StreamInfoMode streamInfoMode)
         {
-            this.Channel.StreamInfo = Utils.ToJson(new PrestreamParams() { eventTitle = etitle, streamTitle = stitle, ingestType = eingesttype, srtEncrypted = esrtencrypted, eventId = eid, streamInfoMode = StreamInfoModeHelper.ToJsString(streamInfoMode) });
+            this.Channel.StreamInfo = Utils.ToJson(new PrestreamParams() { eventTitle = eventTitle, streamTitle = streamTitle, ingestType = ingestType, srtEncrypted = srtEncrypted, eventId = eventId, streamInfoMode = StreamInfoModeHelper.ToJsString(streamInfoMode) });
         }
 
         internal DialogResult showPrestreamDialog(Channel channel, out string streamTitle, out string eventTitle, out string eventId, out string ingestionType, out bool srtEncrypted, out StreamInfoMode streamInfoMode, out bool saveChannelChanges, string mode = "prestream")
