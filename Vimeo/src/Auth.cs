@@ -563,8 +563,7 @@ namespace Vimeo
         {
             if (string.IsNullOrEmpty(code))
                 return null;
-            var tokenResp = Api.GetAccessToken(code);
-            var token = tokenResp.AccessToken;
+            var token = Api.GetAccessToken(code).AccessToken;
             this.accessToken = token;
             this.user = Api.GetUser();
 
