@@ -131,7 +131,7 @@ namespace Vimeo
 
             if (ingestType == Auth.IngestionTypes.SRT)
             {
-                this.Channel.ServiceType = "srt";
+                this.Channel.ServiceType = Channel.ServiceTypes.SRT;
                 // For SRT the whole ingest address goes into one URL, because SRT has no separate
                 // stream name. The key goes in the streamid query parameter, and a passphrase is
                 // added only when the event has encryption on. For example, an unencrypted event
@@ -142,11 +142,11 @@ namespace Vimeo
                 // setting. The prestream dialog reads both values to decide whether a delay is
                 // active.
                 this.Channel.Delay = 0;
-                this.Channel.SetRtmpConfig("rtmp_delay", "0");
+                this.Channel.SetRtmpConfig(Channel.RTMP_DelayName, "0");
             }
             else
             {
-                this.Channel.ServiceType = "rtmp";
+                this.Channel.ServiceType = Channel.ServiceTypes.RTMP;
                 this.Channel.RtmpUrl = this.Channel.PreferredRtmpUrl = ingestType == Auth.IngestionTypes.RTMPS ? eventObj.rtmps_link : eventObj.rtmp_link;
                 this.Channel.StreamName = eventObj.stream_key;
             }
@@ -374,7 +374,7 @@ namespace Vimeo
                             popup.IngestionType = eingesttype;
                             popup.SrtEncrypted = esrtencrypted;
                             popup.HasDelay = channel.Delay != 0
-                                && int.TryParse(channel.GetRtmpConfig("rtmp_delay"), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int delay)
+                                && int.TryParse(channel.GetRtmpConfig(Channel.RTMP_DelayName), NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out int delay)
                                 && delay > 0;
                             popup.Mode = mode;
                             popup.InfoMode = infoMode;
@@ -403,7 +403,7 @@ namespace Vimeo
                                       mainForm.Enabled = true;
                                   dialogResult = popup.ShowDialog(mainForm);
                                   if (mainForm != null)
-                                      _ = WinApi.SendMessage(mainForm.Handle, 0x06U, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), mainForm.Handle);
+                                      _ = WinApi.SendMessage(mainForm.Handle, WinApi.WM_ACTIVATE, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord((int)WinApi.WA_ACTIVE, 0), mainForm.Handle);
                               }), false, false);
                         }
 
