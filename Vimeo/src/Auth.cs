@@ -78,7 +78,7 @@ namespace Vimeo
                 // lookup reaches the catch below and aborts the start.
                 this.LoadOwnerId(null, true);
 
-                if (string.IsNullOrEmpty(eventId) || eventId.Equals("new"))
+                if (string.IsNullOrEmpty(eventId) || eventId.Equals(StreamPopup.NEW_EVENT_ID))
                 {
                     try
                     {
@@ -93,7 +93,7 @@ namespace Vimeo
                             // type are kept for the next attempt. The id falls back to "new" in
                             // that case, so the next start tries to create an event again.
                             // Bandwidth tests never touch the saved channel state.
-                            this.setPrestreamParams(eventTitle, streamTitle, ingestType, srtEncrypted, eventId ?? "new", streamInfoMode);
+                            this.setPrestreamParams(eventTitle, streamTitle, ingestType, srtEncrypted, eventId ?? StreamPopup.NEW_EVENT_ID, streamInfoMode);
                             streamArgs.SaveChannelChanges = true;
                         }
                     }
@@ -246,8 +246,8 @@ namespace Vimeo
             this.getPrestreamParams(out string streamTitle, out string eventTitle, out string eventId, out string ingestType, out bool srtEncrypted, out StreamInfoMode streamInfoMode);
             // A missing event id is treated as "new", which never needs a call to the service.
             if (string.IsNullOrEmpty(eventId))
-                eventId = "new";
-            if (!eventId.Equals("new"))
+                eventId = StreamPopup.NEW_EVENT_ID;
+            if (!eventId.Equals(StreamPopup.NEW_EVENT_ID))
             {
                 // The synchronous token path is used here. When a saved event exists, its current
                 // titles and SRT encryption override the stored values, so the dialog shows live
@@ -433,7 +433,7 @@ namespace Vimeo
 
                             setPrestreamParams(etitle, stitle, eingesttype, esrtencrypted, eid, infoMode);
 
-                            if (!eid.Equals("new"))
+                            if (!eid.Equals(StreamPopup.NEW_EVENT_ID))
                             {
                                 // For SRT, a missing SrtLink means the event has no SRT ingest
                                 // yet. The event must then be updated, even if the titles are
