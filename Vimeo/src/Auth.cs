@@ -587,10 +587,10 @@ namespace Vimeo
             if (this.HasAccessToken)
             {
                 this.ensureChannelAndUsername();
-                List<Api.Team> resp = null;
+                List<Api.Team> teamMembership = null;
                 try
                 {
-                    resp = this.GetTeamMembership();
+                    teamMembership = this.GetTeamMembership();
                 }
                 catch (ApiBase.ApiException aex)
                 {
@@ -598,7 +598,7 @@ namespace Vimeo
                 }
                 // Team channels are keyed by "team name and role", and the value is the team's
                 // owner id. A later key with the same text overwrites an earlier one.
-                resp?.ForEach(t => ch[t.GetTeamNameAndRole()] = t.team_data.owner_id.ToString());
+                teamMembership?.ForEach(t => ch[t.GetTeamNameAndRole()] = t.team_data.owner_id.ToString());
             }
             return ch;
         }
