@@ -255,11 +255,11 @@ namespace Kick
             title = getProfileData<string>(PROFILE_DATA_STREAM_TITLE, null);
             catId = getProfileData<string>(PROFILE_DATA_CATEGORY_ID, null);
 
-            var oldInfo = getProfileData<object>(PROFILE_DATA_ALWAYS_USE_THIS_STREAM_INFO, null);
+            var legacyAlwaysUseThisInfo = getProfileData<object>(PROFILE_DATA_ALWAYS_USE_THIS_STREAM_INFO, null);
             // The stored value is cast directly, so it must be a boxed bool when present.
-            bool oldInfoBool = oldInfo != null && (bool)oldInfo;
+            bool alwaysUseThisInfo = legacyAlwaysUseThisInfo != null && (bool)legacyAlwaysUseThisInfo;
 
-            streamInfoMode = StreamInfoModeHelper.FromLegacyAlwaysUseThisInfo(oldInfoBool);
+            streamInfoMode = StreamInfoModeHelper.FromLegacyAlwaysUseThisInfo(alwaysUseThisInfo);
         }
 
         public override string GetPrestreamParams()
@@ -522,13 +522,13 @@ namespace Kick
 
         private bool authorizeAndSave(IWin32Window caller)
         {
-            bool flag;
+            bool authResult;
             using (ExternalAuth externalAuth = new ExternalAuth())
             {
                 // A fresh code verifier is made for each sign-in attempt.
-                externalAuth.DoAuthProc(this, _parent, _parent.Host, Api.GetAuthUrl(Utility.GenerateCodeVerifier()), out flag);
+                externalAuth.DoAuthProc(this, _parent, _parent.Host, Api.GetAuthUrl(Utility.GenerateCodeVerifier()), out authResult);
             }
-            return flag;
+            return authResult;
 		}
 
 		internal bool HasAuthToken { get { return Api.HasAccessToken; } }
