@@ -903,34 +903,34 @@ namespace Kick
         /// </summary>
         internal int GetViewerCount()
         {
-            bool upStatus = User != null || GetUserAsNeeded(false);
+            bool userLoaded = User != null || GetUserAsNeeded(false);
 
-            if (!upStatus)
+            if (!userLoaded)
             {
                 bool expired;
-                upStatus = HasAuthToken && CheckToken(out expired) && !expired && (User != null || GetUserAsNeeded(false));
+                userLoaded = HasAuthToken && CheckToken(out expired) && !expired && (User != null || GetUserAsNeeded(false));
             }
 
-            int nvi = -1;
-            if (upStatus)
+            int viewerCount = -1;
+            if (userLoaded)
             {
                 var resp = Api.GetLivestreams(User.user_id);
                 // One retry after a token check that passes and is not expired.
-                if ("Unauthorized".Equals(resp.ErrorMessage, StringComparison.InvariantCultureIgnoreCase) && CheckToken(out bool expored) && !expored)
+                if ("Unauthorized".Equals(resp.ErrorMessage, StringComparison.InvariantCultureIgnoreCase) && CheckToken(out bool expired) && !expired)
                 {
                     resp = Api.GetLivestreams(User.user_id);
                 }
 
                 if (resp.IsSuccessful)
                 {
-                    var ls = resp.data;
-                    if (ls != null && ls.Count > 0)
+                    var livestreams = resp.data;
+                    if (livestreams != null && livestreams.Count > 0)
                     {
-                        nvi = ls[0].viewer_count;
+                        viewerCount = livestreams[0].viewer_count;
                     }
                 }
             }
-            return nvi;
+            return viewerCount;
         }
         
         internal string GetCategory(string id)
