@@ -199,10 +199,10 @@ namespace Kick
 						// Splitting on 'k' turns "6000k" into "6000"; a value that does not parse
 						// is left untouched.
 						var maxBitrates = maxBitrate.Split(new[] { 'k' }, StringSplitOptions.RemoveEmptyEntries);
-						int mbv;
+						int maxBitrateValue;
 						// Example: with a limit of 6000, "8000k" becomes "6000k" and the notice
 						// shows the old "8000k".
-						if ((maxBitrates.Length > 0) && int.TryParse(maxBitrates[0], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out mbv) && mbv > Props.MaxBitrateUpperLimit)
+						if ((maxBitrates.Length > 0) && int.TryParse(maxBitrates[0], NumberStyles.Integer, NumberFormatInfo.InvariantInfo, out maxBitrateValue) && maxBitrateValue > Props.MaxBitrateUpperLimit)
 						{
 							Channel.MaxBitrate = string.Format("{0}k", Props.MaxBitrateUpperLimit);
 							_parent.Host.CallFunction2("showgrowlnotice",
@@ -315,7 +315,7 @@ namespace Kick
 
             // Each tag is cut at the first of these characters, and tags left empty are dropped,
             // e.g. "my tag" becomes "my".
-            const string invalidtagchars = "%$#@!~^&*`()-_=+[{]}' ";
+            const string invalidTagChars = "%$#@!~^&*`()-_=+[{]}' ";
             if (string.IsNullOrEmpty(Channel.StreamInfo))
             {
                 getPrestreamParams(out title, out catId, out infoMode);
@@ -328,7 +328,7 @@ namespace Kick
                 infoMode = StreamInfoModeHelper.Resolve(ps.streamInfoMode, ps.alwaysUseThisInfo);
 
                 //remove symbols
-                var tagset = ps.tags == null ? Enumerable.Empty<string>() : ps.tags.Select(t => t.Split(invalidtagchars.ToCharArray())[0]).Where(t => !string.IsNullOrEmpty(t));
+                var tagset = ps.tags == null ? Enumerable.Empty<string>() : ps.tags.Select(t => t.Split(invalidTagChars.ToCharArray())[0]).Where(t => !string.IsNullOrEmpty(t));
                 customTags = tagset;
             }
 
@@ -797,14 +797,14 @@ namespace Kick
         {
             string access_token = null, expires_in = null, refresh_token = null, scope = null, token_type = null;
 
-            var td = Api.AccessTokenInstance;
-            if (td != null)
+            var token = Api.AccessTokenInstance;
+            if (token != null)
             {
-                access_token = td.access_token;
-                expires_in = td.expires_in;
-                refresh_token = td.refresh_token;
-                scope = td.scope;
-                token_type = td.token_type;
+                access_token = token.access_token;
+                expires_in = token.expires_in;
+                refresh_token = token.refresh_token;
+                scope = token.scope;
+                token_type = token.token_type;
             }
 
             // All five fields are written, as null when no token exists, so a sign-out erases the
@@ -868,12 +868,12 @@ namespace Kick
         internal bool CheckToken(out bool expired)
         {
             expired = false;
-            Api.TokenInfo ti = null;
+            Api.TokenInfo tokenInfo = null;
             try
             {
-                ti = Api.GetTokenInfo(false);
+                tokenInfo = Api.GetTokenInfo(false);
 
-                if (ti == null)
+                if (tokenInfo == null)
                 {
                     // maybe Unauthenticated
                     Api.ClearAccessToken();
@@ -881,13 +881,13 @@ namespace Kick
                 }
 
                 // An unauthorized reply tries a refresh instead of clearing the token.
-                if ("Unauthorized".Equals(ti.ErrorMessage, StringComparison.InvariantCultureIgnoreCase))
+                if ("Unauthorized".Equals(tokenInfo.ErrorMessage, StringComparison.InvariantCultureIgnoreCase))
                 {
-                    return RefreshAuthTokenAsNeeded(ti.data.IsExpired);
+                    return RefreshAuthTokenAsNeeded(tokenInfo.data.IsExpired);
                 }
 
-                expired = ti.data.IsExpired;
-                return ti.IsSuccessful;
+                expired = tokenInfo.data.IsExpired;
+                return tokenInfo.IsSuccessful;
             }
             catch (ApiException ex)
             {
