@@ -81,8 +81,7 @@ namespace Kick
 				if (channels != null && channels.Any())
 				{
 					// Only the first channel returned is used for the ingest address and key.
-					var selectedChannel = channels.FirstOrDefault();
-					var stream = selectedChannel.stream;
+					var stream = channels.FirstOrDefault().stream;
 					Channel.RtmpUrl = stream.url;
 					Channel.StreamName = stream.key;
 				}
@@ -328,8 +327,7 @@ namespace Kick
                 infoMode = StreamInfoModeHelper.Resolve(ps.streamInfoMode, ps.alwaysUseThisInfo);
 
                 //remove symbols
-                var tagset = ps.tags == null ? Enumerable.Empty<string>() : ps.tags.Select(t => t.Split(invalidTagChars.ToCharArray())[0]).Where(t => !string.IsNullOrEmpty(t));
-                customTags = tagset;
+                customTags = ps.tags == null ? Enumerable.Empty<string>() : ps.tags.Select(t => t.Split(invalidTagChars.ToCharArray())[0]).Where(t => !string.IsNullOrEmpty(t));
             }
 
             DialogResult result = DialogResult.None;
@@ -972,7 +970,7 @@ namespace Kick
         {
             try
             {
-                var res = Api.PatchChannel(streamTitle, categoryId, tags);
+                Api.PatchChannel(streamTitle, categoryId, tags);
             }
             catch (ApiException ex)
             {
