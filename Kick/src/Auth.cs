@@ -398,7 +398,7 @@ namespace Kick
                             {
                                 // Sends WM_ACTIVATE with WA_ACTIVE so the main form is reactivated
                                 // after the dialog closes.
-                                WinApi.SendMessage(mainForm.Handle, 6u, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord(1, 0), mainForm.Handle);
+                                WinApi.SendMessage(mainForm.Handle, WinApi.WM_ACTIVATE, (IntPtr)XSplit.ControlLibrary.Utils.MakeDWord((int)WinApi.WA_ACTIVE, 0), mainForm.Handle);
                             }
                         });
                     }
