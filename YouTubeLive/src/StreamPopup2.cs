@@ -230,7 +230,7 @@ namespace YouTubeLive
             // A missing RecordFromStart reads as false. The result is not used further below.
             var recordFromStart = liveBroadcastContentDetails.RecordFromStart ?? false;
             String projection = string.IsNullOrEmpty(
-                (String)liveBroadcastContentDetails.Projection)
+                liveBroadcastContentDetails.Projection)
                 ? "rectangular" : liveBroadcastContentDetails.Projection;
             // Only the exact projection string "360" enables 360 video. Empty or missing is
             // treated as "rectangular".
@@ -467,8 +467,8 @@ namespace YouTubeLive
                         // The page reports unscaled CSS pixels, so they are scaled by the overlay
                         // factors, e.g. 600 at ScaleX 1.25 gives 750. Non-numeric or missing
                         // values throw.
-                        var newWidth = (int)Math.Round((double)(int.Parse(width) * Overlay.ScaleX), 0);
-                        var newHeight = (int)Math.Round((double)(int.Parse(height) * Overlay.ScaleY), 0);
+                        var newWidth = (int)Math.Round(int.Parse(width) * Overlay.ScaleX, 0);
+                        var newHeight = (int)Math.Round(int.Parse(height) * Overlay.ScaleY, 0);
                         // Resizing and recentering only on a real change avoids a resize loop with
                         // the page.
                         if (newWidth != Width || newHeight != Height)
