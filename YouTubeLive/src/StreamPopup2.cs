@@ -215,7 +215,7 @@ namespace YouTubeLive
             var tags = Utils.SafeEscapeDataString(HttpUtility.JavaScriptStringEncode(broadcastObj.Tags).Replace("%", "%25"));
             // Missing embed and DVR flags default to true.
             var embedcode = liveBroadcastContentDetails.EnableEmbed ?? true;
-            var dvr = liveBroadcastContentDetails.EnableDvr ?? true;
+            var enableDvr = liveBroadcastContentDetails.EnableDvr ?? true;
             var fromstart = false;
             var dateTime2Start = dtStart.HasValue ? dtStart.Value.ToString("yyyy/MM/dd HH:mm:ss") : null;
 
@@ -236,8 +236,6 @@ namespace YouTubeLive
             // treated as "rectangular".
             var enable360video = projection == "360";
             var latencyPreference = liveBroadcastContentDetails.LatencyPreference;
-
-            var enableDvr = dvr;
 
             // fromstart is always false here, so manual transition is on exactly when the monitor
             // stream is enabled and the broadcast is not already "live".
@@ -366,8 +364,7 @@ namespace YouTubeLive
             // The default broadcast is added without the age filter and without a start date.
             if (defaultBroadcast != null && defaultBroadcast.Snippet != null)
             {
-                var evt0 = LoadFromLiveBroadcast(defaultBroadcast);
-                list.Add(evt0);
+                list.Add(LoadFromLiveBroadcast(defaultBroadcast));
             }
             
             // Local time is used as "now" while the broadcast times are parsed as universal, so
@@ -383,13 +380,11 @@ namespace YouTubeLive
                         !string.IsNullOrEmpty(liveSnippet.PublishedAtRaw) && DateTime.TryParse(liveSnippet.PublishedAtRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out DateTime dtPublish))
                     {
                         bool scheduled = !string.IsNullOrEmpty(liveSnippet.ScheduledStartTimeRaw);
-                        bool? scheduledTimeParsed = null;
                         DateTime? dt = null;
                         if (scheduled)
                         {
                             DateTime dt1;
-                            scheduledTimeParsed = DateTime.TryParse(liveSnippet.ScheduledStartTimeRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dt1);
-                            if (scheduledTimeParsed.Value)
+                            if (DateTime.TryParse(liveSnippet.ScheduledStartTimeRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dt1))
                             {
                                 // Drops broadcasts scheduled more than LiveAgeDays ago. An
                                 // unparsable schedule time is not filtered and still sets dt, so
