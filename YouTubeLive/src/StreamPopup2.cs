@@ -107,9 +107,9 @@ namespace YouTubeLive
             // Sends the localized strings to the page before the dialog data, so the page can
             // render labels when show-prestream-dialog arrives.
             var defaultLang = XSplit.Localization.Localize.Localizer.CultureJS;
-            var lang_text = (string)(_parent.Host.CallFunction2("getlanguage", dialogName, defaultLang));
+            var langText = (string)(_parent.Host.CallFunction2("getlanguage", dialogName, defaultLang));
             var script = string.Format("value={0}&name={1}&code={2}",
-                Utils.SafeEscapeDataString(lang_text),
+                Utils.SafeEscapeDataString(langText),
                 Utils.SafeEscapeDataString(dialogName),
                 Utils.SafeEscapeDataString(defaultLang));
             ProcessJSCallback("set-language-file", script, CefForm.DevDebug);
@@ -137,10 +137,10 @@ namespace YouTubeLive
             }
 
             //escape less secure text
-            var e0 = liveEvents[0];
-            e0.title = string.IsNullOrEmpty(e0.title) ? "" : Utils.SafeEscapeDataString(e0.title.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
-            e0.description = string.IsNullOrEmpty(e0.description) ? "" : Utils.SafeEscapeDataString(e0.description.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
-            e0.tags = string.IsNullOrEmpty(e0.tags) ? "": Utils.SafeEscapeDataString(e0.tags.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
+            var newEvent = liveEvents[0];
+            newEvent.title = string.IsNullOrEmpty(newEvent.title) ? "" : Utils.SafeEscapeDataString(newEvent.title.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
+            newEvent.description = string.IsNullOrEmpty(newEvent.description) ? "" : Utils.SafeEscapeDataString(newEvent.description.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
+            newEvent.tags = string.IsNullOrEmpty(newEvent.tags) ? "": Utils.SafeEscapeDataString(newEvent.tags.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u"));
                 
             // override the saved values with last user selection
             if (!string.IsNullOrEmpty(Id) && InfoMode == StreamInfoMode.SaveAsDefault)
