@@ -217,10 +217,10 @@ namespace YouTubeLive
             var embedcode = liveBroadcastContentDetails.EnableEmbed ?? true;
             var enableDvr = liveBroadcastContentDetails.EnableDvr ?? true;
             var fromstart = false;
-            var dateTime2Start = dtStart.HasValue ? dtStart.Value.ToString("yyyy/MM/dd HH:mm:ss") : null;
+            var dateStartText = dtStart.HasValue ? dtStart.Value.ToString("yyyy/MM/dd HH:mm:ss") : null;
 
             DateTime dtEnd;
-            var dateTime2End = liveBroadcastSnippet.ScheduledEndTimeRaw != null
+            var dateEndText = liveBroadcastSnippet.ScheduledEndTimeRaw != null
                 && DateTime.TryParse(liveBroadcastSnippet.ScheduledEndTimeRaw,
                 DateTimeFormatInfo.InvariantInfo,
                 DateTimeStyles.AssumeUniversal,
@@ -256,8 +256,8 @@ namespace YouTubeLive
                     description = description,
                     tags = tags,
 
-                    dateStart = dateTime2Start,
-                    dateEnd = dateTime2End,
+                    dateStart = dateStartText,
+                    dateEnd = dateEndText,
 
                     enable360video = enable360video,
                     latencyPreference = latencyPreference,
