@@ -370,7 +370,7 @@ namespace YouTubeLive
             // Local time is used as "now" while the broadcast times are parsed as universal, so
             // age checks can differ by the UTC offset; with the 365-day default this rarely
             // matters.
-            DateTime date = DateTime.Now;
+            DateTime now = DateTime.Now;
             if (upcomingBroadcasts != null)
             {
                 foreach (var liveObj in upcomingBroadcasts)
@@ -380,20 +380,20 @@ namespace YouTubeLive
                         !string.IsNullOrEmpty(liveSnippet.PublishedAtRaw) && DateTime.TryParse(liveSnippet.PublishedAtRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out DateTime dtPublish))
                     {
                         bool scheduled = !string.IsNullOrEmpty(liveSnippet.ScheduledStartTimeRaw);
-                        DateTime? dt = null;
+                        DateTime? dtStart = null;
                         if (scheduled)
                         {
-                            DateTime dt1;
-                            if (DateTime.TryParse(liveSnippet.ScheduledStartTimeRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dt1))
+                            DateTime dtScheduled;
+                            if (DateTime.TryParse(liveSnippet.ScheduledStartTimeRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dtScheduled))
                             {
                                 // Drops broadcasts scheduled more than LiveAgeDays ago. An
-                                // unparsable schedule time is not filtered and still sets dt, so
+                                // unparsable schedule time is not filtered and still sets dtStart, so
                                 // the event gets DateTime.MinValue as its start.
-                                if ((date - dt1).TotalDays > LiveAgeDays)
+                                if ((now - dtScheduled).TotalDays > LiveAgeDays)
                                     continue;
                             }
 
-                            dt = dt1;
+                            dtStart = dtScheduled;
                         }
                         else
                         {
@@ -401,7 +401,7 @@ namespace YouTubeLive
                             // bound stream was published within LiveAgeDays. This costs one extra
                             // API call per such broadcast; a failed call is logged and the
                             // broadcast skipped.
-                            if ((date - dtPublish).TotalDays > LiveAgeDays)
+                            if ((now - dtPublish).TotalDays > LiveAgeDays)
                             {
                                 IEnumerable<LiveStream> streams = null;
                                 try { streams = _auth.YTClient.GetLiveStreams(new[] { liveObj.ContentDetails.BoundStreamId }); }
@@ -413,15 +413,15 @@ namespace YouTubeLive
                                 // publish time cannot be parsed.
                                 if (stream == null || !DateTime.TryParse(stream.Snippet.PublishedAtRaw, DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dtPublish))
                                     continue;
-                                if ((date - dtPublish).TotalDays > LiveAgeDays)
+                                if ((now - dtPublish).TotalDays > LiveAgeDays)
                                     continue;
                             }
                             // For unscheduled broadcasts the publish time is shown as the start
                             // date. This may be the stream's publish time if it was re-read above.
-                            dt = dtPublish;
+                            dtStart = dtPublish;
                         }
 
-                        var evt = LoadFromLiveBroadcast(liveObj, dt);
+                        var evt = LoadFromLiveBroadcast(liveObj, dtStart);
                         evt.scheduled = scheduled;
                         list.Add(evt);
                     }
