@@ -178,7 +178,7 @@ namespace YouTubeLive
 
             //we need to call this as the parent form positioning at and for the first time might be affected when we directly set the position as owner center (auto hiding mixer)
             firstLoadDelayTimer?.Dispose();
-            firstLoadDelayTimer = new System.Threading.Timer(firstLoadDelayTimerCallback, null, 200, -1);
+            firstLoadDelayTimer = new System.Threading.Timer(firstLoadDelayTimerCallback, null, 200, Timeout.Infinite);
         }
 
         /// <summary>
