@@ -260,13 +260,13 @@ namespace DailyMotion.ApiBase
         /// <summary>
         /// The default request timeout in milliseconds, which is 20 seconds.
         /// </summary>
-        private const int _Timeout = 20000;
+        private const int DefaultTimeout = 20000;
 
         protected IApi(string displayName, string baseUrl)
         {
             this.DisplayName = displayName;
             this.BaseUrl = baseUrl;
-            this.Timeout = _Timeout;
+            this.Timeout = DefaultTimeout;
         }
 
         /// <summary>
