@@ -142,7 +142,7 @@ namespace DailyMotion
         public frmDailyMotion(ChannelPropsArgs args)
             : this()
         {
-            bool frmNewIsStreaming = false;
+            bool isStreaming = false;
             if (args != null)
             {
                 isAdding = args.ShowWizardOnLoad;
@@ -154,19 +154,19 @@ namespace DailyMotion
 
                 // If the property is missing or not a boolean, TryParse leaves this false, so the
                 // wizard is allowed.
-                bool.TryParse(Host.GetProperty("isstreaming"), out frmNewIsStreaming);
+                bool.TryParse(Host.GetProperty("isstreaming"), out isStreaming);
                 if (args.ShowWizardOnLoad)
                 {
                     // No channel is created while streaming. Throwing tells the caller to abort
                     // adding this channel.
-                    if (frmNewIsStreaming || ShowWizardDialog(AutoSetup.AUTOSETUP_MODE_ADD) != DialogResult.OK)
+                    if (isStreaming || ShowWizardDialog(AutoSetup.AUTOSETUP_MODE_ADD) != DialogResult.OK)
                     {
                         throw new ChannelPropsCanceledException("wizard cancelled by user.");
                     }
                 }
             }
 
-            btnSetupWizard.Enabled = !frmNewIsStreaming;
+            btnSetupWizard.Enabled = !isStreaming;
         }
 
         internal void CustomFixChannelSettings(Channel channel)
