@@ -522,7 +522,7 @@ namespace DailyMotion
 
         #endregion
 
-        private void comboBoxPing1_KeyPress(object sender, KeyPressEventArgs e)
+        private void cboIngestWithPing_KeyPress(object sender, KeyPressEventArgs e)
         {
             // We don't want any default key press behavior here.
             e.Handled = true;
@@ -1050,7 +1050,7 @@ namespace DailyMotion
             this.cboIngestWithPing.Size = new System.Drawing.Size(260, 21);
             this.cboIngestWithPing.StartPingThreadsOnDropDown = true;
             this.cboIngestWithPing.TabIndex = 5;
-            this.cboIngestWithPing.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.comboBoxPing1_KeyPress);
+            this.cboIngestWithPing.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.cboIngestWithPing_KeyPress);
             // 
             // btnSetupWizard
             // 
