@@ -680,14 +680,14 @@ namespace DailyMotion
             if (!OnBeforeValidate(false) || !ChannelIsValid2(false) || !OnAfterValidate(false)) return;
 
             string title,
-                descr,
+                id,
                 categoryKey;
-            bool notifySubs;
+            bool autoRecord;
             StreamInfoMode mode;
-            bool triggeredByButtonClick;
+            bool saveChannelChanges;
 
             // The dialog applies the stream info itself; the out values are not used here.
-            if (oauth.showPrestreamDialog(this.Channel, out title, out descr, out categoryKey, out notifySubs, out mode, out triggeredByButtonClick, "editchannel") != DialogResult.OK)
+            if (oauth.showPrestreamDialog(this.Channel, out title, out id, out categoryKey, out autoRecord, out mode, out saveChannelChanges, "editchannel") != DialogResult.OK)
                 return;
         }
 
