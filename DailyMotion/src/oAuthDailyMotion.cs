@@ -997,7 +997,7 @@ namespace DailyMotion
             bool isPrivate = false;
             bool isPublished = true;
             bool autoRecord = false;
-            bool isSuggestPopup;
+            bool saveChannelChanges;
 
             StreamInfoMode streamInfoMode = StreamInfoMode.AskEveryTime;
 
@@ -1020,7 +1020,7 @@ namespace DailyMotion
                 DialogResult dlgRes;
                 try
                 {
-                    dlgRes = showPrestreamDialog(this.Channel, out title, out id, out category, out autoRecord, out streamInfoMode, out isSuggestPopup);
+                    dlgRes = showPrestreamDialog(this.Channel, out title, out id, out category, out autoRecord, out streamInfoMode, out saveChannelChanges);
                 }
                 catch (Exception e)
                 {
@@ -1036,7 +1036,7 @@ namespace DailyMotion
                 }
                 // The value reports whether the dialog changed a value. It may be set to true
                 // again below when a new video is created.
-                streamArgs.SaveChannelChanges = isSuggestPopup;
+                streamArgs.SaveChannelChanges = saveChannelChanges;
             }
 
             video = null;
