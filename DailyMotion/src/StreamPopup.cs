@@ -31,7 +31,7 @@ namespace DailyMotion
         frmDailyMotion parent;
         oAuthDailyMotion auth;
         Rectangle _parentRect;
-        PrestreamParams pbp;
+        PrestreamParams prestreamParams;
         System.Threading.Timer firstLoadDelayTimer;
         JavaScriptSerializer javascriptSerializer;
         System.ComponentModel.IContainer components;
@@ -116,7 +116,7 @@ namespace DailyMotion
             ProcessJSCallback("set-language-file", "value=" + safeEscapeDataString(json) + "&name=" + safeEscapeDataString(lang) + "&code=" + safeEscapeDataString(culture), DevDebug);
 
             var liveVideos = getLiveVideos();
-            pbp = new PrestreamParams()
+            prestreamParams = new PrestreamParams()
             {
                 title = string.IsNullOrEmpty(Title) ? "" : safeEscapeDataString(Title.Replace("\n", "\\n").Replace("\"", "\\\"").Replace("\\u", "\\u")),
                 liveEvents = liveVideos,
@@ -128,7 +128,7 @@ namespace DailyMotion
 
             // The language file has to be sent before show-prestream-dialog so that the dialog
             // renders already localised.
-            var js = serialize(pbp);
+            var js = serialize(prestreamParams);
             ProcessJSCallback("show-prestream-dialog", js);
             firstLoadEnd = false;
 
