@@ -687,7 +687,7 @@ namespace DailyMotion
             bool saveChannelChanges;
 
             // The dialog applies the stream info itself; the out values are not used here.
-            if (oauth.showPrestreamDialog(this.Channel, out title, out id, out categoryKey, out autoRecord, out mode, out saveChannelChanges, "editchannel") != DialogResult.OK)
+            if (oauth.showPrestreamDialog(this.Channel, out title, out id, out categoryKey, out autoRecord, out mode, out saveChannelChanges, StreamPopup.MODE_EDIT_CHANNEL) != DialogResult.OK)
                 return;
         }
 

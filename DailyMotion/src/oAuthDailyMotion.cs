@@ -545,7 +545,7 @@ namespace DailyMotion
         /// prestream mode, which counts as OK at once. saveChannelChanges is true only when the
         /// user changed a value.
         /// </summary>
-        internal DialogResult showPrestreamDialog(Channel channel, out string title, out string id, out string category, out bool autoRecord, out StreamInfoMode streamInfoMode, out bool saveChannelChanges, string mode = "prestream")
+        internal DialogResult showPrestreamDialog(Channel channel, out string title, out string id, out string category, out bool autoRecord, out StreamInfoMode streamInfoMode, out bool saveChannelChanges, string mode = StreamPopup.MODE_PRESTREAM)
         {
             saveChannelChanges = false;
             string vTitle;
@@ -558,7 +558,7 @@ namespace DailyMotion
 
             DialogResult dialogRes = DialogResult.None;
 
-            if (mode == "prestream" && vInfoMode == StreamInfoMode.SaveAsDefault)
+            if (mode == StreamPopup.MODE_PRESTREAM && vInfoMode == StreamInfoMode.SaveAsDefault)
             {
                 dialogRes = DialogResult.OK;
             }
