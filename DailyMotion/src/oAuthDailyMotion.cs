@@ -702,10 +702,10 @@ namespace DailyMotion
             // An empty id means a new video will be created.
             if (string.IsNullOrEmpty(vid))
             {
-                vid = "new";
+                vid = StreamPopup.VideoParam.VideoId_New;
             }
 
-            if (!vid.Equals("new"))
+            if (!vid.Equals(StreamPopup.VideoParam.VideoId_New))
             {
                 LoadTokenCredentials();
                 if (HasSavedAuthorization)
@@ -1044,7 +1044,7 @@ namespace DailyMotion
             {
                 // An id of "new", or none at all, creates a video. Its id is stored so the next
                 // stream reuses it.
-                if (string.IsNullOrEmpty(id) || id.Equals("new"))
+                if (string.IsNullOrEmpty(id) || id.Equals(StreamPopup.VideoParam.VideoId_New))
                 {
                     video = CreateLiveVideo(
                         title,
