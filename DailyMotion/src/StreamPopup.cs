@@ -157,7 +157,7 @@ namespace DailyMotion
                 id = VideoParam.VideoId_New,
                 liveEvent = parent.GetLocalizedText("NewLiveVideo"),
                 title = Title,
-                category = string.IsNullOrWhiteSpace(Category) ? "videogames" : Category,
+                category = string.IsNullOrWhiteSpace(Category) ? frmDailyMotion.DefaultCategoryKey : Category,
             };
 
             List<VideoParam> retval = new List<VideoParam>

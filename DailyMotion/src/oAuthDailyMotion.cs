@@ -1007,7 +1007,7 @@ namespace DailyMotion
             if (isBandwidthTest = streamArgs.xsplitbwtest)
             {
                 title = string.Format("XSplit bandwidth test - {0:u}", DateTime.UtcNow);
-                category = "videogames";
+                category = frmDailyMotion.GamingCategoryKey;
                 isPrivate = true;
                 isPublished = false;
             }
