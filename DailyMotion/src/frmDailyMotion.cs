@@ -63,9 +63,7 @@ namespace DailyMotion
             get
             {
                 // Looked up lazily once, and can be overridden through the setter.
-                string s = defaultIngestLabel ?? (defaultIngestLabel = GetLocalizedText("DefaultRTMPServer"));
-                defaultIngestLabel = s;
-                return s;
+                return defaultIngestLabel ?? (defaultIngestLabel = GetLocalizedText("DefaultRTMPServer"));
             }
             set { defaultIngestLabel = value; }
         }

@@ -34,8 +34,7 @@ namespace DailyMotion
                 {
                     // The host is parsed from a fixed URI once and cached, so ApiDomain always
                     // returns the bare host name.
-                    var host = new Uri(StaticClass.CheckConfig("DAILYMOTION_API", "dailymotionapi", "https://api.dailymotion.com"));
-                    _apiDomain = host.Host;
+                    _apiDomain = new Uri(StaticClass.CheckConfig("DAILYMOTION_API", "dailymotionapi", "https://api.dailymotion.com")).Host;
                 }
                 return _apiDomain;
             }
@@ -286,8 +285,7 @@ namespace DailyMotion
         {
             try
             {
-                var newToken = Api.GetAccessTokenFromRefreshToken(AccessTokenJson.refresh_token);
-                AccessTokenJson = newToken;
+                AccessTokenJson = Api.GetAccessTokenFromRefreshToken(AccessTokenJson.refresh_token);
                 // The new token pair is saved at once, so a restart does not reload the refresh
                 // token it replaced.
                 SaveUserData();
