@@ -11,7 +11,7 @@ namespace XLive {
   /// exchange and the region redirect.
   /// </summary>
   internal XApi(HttpMessageHandler handler) { http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(25), MaxResponseContentBufferSize = 1048576 }; }
-  static string E(string value) { return Uri.EscapeDataString(value); }
+  static string Escape(string value) { return Uri.EscapeDataString(value); }
   /// <summary>
   /// Both fields are cleared first, so an empty userId leaves the client unbound. Central and
   /// Session are set only after Read returns, so a throw leaves both null.
@@ -70,7 +70,7 @@ namespace XLive {
    // as unknown and the delete is refused.
    var sources = await ListSources(ct).ConfigureAwait(false); var matches = sources.Where(item => string.Equals(item.Id, id, StringComparison.Ordinal)).ToList(); if (matches.Count == 0) throw new InvalidOperationException("The selected X source is no longer available."); if (matches.Count != 1) throw new InvalidOperationException("X returned multiple entries for the selected source."); if (matches[0].Active != false) throw new InvalidOperationException(matches[0].Active == true ? "The selected X source is active. Stop its encoder before deleting it." : "X did not report the selected source as inactive. Refresh sources before deleting it.");
    // The id is escaped so that it stays one path segment.
-   await LiveRequest(HttpMethod.Delete, "users/{user}/sources/" + E(id), null, ct).ConfigureAwait(false);
+   await LiveRequest(HttpMethod.Delete, "users/{user}/sources/" + Escape(id), null, ct).ConfigureAwait(false);
   }
   internal async Task<JObject> LiveRequest(HttpMethod method, string resource, JObject body, CancellationToken ct) {
    // Only GET requests are retried after a 401. POST and DELETE failures always propagate, so a
@@ -86,7 +86,7 @@ namespace XLive {
    // object afterwards. VerifiedType is carried across from the old session, or is null when there
    // was none.
    if (Central == null) throw new InvalidOperationException("Select an X Live account first."); var verified = Session == null ? null : Session.VerifiedType; Session = await Central.GetAsync(ct, null).ConfigureAwait(false); Session.VerifiedType = verified; ct.ThrowIfCancellationRequested();
-   var url = StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + resource.Replace("{user}", E(Session.UserId));
+   var url = StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + resource.Replace("{user}", Escape(Session.UserId));
    using (var request = new HttpRequestMessage(method, url)) { request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", Session.AccessToken); if (body != null) request.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json"); using (var response = await http.SendAsync(request, ct).ConfigureAwait(false)) {
     // A 307 is only followed for the region lookup, because the handler does not follow redirects
     // itself. The target must be an absolute https URI with no user info. The follow-up request is
