@@ -18,7 +18,7 @@ namespace XLive {
   /// </summary>
   internal void Bind(IAddinHost host, string userId) { Central = null; Session = null; if (string.IsNullOrEmpty(userId)) return; var central = new CentralAccountSession(host, userId); var session = central.Read(); Central = central; Session = session; }
   internal async Task Exchange(XLiveAuthorizationCode grant, CancellationToken ct) {
-   var token = await Request(HttpMethod.Post, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "oauth2/token", new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "client_id", "YOUR_CLIENT_ID" }, { "redirect_uri", grant.RedirectUri }, { "code", grant.Code }, { "code_verifier", grant.Verifier } }, null, ct);
+   var token = await Request(HttpMethod.Post, StaticClass.CheckConfig("XLIVE_API", "xlive_api", "https://api.x.com/2/") + "oauth2/token", new Dictionary<string, string> { { "grant_type", "authorization_code" }, { "client_id", XLiveExternalAuth.ClientId }, { "redirect_uri", grant.RedirectUri }, { "code", grant.Code }, { "code_verifier", grant.Verifier } }, null, ct);
    int? expires = (int?)token["expires_in"]; var candidate = new Session { AccessToken = (string)token["access_token"], RefreshToken = (string)token["refresh_token"], Scopes = ((string)token["scope"] ?? "").Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries) };
    // The token is rejected unless it has both tokens and a bearer type. expires_in must be in the
    // range 1..31536000 seconds, so at most one year.
