@@ -582,8 +582,7 @@ namespace XLive
                     // The create marker is persisted before the request, so a crash in between is
                     // reconciled rather than repeated.
                     Persist("create");
-                    response = await Mutate(HttpMethod.Post, BroadcastsPath, settings.CreateBody(journal.SourceId, region), ct).ConfigureAwait(false);
-                    var created = response;
+                    var created = await Mutate(HttpMethod.Post, BroadcastsPath, settings.CreateBody(journal.SourceId, region), ct).ConfigureAwait(false);
                     journal.BroadcastId = (string)(created["broadcast"] == null ? null : created["broadcast"]["id"]);
                     if (string.IsNullOrWhiteSpace(journal.BroadcastId))
                         throw new InvalidOperationException("X returned no broadcast identifier. Check X before retrying.");
@@ -591,9 +590,8 @@ namespace XLive
                     // interrupted publish can still find and finish this broadcast.
                     Persist("publish");
                     ct.ThrowIfCancellationRequested();
-                    response = await Mutate(HttpMethod.Put, "users/{user}/broadcasts/" + Escape(journal.BroadcastId) + "/state",
+                    var published = await Mutate(HttpMethod.Put, "users/{user}/broadcasts/" + Escape(journal.BroadcastId) + "/state",
                         settings.PublishBody(), ct).ConfigureAwait(false);
-                    var published = response;
                     // Anything other than RUNNING is treated as unconfirmed; the publish marker
                     // stays, so the next Prepare resolves it.
                     if ((string)(published["broadcast"] == null ? null : published["broadcast"]["state"]) != "RUNNING")
@@ -658,9 +656,8 @@ namespace XLive
                 // The end phase is recorded first, so a lost reply is reconciled on the next
                 // start.
                 Persist("end");
-                var response = await Mutate(HttpMethod.Put, "users/{user}/broadcasts/" + Escape(journal.BroadcastId) + "/state",
+                var ended = await Mutate(HttpMethod.Put, "users/{user}/broadcasts/" + Escape(journal.BroadcastId) + "/state",
                     new JObject(new JProperty("state", "END")), ct).ConfigureAwait(false);
-                var ended = response;
                 if ((bool?)ended["success"] != true)
                     throw new InvalidOperationException("X did not confirm that the broadcast ended.");
             }
