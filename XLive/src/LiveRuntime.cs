@@ -68,18 +68,18 @@ namespace XLive
             string encryptedSelection = null)
         {
             Account = account;
-            var session = new XApi { AccountReference = account };
-            // The session is disposed on every failure path before the exception propagates,
+            var api = new XApi { AccountReference = account };
+            // The API client is disposed on every failure path before the exception propagates,
             // because the constructor does not complete and Dispose will never be called.
             try
             {
-                session.Bind(host, userId);
-                if (session.Session == null)
+                api.Bind(host, userId);
+                if (api.Session == null)
                     throw new InvalidOperationException("Select an X Live account before streaming.");
             }
             catch
             {
-                session.Dispose();
+                api.Dispose();
                 throw;
             }
             string path;
@@ -90,7 +90,7 @@ namespace XLive
             }
             catch
             {
-                session.Dispose();
+                api.Dispose();
                 throw;
             }
             try
@@ -101,7 +101,7 @@ namespace XLive
             }
             catch
             {
-                session.Dispose();
+                api.Dispose();
                 throw new InvalidOperationException("This X Live output is already starting or streaming.");
             }
             try
@@ -109,7 +109,7 @@ namespace XLive
                 var selection = SourceSelection.Decode(encryptedSelection);
                 // A selection made under a different user id is rejected rather than silently
                 // applied to the current account.
-                if (selection != null && selection.UserId != session.Session.UserId)
+                if (selection != null && selection.UserId != api.Session.UserId)
                     throw new InvalidOperationException(
                         "The selected X source belongs to another account. Open X Live properties and select a source again.");
                 selectedSourceId = selection == null ? null : selection.Id;
@@ -117,15 +117,15 @@ namespace XLive
                     throw new InvalidOperationException(
                         "Open X Live properties and create or select a source before streaming.");
 
-                var store = new LiveStore(account, session.Session.UserId);
+                var store = new LiveStore(account, api.Session.UserId);
                 journal = store.Load();
                 // The stored journal is bound to the session's current user id before any request
                 // is made.
-                journal.UserId = session.Session.UserId;
-                request = session.LiveRequest;
+                journal.UserId = api.Session.UserId;
+                request = api.LiveRequest;
                 save = store.Save;
-                dispose = session.Dispose;
-                checkEligibility = session.CheckStreamingEligibility;
+                dispose = api.Dispose;
+                checkEligibility = api.CheckStreamingEligibility;
                 settings.Validate();
                 // The settings are validated, then copied, so later changes by the caller cannot
                 // alter an attempt that is already prepared.
@@ -134,7 +134,7 @@ namespace XLive
             catch
             {
                 lease.Dispose();
-                session.Dispose();
+                api.Dispose();
                 throw;
             }
         }
