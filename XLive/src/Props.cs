@@ -640,12 +640,12 @@ public class Props : ChannelPropsForm1 {
         // already gone.
         if (disposing && !resourcesDisposed) {
             resourcesDisposed = true; sourceTips.Dispose();
-            ((Auth)(object)StreamAuth).Dispose();
+            ((Auth)StreamAuth).Dispose();
             lifetime.Cancel(); api.Dispose(); lifetime.Dispose();
         }
         base.Dispose(disposing);
     }
-    public override IStreamStat? CreateStreamMonitor(string channelName) => ((Auth)(object)StreamAuth).Monitor;
+    public override IStreamStat? CreateStreamMonitor(string channelName) => ((Auth)StreamAuth).Monitor;
     /// <summary>
     /// An entry in the source dropdown; a null Choice is the placeholder row, and Unavailable rows
     /// can never be chosen as the selection.
