@@ -52,7 +52,7 @@ public class Props : ChannelPropsForm1 {
         pictureBox1.SizeMode = PictureBoxSizeMode.Zoom;
         ChannelDefaults2 = new Channel {
             ServiceName = ServiceName,
-            VCodec = "libx264ext",
+            VCodec = Channel.X264EncoderKey,
             ACodec = "libw7aac",
             AudioFormat = "17",
             ABitRate = "128000",
@@ -158,7 +158,7 @@ public class Props : ChannelPropsForm1 {
         connect.Click += async (s, e) => await Run(async () => {
             if (!(Host is IAuthAccountHost centralAccounts) || Host is not IAuthAccountRefreshHost)
                 throw new InvalidOperationException("X Live requires a newer Broadcaster build with central authentication.");
-            string? chosen = centralAccounts.ShowAuthAccountPicker("xlive", selectedUserId, owner => AuthorizeCentral(owner as IWin32Window));
+            string? chosen = centralAccounts.ShowAuthAccountPicker(CentralAccountSession.Service, selectedUserId, owner => AuthorizeCentral(owner as IWin32Window));
             if (string.IsNullOrEmpty(chosen)) return;
             // The picker can return this marker to ask for a fresh authorization instead of an
             // existing account id.
@@ -221,7 +221,7 @@ public class Props : ChannelPropsForm1 {
                         cancel.Token.ThrowIfCancellationRequested();
                         // The account is returned to the caller only after central storage accepts
                         // it; a rejected store becomes a user-visible message and a null result.
-                        if (!centralAccounts.StoreAuthAccountDetails("xlive", account.UserId,
+                        if (!centralAccounts.StoreAuthAccountDetails(CentralAccountSession.Service, account.UserId,
                             account.Username, account.DisplayName, account.AccessToken, account.RefreshToken,
                             null, false, DateTime.UtcNow, account.ExpiresUtc,
                             string.Join(" ", account.Scopes))) {
