@@ -29,7 +29,7 @@ public class Props : ChannelPropsForm1 {
     private readonly XApi api = new();
     private readonly CancellationTokenSource lifetime = new();
     private readonly Label account = new(), status = new();
-    private readonly Button connect = new(), refresh = new(), sources = new(), disconnect = new();
+    private readonly Button connect = new(), refresh = new(), refreshSourcesButton = new(), disconnect = new();
     private readonly Button createSource = new(), deleteSource = new();
     private readonly ToolTip sourceTips = new() { ShowAlways = true };
     private readonly ComboBox source = new();
@@ -145,9 +145,9 @@ public class Props : ChannelPropsForm1 {
         var accountRow = new FlowLayoutPanel { AutoSize = true, Dock = DockStyle.Fill, Margin = Padding.Empty };
         ConfigureButton(connect, "Select X Live account");
         ConfigureButton(refresh, "Refresh account");
-        ConfigureButton(sources, "Refresh sources");
+        ConfigureButton(refreshSourcesButton, "Refresh sources");
         ConfigureButton(disconnect, "Disconnect");
-        accountRow.Controls.AddRange(new Control[] { connect, refresh, sources, disconnect }); panel.Controls.Add(accountRow);
+        accountRow.Controls.AddRange(new Control[] { connect, refresh, refreshSourcesButton, disconnect }); panel.Controls.Add(accountRow);
         status.AutoSize = true; status.MaximumSize = new Size(490, 0); status.Margin = new Padding(0, 4, 0, 4);
         panel.Controls.Add(status);
         content.Controls.Add(panel);
@@ -173,7 +173,7 @@ public class Props : ChannelPropsForm1 {
             await RefreshSources();
         }, true);
         refresh.Click += async (s, e) => await Run(async () => { await api.Refresh(lifetime.Token); await RefreshSources(); });
-        sources.Click += async (s, e) => await Run(RefreshSources);
+        refreshSourcesButton.Click += async (s, e) => await Run(RefreshSources);
         createSource.Click += async (s, e) => await Run(CreateSource, true);
         deleteSource.Click += async (s, e) => await Run(DeleteSource, true);
         disconnect.Click += async (s, e) => await Run(() => { selectedUserId = null; api.Bind(Host, null); ClearSources(); status.Text = "This output is disconnected. The account remains available in Accounts."; return Task.FromResult(0); }, true);
@@ -546,7 +546,7 @@ public class Props : ChannelPropsForm1 {
     }
     private void UpdateUi() {
         account.Text = api.Session == null ? "Not connected" : "Connected as @" + api.Session.Username;
-        connect.Enabled = !busy; connect.Text = "Select X Live account"; refresh.Enabled = sources.Enabled = !busy && api.Session != null;
+        connect.Enabled = !busy; connect.Text = "Select X Live account"; refresh.Enabled = refreshSourcesButton.Enabled = !busy && api.Session != null;
         disconnect.Enabled = !busy && !string.IsNullOrEmpty(selectedUserId);
         // A stream is treated as active only when the host reports this named channel streaming;
         // an unnamed output never counts as active.
