@@ -623,8 +623,8 @@ public class Props : ChannelPropsForm1 {
             if (mixer.Length == 2) { int.TryParse(mixer[0], out mixerWidth); int.TryParse(mixer[1], out mixerHeight); }
             double.TryParse(Host.GetProperty("framerate"), NumberStyles.Float, CultureInfo.InvariantCulture, out mixerFps);
         }
-        string? capTol = EncoderPolicy.ApplyOutputCap(Channel, mixerWidth, mixerHeight, mixerFps, followResolution, followFps);
-        if (capTol != null) { Channel = backup; status.Text = capTol; return false; }
+        string? capError = EncoderPolicy.ApplyOutputCap(Channel, mixerWidth, mixerHeight, mixerFps, followResolution, followFps);
+        if (capError != null) { Channel = backup; status.Text = capError; return false; }
         string? issue = EncoderPolicy.Validate(Channel, mixerWidth, mixerHeight, mixerFps);
         if (issue != null) { Channel = backup; status.Text = issue; return false; }
         EncoderPolicy.SetFollowIntent(Channel, followResolution, followFps);
