@@ -231,7 +231,7 @@ namespace XLive
                     watch.Start();
                     // Uses the owner only while it is alive and visible, and falls back to the
                     // main form otherwise.
-                    var parent = owner != null && !owner.IsDisposed && owner.Visible ? (Form)owner : main;
+                    var parent = owner != null && !owner.IsDisposed && owner.Visible ? owner : main;
                     // Checks cancelled again so that a cancellation arriving while OK was being
                     // pressed still discards the result.
                     if (dialog.ShowDialog(parent) == DialogResult.OK && !cancelled()) accepted = dialog.Result;
